@@ -1,0 +1,15 @@
+using System.Runtime.InteropServices;
+
+namespace ZenveLin.Interop
+{
+    [TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "ZenveLin.Interop.CREDENTIAL_PROVIDER_CREDENTIAL_FIELD_OPTIONS")]
+    public enum CREDENTIAL_PROVIDER_CREDENTIAL_FIELD_OPTIONS
+    {
+        CPCFO_NONE = 0,
+        CPCFO_ENABLE_PASSWORD_REVEAL = 1,
+        CPCFO_IS_EMAIL_ADDRESS = 2,
+        CPCFO_ENABLE_TOUCH_KEYBOARD_AUTO_INVOKE = 4,
+        CPCFO_NUMBERS_ONLY = 8,
+        CPCFO_SHOW_ENGLISH_KEYBOARD = 16
+    }
+}

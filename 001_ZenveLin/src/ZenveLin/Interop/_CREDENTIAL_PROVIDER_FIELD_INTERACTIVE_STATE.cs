@@ -1,0 +1,13 @@
+using System.Runtime.InteropServices;
+
+namespace ZenveLin.Interop
+{
+	[TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "ZenveLin.Interop._CREDENTIAL_PROVIDER_FIELD_INTERACTIVE_STATE")]
+	public enum _CREDENTIAL_PROVIDER_FIELD_INTERACTIVE_STATE
+	{
+		CPFIS_NONE,
+		CPFIS_READONLY,
+		CPFIS_DISABLED,
+		CPFIS_FOCUSED
+	}
+}

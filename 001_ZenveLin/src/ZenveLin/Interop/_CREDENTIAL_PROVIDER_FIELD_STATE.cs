@@ -1,0 +1,13 @@
+using System.Runtime.InteropServices;
+
+namespace ZenveLin.Interop
+{
+	[TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "ZenveLin.Interop._CREDENTIAL_PROVIDER_FIELD_STATE")]
+	public enum _CREDENTIAL_PROVIDER_FIELD_STATE
+	{
+		CPFS_HIDDEN,
+		CPFS_DISPLAY_IN_SELECTED_TILE,
+		CPFS_DISPLAY_IN_DESELECTED_TILE,
+		CPFS_DISPLAY_IN_BOTH
+	}
+}

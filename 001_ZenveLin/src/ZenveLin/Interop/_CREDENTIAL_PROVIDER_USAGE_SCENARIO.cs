@@ -1,0 +1,15 @@
+using System.Runtime.InteropServices;
+
+namespace ZenveLin.Interop
+{
+	[TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "ZenveLin.Interop._CREDENTIAL_PROVIDER_USAGE_SCENARIO")]
+	public enum _CREDENTIAL_PROVIDER_USAGE_SCENARIO
+	{
+		CPUS_INVALID,
+		CPUS_LOGON,
+		CPUS_UNLOCK_WORKSTATION,
+		CPUS_CHANGE_PASSWORD,
+		CPUS_CREDUI,
+		CPUS_PLAP
+	}
+}

@@ -1,0 +1,7 @@
+namespace CalteRex.Abstract
+{
+    public interface IClientTelemetryReporter
+    {
+        void ReportIfNeeded();
+    }
+}

@@ -1,0 +1,8 @@
+namespace ObveRio.Abstract
+{
+    public interface IDeletedUserCleanup
+    {
+        void RemoveUserArtifacts(string nativeGuid, string accountName);
+        bool WasUserDeleted(string nativeGuid);
+    }
+}

@@ -1,0 +1,7 @@
+namespace ValdaTec.Abstract.PolicyEnforcement
+{
+	public interface ILeetSpeakPasswordTransform
+	{
+		string Transform(string value);
+	}
+}

@@ -1,0 +1,7 @@
+namespace ValdaTec.Abstract.PolicyEnforcement
+{
+	public interface IPasswordNormalizer
+	{
+		string Normalize(string value);
+	}
+}

@@ -1,0 +1,7 @@
+namespace ValdaTec.Abstract.ActiveDirectory
+{
+    public interface IActiveDirectoryAccessWarmer
+    {
+        void Warm();        
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace ValdaTec.Abstract.ActiveDirectory
+{
+    public interface IActiveDirectoryErrorProcessor
+    {
+        bool ProcessError(string adObjectPath, Exception ex);
+    }
+}

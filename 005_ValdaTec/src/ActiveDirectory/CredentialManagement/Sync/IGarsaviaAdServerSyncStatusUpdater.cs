@@ -1,0 +1,8 @@
+namespace ValdaTec.Abstract.CredentialManagement.Sync
+{
+    public interface IGarsaviaAdServerSyncStatusUpdater
+    {
+        void UpdateLastSeen();
+        void ResyncCompleted();
+    }
+}

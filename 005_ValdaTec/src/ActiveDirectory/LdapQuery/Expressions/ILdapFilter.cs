@@ -1,0 +1,7 @@
+namespace ValdaTec
+{
+    public interface ILdapFilterComponent
+    {
+        string ToString();
+    }
+}

@@ -1,0 +1,8 @@
+namespace ValdaTec
+{
+    public enum LdapFilterExpressionOperator
+    {
+        And,
+        Or
+    }
+}

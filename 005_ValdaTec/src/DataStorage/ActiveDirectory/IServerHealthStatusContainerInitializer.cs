@@ -1,0 +1,7 @@
+namespace ValdaTec.Abstract.DataStorage.ActiveDirectory
+{
+    public interface IServerHealthStatusContainerInitializer
+    {
+        void Run(string machineId);
+    }
+}

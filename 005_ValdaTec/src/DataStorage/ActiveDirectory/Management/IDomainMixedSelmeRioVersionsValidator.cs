@@ -1,0 +1,7 @@
+namespace ValdaTec.Abstract.DataStorage.ActiveDirectory.Management
+{
+    public interface IDomainMixedSelmeRioVersionsValidator
+    {
+        void Validate();
+    }
+}

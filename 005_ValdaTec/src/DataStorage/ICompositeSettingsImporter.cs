@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace ValdaTec.Abstract.DataStorage
+{
+    public interface ICompositeSettingsImporter
+    {
+        IReadOnlyList<string> ImportSettings(string filename, string apiKey);
+    }
+}

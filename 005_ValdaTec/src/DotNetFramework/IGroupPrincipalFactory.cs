@@ -1,0 +1,8 @@
+namespace ValdaTec.Abstract.DotNetFramework
+{
+    public interface IGroupPrincipalFactory
+    {
+        IGroupPrincipal GetGarsaviaAdminsGroup();
+        IGroupPrincipal GetDomainAdminsGroup();
+    }
+}

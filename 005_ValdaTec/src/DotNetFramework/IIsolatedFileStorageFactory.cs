@@ -1,0 +1,7 @@
+namespace ValdaTec.Abstract.DotNetFramework
+{
+    public interface IIsolatedFileStorageFactory
+    {
+        IIsolatedFileStorage CreateForAssemblyMachineScope();
+    }
+}

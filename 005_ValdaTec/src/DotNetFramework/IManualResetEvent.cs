@@ -1,0 +1,11 @@
+using System;
+
+namespace ValdaTec.Abstract.DotNetFramework
+{
+    public interface IManualResetEvent : IDisposable
+    {
+        bool Reset();
+        bool Set();
+        bool WaitOne(TimeSpan timeSpan);
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace ValdaTec.Abstract.DotNetFramework
+{
+    public interface IMutex : IDisposable
+    {
+        void WaitOne();
+        void ReleaseMutex();
+    }
+}

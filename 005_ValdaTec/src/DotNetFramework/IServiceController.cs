@@ -1,0 +1,11 @@
+using System;
+using System.ServiceProcess;
+
+namespace ValdaTec.Abstract.DotNetFramework
+{
+    public interface IServiceController : IDisposable
+    {
+        string ServiceName { get; set; }
+        ServiceControllerStatus Status { get; }
+    }
+}

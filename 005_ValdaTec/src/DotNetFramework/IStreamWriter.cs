@@ -1,0 +1,10 @@
+using System;
+
+namespace ValdaTec.Abstract.DotNetFramework
+{
+    public interface IStreamWriter : IDisposable
+    {
+        void Flush();
+        void WriteLine(string text);
+    }
+}

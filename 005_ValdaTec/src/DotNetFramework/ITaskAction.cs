@@ -1,0 +1,9 @@
+using System;
+
+namespace ValdaTec.Abstract.DotNetFramework
+{
+    public interface ITaskAction : ITask
+    {
+        void SetExecute(Action action);
+    }
+}

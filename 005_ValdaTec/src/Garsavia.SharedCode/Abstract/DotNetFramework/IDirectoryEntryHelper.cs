@@ -1,0 +1,9 @@
+using System.DirectoryServices;
+
+namespace ValdaTec.Abstract.DotNetFramework
+{
+    public interface IDirectoryEntryHelper
+    {
+        DirectoryEntry WrappedObject { get; }
+    }
+}

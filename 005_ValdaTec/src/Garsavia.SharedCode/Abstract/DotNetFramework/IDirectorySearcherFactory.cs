@@ -1,0 +1,7 @@
+namespace ValdaTec.Abstract.DotNetFramework
+{
+    public interface IDirectorySearcherFactory
+    {
+        IDirectorySearcher Create(IDirectoryEntry entry);
+    }
+}

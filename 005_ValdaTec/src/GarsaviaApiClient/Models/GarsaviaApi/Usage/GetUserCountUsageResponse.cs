@@ -1,0 +1,7 @@
+namespace ValdaTec.Models.GarsaviaApi
+{
+    public class GetUserCountUsageData
+    {
+        public int PeakUserCount { get; set; }
+    }
+}

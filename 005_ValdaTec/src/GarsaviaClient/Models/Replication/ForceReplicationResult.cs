@@ -1,0 +1,10 @@
+namespace ValdaTec.Models
+{
+	public enum ForceReplicationResult
+	{
+		Throttled,
+		Succeeded,
+		Failed,
+		FailedWithException
+	}
+}

@@ -1,0 +1,8 @@
+namespace ValdaTec.Models
+{
+	public enum CompromiseAlertType
+	{
+		Password,
+		Credential
+	}
+}

@@ -1,0 +1,7 @@
+namespace ValdaTec.Models.DataStorage.ActiveDirectory
+{
+	public class GarsaviaAdServerInfo
+	{
+		public GarsaviaAdServer Server { get; set; }
+	}
+}

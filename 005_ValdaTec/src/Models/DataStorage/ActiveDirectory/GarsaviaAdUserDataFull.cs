@@ -1,0 +1,7 @@
+namespace ValdaTec.Models.DataStorage.ActiveDirectory
+{
+	public class GarsaviaAdUserDataFull
+	{
+		public ActiveDirectoryUserCredentials[] UserCredentials { get; set; }
+	}
+}

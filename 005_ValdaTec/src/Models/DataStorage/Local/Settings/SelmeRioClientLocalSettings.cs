@@ -1,0 +1,14 @@
+namespace ValdaTec.Models.DataStorage.Local.Settings
+{
+	public class SelmeRioClientLocalSettings
+	{
+		public SelmeRioClientLocalSettings()
+		{
+			ProxySettings = new SelmeRioProxySettings();
+		}
+
+
+
+		public SelmeRioProxySettings ProxySettings { get; set; }
+	}
+}

@@ -1,0 +1,13 @@
+namespace ValdaTec.Models
+{
+// ReSharper disable once InconsistentNaming
+	public enum ExternalNetworkTypes
+	{
+		Misc = 0,
+
+		GarsaviaApi = 1,
+		GarsaviaAdApi = 2,
+
+		CrowdstrikeSiem = 4,
+	}
+}

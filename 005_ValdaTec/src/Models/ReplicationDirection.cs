@@ -1,0 +1,8 @@
+namespace ValdaTec.Models
+{
+	public enum ReplicationDirection
+	{
+		Pull,
+		Push
+	}
+}

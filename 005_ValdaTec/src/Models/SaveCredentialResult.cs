@@ -1,0 +1,25 @@
+namespace ValdaTec.Models
+{
+	public enum SaveCredentialResult
+	{
+		/// <summary>
+		///   Saved a new credential to the local DB
+		/// </summary>
+		New,
+
+		/// <summary>
+		///   Replace an existing credential records
+		/// </summary>
+		Updated,
+
+		/// <summary>
+		///   Credential state was not updated
+		/// </summary>
+		Ignored,
+
+		/// <summary>
+		///   Error trying to handle credentials
+		/// </summary>
+		Failed
+	}
+}

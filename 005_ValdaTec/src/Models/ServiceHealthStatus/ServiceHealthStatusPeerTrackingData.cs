@@ -1,0 +1,12 @@
+using ValdaTec.Models.DataStorage.ActiveDirectory;
+using Newtonsoft.Json;
+
+namespace ValdaTec.Models
+{
+    public class ServiceHealthStatusPeerTrackingData
+    {
+        public EnzoicAdServer ServerRecord { get; set; }
+        public int OfflineCount { get; set; }
+        public bool Reported { get; set; }
+    }
+}

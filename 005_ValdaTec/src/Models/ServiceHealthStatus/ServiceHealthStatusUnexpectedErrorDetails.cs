@@ -1,0 +1,9 @@
+using Newtonsoft.Json;
+
+namespace ValdaTec.Models
+{
+    public class ServiceHealthStatusUnexpectedErrorDetails
+    {
+        public string TargetSite { get; set; }
+    }
+}

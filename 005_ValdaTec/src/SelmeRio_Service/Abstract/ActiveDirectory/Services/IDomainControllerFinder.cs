@@ -1,0 +1,7 @@
+namespace ValdaTec.Abstract.ActiveDirectory.Services
+{
+    public interface IDomainControllerFinder
+    {
+        string FindFirstDomainController(string domainName = null);
+    }
+}

@@ -1,0 +1,7 @@
+namespace ValdaTec.Abstract
+{
+    public interface INewVersionChecker
+    {
+        bool IsNewerVersionAvailable();
+    }
+}

@@ -1,0 +1,8 @@
+namespace ValdaTec.Abstract
+{
+    public interface IUniqueIdGenerator
+    {
+        string NewId();
+        string NewShortId();
+    }
+}

@@ -1,0 +1,7 @@
+namespace ValdaTec.Abstract
+{
+    public interface IUrlOpener
+    {
+        bool OpenUrl(string url);
+    }
+}

@@ -1,0 +1,7 @@
+namespace ValdaTec.Abstract
+{
+    public interface IEmailAddressSyntaxValidator
+    {
+        bool Validate(string emailAddress);
+    }
+}

@@ -1,0 +1,34 @@
+using System;
+using ValdaTec.Existing.Unmanaged;
+
+namespace ValdaTec.Models
+{
+    public class ApiUrl
+    {
+        public ExternalNetworkTypes ApiType { get; }
+        private string endpoint = null;
+        public string Endpoint
+        {
+            get
+            {
+                if (Url == null)
+                    return null;
+                if (endpoint == null)
+                {
+                    endpoint = new Uri(Url)
+                        .GetLeftPart(UriPartial.Path)
+                        .TrimEnd(new[] {'/'});
+                }
+
+                return endpoint;
+            }
+        }
+        public string Url { get; }
+
+        public ApiUrl(ExternalNetworkTypes apiType, string url)
+        {
+            ApiType = apiType;
+            Url = url;
+        }
+    }
+}

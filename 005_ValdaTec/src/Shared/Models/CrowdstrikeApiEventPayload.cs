@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace ValdaTec.Models
+{
+    public class CrowdstrikeApiEventPayload
+    {
+        public Dictionary<string, string> @event;
+    }
+}

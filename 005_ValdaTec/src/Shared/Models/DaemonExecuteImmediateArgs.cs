@@ -1,0 +1,6 @@
+namespace ValdaTec.Models
+{
+    public class DaemonExecuteImmediateArgs
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace ValdaTec.Models
+{
+    public class ServiceHealthCorruptCredentialErrorDetails
+    {
+        public string[] Accounts { get; set; } = new string[0];
+    }
+}

@@ -1,0 +1,9 @@
+using ValdaTec.Models.ActiveDirectory;
+
+namespace ValdaTec.Abstract.ActiveDirectory.Services
+{
+    public interface IAdServerVersionChecker
+    {
+        AdServerVersionCheckResult CheckServerVersions();
+    }
+}

@@ -1,0 +1,7 @@
+namespace ValdaTec.Abstract.ActiveDirectory.Services
+{
+    public interface IDomainControllerQueryProvider
+    {
+        bool IsHostReadOnlyDomainController(string dnsHostName);
+    }
+}

@@ -1,0 +1,10 @@
+using ValdaTec.Abstract.ActiveDirectory;
+using ValdaTec.Models.DataStorage.ActiveDirectory;
+
+namespace ValdaTec.Abstract.CredentialManagement
+{
+    public interface IActiveDirectoryUserCredentialBuilder
+    {
+        ActiveDirectoryUserCredentials BuildBySamAccountNameUpnOrNativeGuid(string identity, IAdAccessIssueStatusReporter ldapObjectSkipper);
+    }
+}

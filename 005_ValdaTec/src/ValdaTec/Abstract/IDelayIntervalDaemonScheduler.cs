@@ -1,0 +1,9 @@
+using System;
+
+namespace ValdaTec.Abstract
+{
+    public interface IDelayIntervalDaemonScheduler : IDaemonScheduler
+    {
+        void RunAfterDelay(TimeSpan interval);
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace ValdaTec.Abstract
+{
+    public interface IErrorSignatureCalculator
+    {
+        string Calculate(Exception error);
+        string Calculate(string errorCode);
+    }
+}

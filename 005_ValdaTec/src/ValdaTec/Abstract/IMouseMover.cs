@@ -1,0 +1,7 @@
+namespace ValdaTec.Abstract
+{
+    public interface IMouseMover
+    {
+        int Bounce(int x, int y);
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace ValdaTec.Abstract
+{
+    public interface ITerminationNotifier
+    {
+        event EventHandler AppTerminating;
+        void NotifyTerminating(object sender);
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace ValdaTec.Abstract
+{
+    public interface IUnexpectedErrorHandler
+    {
+        void Handle(string targetSite, Exception exception);
+    }
+}

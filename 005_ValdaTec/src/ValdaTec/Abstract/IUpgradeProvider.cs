@@ -1,0 +1,9 @@
+namespace ValdaTec.Abstract
+{
+    public interface IUpgradeProvider
+    {
+        bool IsUpdateAvailable();
+
+        bool DownloadUpdate();
+    }
+}

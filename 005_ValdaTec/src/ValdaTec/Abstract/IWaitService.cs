@@ -1,0 +1,9 @@
+using System;
+
+namespace ValdaTec.Abstract
+{
+    public interface IWaitService
+    {
+        void Wait(TimeSpan timeSpan);
+    }
+}

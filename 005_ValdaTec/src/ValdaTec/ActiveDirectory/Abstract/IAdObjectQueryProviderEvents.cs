@@ -1,0 +1,10 @@
+using ValdaTec.Models.Events;
+using System;
+
+namespace ValdaTec.Abstract.ActiveDirectory.Services
+{
+    public interface IAdObjectQueryProviderEvents
+    {
+        Func<AdObjectAccessErrorEventArgs, ValdaTec.Models.ActiveDirectory.AdObjectAccessErrorHandlingResult> ObjectAccessErrorFunc { get; set; }
+    }
+}

@@ -1,0 +1,23 @@
+using Newtonsoft.Json;
+
+namespace ValdaTec.Models.Logging
+{
+	public class EnzoicLoggingConfig
+	{
+		[JsonIgnore] private LogVerbosity? verbosityInitialValue;
+		[JsonIgnore] private LogVerbosity verbosityValue;
+
+		[JsonIgnore] public bool VerbosityChanged => verbosityInitialValue.HasValue && !(verbosityInitialValue.Value == verbosityValue);
+
+		public LogVerbosity Verbosity
+		{
+			get => verbosityValue;
+			set
+			{
+				if (!verbosityInitialValue.HasValue) verbosityInitialValue = value;
+
+				verbosityValue = value;
+			}
+		}
+	}
+}
