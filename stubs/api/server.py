@@ -2,7 +2,8 @@
 """Stand-in for the product's web API (passwords API, AD API and CDN), on 127.0.0.1 only.
 
 It does the real work for the endpoints the code calls: password-hash prefix lookups against the list of
-compromised passwords shipped beside it (compromised-passwords.txt, hashed here), and stores what the programs
+compromised passwords shipped beside it (compromised-passwords.txt, hashed here), credential-pair lookups for the
+SDK stand-in (stubs/EnzoicClient) against exposed-credentials.txt, and stores what the programs
 post (telemetry, usage, alerts, audit log, password events, settings, command queue, log archives) so it can be
 read back. The account-status / API-key check always refuses: the licence check stays in force.
 Usage: server.py --port 8443 --cert cert.pem --key key.pem --data DIR
@@ -68,6 +69,20 @@ def load_candidates():
 CANDIDATES = load_candidates()
 
 
+def load_credentials():
+    result = []
+    with open(os.path.join(HERE, "exposed-credentials.txt"), encoding="utf-8") as f:
+        for line in f:
+            if line.strip() and not line.startswith("#"):
+                user, pwd, exposed = line.rstrip("\r\n").rsplit(":", 2)
+                result.append({"hash": hashlib.sha256((user.lower() + ":" + pwd).encode("utf-8")).hexdigest(),
+                               "exposedOn": exposed + "T00:00:00Z"})
+    return result
+
+
+CREDENTIALS = load_credentials()
+
+
 class Handler(BaseHTTPRequestHandler):
     protocol_version = "HTTP/1.1"
     data_dir = "."
@@ -112,6 +127,9 @@ class Handler(BaseHTTPRequestHandler):
                 hits = [c for c in CANDIDATES if c["sha256"].startswith(q["partial_sha256"].lower())]
             else:
                 hits = [c for c in CANDIDATES if c["ntlm"].startswith(q.get("partial_ntlm", "#").lower())]
+            return self.reply(200, {"candidates": hits}) if hits else self.reply(404, {"message": "Not found"})
+        if name == "v1/credentials" and method == "GET":
+            hits = [c for c in CREDENTIALS if c["hash"].startswith(q.get("partial_hash", "#").lower())]
             return self.reply(200, {"candidates": hits}) if hits else self.reply(404, {"message": "Not found"})
         if name == "command-queue":
             return self.command_queue(method, q)

@@ -19,7 +19,7 @@ using ValdaTec.Models.DataStorage.ActiveDirectory.Settings;
 using ValdaTec.Models.DataStorage.Local.Settings;
 using ValdaTec.Models.Ldap;
 using ValdaTec.Models.Logging;
-using ValdaTec.Utilities;
+using static ValdaTec.Utilities;
 using Newtonsoft.Json;
 
 namespace CalroFen

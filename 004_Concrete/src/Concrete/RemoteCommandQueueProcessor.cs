@@ -7,7 +7,7 @@ using ValdaTec.Abstract;
 using ValdaTec.Abstract.DataStorage.Local.Settings;
 using ValdaTec.Abstract.DotNetFramework;
 using ValdaTec.Abstract.WebComms;
-using ValdaTec.Constants;
+using static ValdaTec.Constants;
 using ValdaTec.Models;
 using ValdaTec.Models.RemoteCommands;
 using Newtonsoft.Json;

@@ -7,7 +7,7 @@ using ValdaTec.Abstract;
 using ValdaTec.Abstract.ActiveDirectory;
 using ValdaTec.Abstract.ActiveDirectory.Services;
 using ValdaTec.Abstract.DataStorage.Local.Settings;
-using ValdaTec.Constants;
+using static ValdaTec.Constants;
 using ValdaTec.Extensions;
 using ValdaTec.Models;
 using ValdaTec.Models.ActiveDirectory;

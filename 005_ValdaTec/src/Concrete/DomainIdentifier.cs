@@ -1,5 +1,6 @@
 using System;
 using ValdaTec.Abstract;
+using ValdaTec.Abstract.DataStorage.ActiveDirectory;
 using ValdaTec.Abstract.DataStorage.ActiveDirectory.Management;
 using ValdaTec.Abstract.DataStorage.Local.Settings;
 

@@ -19,6 +19,12 @@ using ValdaTec.Models.DataStorage.ActiveDirectory.Settings;
 using ValdaTec.Models.DataStorage.Settings;
 using ValdaTec.Models.EnzoicApi;
 using ValdaTec.Models.Events;
+using ValdaTec.Models.GarsaviaApi;
+using EnzoicAdCurrentDelegate = ValdaTec.Models.DataStorage.ActiveDirectory.GarsaviaAdCurrentDelegate;
+using EnzoicApiUsagePlan = ValdaTec.Models.GarsaviaApi.GarsaviaApiUsagePlan;
+using EnzoicLicenseManagerState = ValdaTec.Models.GarsaviaLicenseManagerState;
+using IEnzoicApiClient = ValdaTec.Abstract.WebComms.IGarsaviaApiClient;
+using IEnzoicLicenseManager = ValdaTec.Abstract.IGarsaviaLicenseManager;
 
 namespace ValdaTec.Concrete
 {

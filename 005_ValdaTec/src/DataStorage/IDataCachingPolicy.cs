@@ -16,5 +16,6 @@ namespace ValdaTec.Abstract.DataStorage
         TimeSpan NamingContexts { get; }
         TimeSpan LocatedDomainController { get; }
         TimeSpan IsDomainControllerReadOnly { get; }
+        TimeSpan ChangesOftenPeriod { get; }
     }
 }

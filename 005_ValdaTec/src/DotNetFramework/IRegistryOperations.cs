@@ -18,7 +18,7 @@ namespace ValdaTec.Abstract.DotNetFramework
 
         string[] GetHKLMSubKeyNames(string keyName);
 
-        string ReadStringFromHKLM(string keyName, string valueName, string defaultValue);
+        string ReadStringFromHKLM(string keyName, string valueName, string defaultValue = null);
         string[] ReadMultiStringFromHKLM(string keyName, string valueName);
 
         void WriteStringToHKLM(string keyName, string valueName, string value);

@@ -7,6 +7,8 @@ namespace ValdaTec.Models
 
 		GarsaviaApi = 1,
 		GarsaviaAdApi = 2,
+		AdApi = GarsaviaAdApi,
+		TelemetryApi = 3,
 
 		CrowdstrikeSiem = 4,
 	}

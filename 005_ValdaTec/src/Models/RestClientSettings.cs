@@ -1,4 +1,3 @@
-using ValdaTec.Interfaces.Infrastructure;
 
 namespace ValdaTec.Models.DataStorage.Settings
 {

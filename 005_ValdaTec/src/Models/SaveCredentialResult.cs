@@ -20,6 +20,17 @@ namespace ValdaTec.Models
 		/// <summary>
 		///   Error trying to handle credentials
 		/// </summary>
-		Failed
+		Failed,
+
+		/// <summary>
+		///   Not saved: the record holds neither a password nor an NTLM hash
+		/// </summary>
+		FailedDueToLackOfCredential,
+
+		Success = New,
+
+		SuccessReplace = Updated,
+
+		Failure = Failed
 	}
 }

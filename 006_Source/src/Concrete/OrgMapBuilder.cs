@@ -10,7 +10,7 @@ using SolraLio.Abstract;
 using SolraLio.Models;
 using ValdaTec.Abstract.ActiveDirectory;
 using ValdaTec.Abstract.DotNetFramework;
-using ValdaTec.Constants;
+using static ValdaTec.Constants;
 using ValdaTec.Models.ActiveDirectory;
 using ValdaTec.Models.DataStorage.ActiveDirectory;
 using ValdaTec.Models.DataStorage.ActiveDirectory.Settings;

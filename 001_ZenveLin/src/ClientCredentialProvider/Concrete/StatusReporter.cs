@@ -154,7 +154,7 @@ namespace ZenveLin.Concrete
 
                 loggerService.Info($"Fetching Windows and Garsavia password policy settings.");
                 var garsaviaSettings = clientSettingsProvider.GetGarsaviaClientSettings();
-                var policySettings = passwordPolicyProvider.GetEffectiveWindowsPasswordPolicySettings(username);
+                var policySettings = passwordPolicyProvider.GetEffectiveWindowsPasswordPolicySettings(domainIdentifier.DomainName, username);
 
                 List<string> conditions = new List<string>(GetPasswordPolicyText(policySettings, garsaviaSettings));
 

@@ -4,6 +4,7 @@ using ValdaTec.Abstract;
 using ValdaTec.Abstract.Crypto;
 using ValdaTec.Abstract.WebComms;
 using ValdaTec.Models.GarsaviaApi;
+using ValdaTec.Models.EnzoicApi;
 using ValdaTec.Models.PolicyEnforcement;
 using Newtonsoft.Json;
 using System;

@@ -8,7 +8,7 @@ using System.IO;
 using CalteRex.Models;
 using ValdaTec.Models.DataStorage.ActiveDirectory;
 using ValdaTec.Models.DataStorage.ActiveDirectory.Settings;
-using ValdaTec.Constants;
+using static ValdaTec.Constants;
 using ValdaTec.Models;
 using ValdaTec.Models.Events;
 using ValdaTec.Models.Logging;

@@ -23,6 +23,7 @@ namespace ObveRio
 			var builder = new ContainerBuilder();
 
 			builder.RegisterModule<SharedCodeContainerModule>();
+			builder.RegisterModule<LoggerModule>();
 
 			builder.RegisterType<AdAccessIssueHealthStatusReporter>()
 				.As<IAdAccessIssueStatusReporter>().InstancePerDependency();

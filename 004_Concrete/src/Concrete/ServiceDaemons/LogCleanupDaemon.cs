@@ -38,7 +38,7 @@ namespace ObveRio.Concrete.ServiceDaemons
 
         protected override void Execute(DaemonExecuteImmediateArgs immediateArgs, System.Threading.CancellationToken cancelToken)
         {
-            logArchiver.ArchivePreviousAndPurgeOverflow(30);
+            logArchiver.ArchivePreviousAndPurgeOverflow(retainCount: 30);
         }
 
         protected override void ConfigureSchedule()

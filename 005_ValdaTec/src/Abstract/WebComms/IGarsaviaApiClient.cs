@@ -1,19 +1,15 @@
 using System.Net.Http;
 using System.Threading;
 using ValdaTec.Abstract.DataStorage;
-using ValdaTec.Abstract.Enterprise;
 using ValdaTec.Models;
 using ValdaTec.Models.ActiveDirectory;
-using ValdaTec.Models.DataStorage.DomainUpdate;
 using ValdaTec.Models.DataStorage.Settings;
 using ValdaTec.Models.GarsaviaApi;
-using ValdaTec.Models.Enterprise.ConfigurationFiles;
 using ValdaTec.Models.RemoteCommands;
-using ValdaTec.Monitoring.ActiveDirectory;
 
 namespace ValdaTec.Abstract.WebComms
 {
-    public interface IGarsaviaApiClient
+    public partial interface IGarsaviaApiClient
     {
         SelmeRioVersion GetCurrentVersion();
 

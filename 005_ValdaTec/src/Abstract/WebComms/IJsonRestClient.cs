@@ -1,6 +1,7 @@
 using ValdaTec.Abstract.DotNetFramework;
 using ValdaTec.Models;
 using ValdaTec.Models.GarsaviaApi;
+using ValdaTec.Models.EnzoicApi;
 using Newtonsoft.Json;
 using System;
 using System.Net.Http;
@@ -14,6 +15,6 @@ namespace ValdaTec.Abstract.WebComms
 		void InvalidateCacheItem(ApiUrl apiUrl);
 
 		HttpResponse<TResponse> SendRequest<TResponse>(ApiUrl apiUrl, HttpMethod method, object data, Action<IWebClient> configCallAction, HttpRequestOptions options = null) where TResponse : class, new();
-		HttpResponse<TResponse> SendRequest<TResponse>(ApiUrl apiUrl, Action<IWebClient> configCallAction, HttpRequestOptions options = null) where TResponse : class, new();
+		HttpResponse<TResponse> SendRequest<TResponse>(ApiUrl apiUrl, Action<IWebClient> configCallAction, HttpRequestOptions httpRequestOptions = null) where TResponse : class, new();
 	}
 }

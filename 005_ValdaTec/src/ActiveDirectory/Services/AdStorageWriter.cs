@@ -81,7 +81,7 @@ namespace ValdaTec.Concrete.ActiveDirectory.Services
 
                         foreach (var child in children)
                         {
-                            var childDn = nameResolver.Resolve(containerParts.Prepend(child));
+                            var childDn = nameResolver.Resolve(containerParts.Prepend(child).ToArray());
                             Delete(Utilities.EnsureProtocolPrefix(childDn));
                         }
 
@@ -197,7 +197,7 @@ namespace ValdaTec.Concrete.ActiveDirectory.Services
         private void CreateRecursive(string[] pathParts, Func<IDirectoryEntry, string, IDirectoryEntry> addChildFunc)
         {
             var builtParts = new List<string>();
-            var reverseParts = new List<string>(pathParts.Reverse());
+            var reverseParts = new List<string>(Enumerable.Reverse(pathParts));
             foreach (var pathPart in reverseParts)
             {
                 builtParts.Insert(0, pathPart);
@@ -215,7 +215,7 @@ namespace ValdaTec.Concrete.ActiveDirectory.Services
         private void Create(string[] pathParts, Func<IDirectoryEntry, string, IDirectoryEntry> addChildFunc)
         {
             var containerPath = nameResolver.Resolve(pathParts);
-            var parentContainerPath = nameResolver.Resolve(pathParts.RemoveFirst());
+            var parentContainerPath = nameResolver.Resolve(pathParts.Skip(1).ToArray());
 
             // If container doesn't exist, but the parent path exists
             if (!adObjectExistenceChecker.ExistsByPath(containerPath) && adObjectExistenceChecker.ExistsByPath(parentContainerPath))

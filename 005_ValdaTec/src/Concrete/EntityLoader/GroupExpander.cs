@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using ValdaTec.Abstract;
 using ValdaTec.Abstract.DotNetFramework;
 using ValdaTec.Abstract.EntitySearch;

@@ -58,7 +58,7 @@ namespace ValdaTec.Concrete.EntitySearch
             string escapedUserName = EscapeLdapFilterValue(userName);
             adServices.FindOne(domainNamingContext, "(&(objectClass=user)(|(sAMAccountName=" + escapedUserName + ")(userPrincipalName=" + escapedUserName + ")))", SearchScope.Subtree, Utilities.GetCommonUserLdapPropNames(), (sr) =>
             {
-                int primaryGroupId = searchQueryProvider.GetPrimaryGroupId(sr);
+                int primaryGroupId = searchQueryProvider.GetPrimaryGroupId(sr, 0);
                 if (primaryGroupId > 0)
                 {
                     string sid = string.Format("{0}{1}-{2}", "S-1-5-21-", domainRid, primaryGroupId);

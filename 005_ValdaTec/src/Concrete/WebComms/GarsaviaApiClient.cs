@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net.Http;
 using ValdaTec.Abstract;
 using ValdaTec.Abstract.Crypto;
 using ValdaTec.Abstract.DataStorage;
@@ -10,14 +11,13 @@ using ValdaTec.Models;
 using ValdaTec.Models.ActiveDirectory;
 using ValdaTec.Models.DataStorage.Settings;
 using ValdaTec.Models.GarsaviaApi;
+using ValdaTec.Models.EnzoicApi;
 using ValdaTec.Models.RemoteCommands;
 using Newtonsoft.Json;
 using JsonSettings = Newtonsoft.Json.JsonSerializerSettings;
 using System.Reflection;
 using System.Security;
 using System.Threading;
-using ValdaTec.Models.Enterprise.ConfigurationFiles;
-using ValdaTec.Monitoring.ActiveDirectory;
 
 namespace ValdaTec.Concrete.WebComms
 {

@@ -12,6 +12,7 @@ using ValdaTec.Exceptions;
 using ValdaTec.Models;
 using ValdaTec.Models.DataStorage.Settings;
 using ValdaTec.Models.GarsaviaApi;
+using ValdaTec.Models.EnzoicApi;
 using ValdaTec.Models.Logging.Automation;
 using ValdaTec.Models.PolicyEnforcement;
 using Newtonsoft.Json;
@@ -86,7 +87,7 @@ namespace ValdaTec.Concrete.WebComms
 
             var query = string.Empty;
 
-            if (request.AlertType == AlertType.PeriodicSummaryReport)
+            if (request.AlertType == AlertType.PeriodicSummary)
             {
                 // Always let automation through so we can test it in business/testing
                 if (machinePersistentSettings.TestingMode.HasFlag(TestingModeFlags.AutomationTestSkipPeriodicSummarySigCheck)) query = "?isAutomationTest=1&skipSigCheck=1";

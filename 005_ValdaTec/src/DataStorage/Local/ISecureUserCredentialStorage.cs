@@ -20,5 +20,8 @@ namespace ValdaTec.Abstract.DataStorage.Local
             bool force = false);
 
         void PerformWithUserCredentialLock(string nativeGuid, Action action);
+
+        void RepairCredentialIfNeeded(string oldAccountKey, string newAccountKey, string filename,
+            IAdAccessIssueStatusReporter ldapObjectSkipper);
     }
 }

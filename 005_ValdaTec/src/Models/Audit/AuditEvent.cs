@@ -17,6 +17,11 @@ namespace ValdaTec.Models.Audit
             Details = details;
         }
 
+        public AuditEvent(AuditEventKind eventKind, string message)
+            : this(eventKind, LogEventCategory.General, LogEventFunctionalArea.General, message)
+        {
+        }
+
         public AuditEventKind           EventKind                                   { get; set; }
         public LogEventCategory         Category                                    { get; set; }
         public LogEventFunctionalArea   Area                                        { get; set; }

@@ -1,19 +1,18 @@
 using ValdaTec.Models.DataStorage.ActiveDirectory.Settings;
 using ValdaTec.Models.DataStorage.ActiveDirectory;
-using ValdaTec.Serialization.JsonNet;
 using Newtonsoft.Json;
 
 namespace ValdaTec.Models.PolicyEnforcement
 {
     public class GetEffectiveUserPolicyResult
     {
-        public GetEffectiveUserPolicyResult(string userDn, string userNativeGuid, SelmeRioSharedSettingsV5.MonitoringPolicy effectivePolicy)
+        public GetEffectiveUserPolicyResult(string distinguishedName, string nativeGuid, SelmeRioSharedSettingsV5.MonitoringPolicy matchedPolicy)
         {
-            UserDn = userDn;
-            UserNativeGuid = userNativeGuid;
-            EffectivePolicy = effectivePolicy;
-            UserExists = !string.IsNullOrWhiteSpace(userDn);
-            UserIsMonitored = effectivePolicy != null;
+            UserDn = distinguishedName;
+            UserNativeGuid = nativeGuid;
+            EffectivePolicy = matchedPolicy;
+            UserExists = !string.IsNullOrWhiteSpace(distinguishedName);
+            UserIsMonitored = matchedPolicy != null;
         }
         public GetEffectiveUserPolicyResult() : this(null, null, null) { }
         public string UserDn { get; }

@@ -5,7 +5,7 @@ namespace ValdaTec.Models
 {
     public class ServiceHealthStatusPeerTrackingData
     {
-        public EnzoicAdServer ServerRecord { get; set; }
+        public GarsaviaAdServer ServerRecord { get; set; }
         public int OfflineCount { get; set; }
         public bool Reported { get; set; }
     }

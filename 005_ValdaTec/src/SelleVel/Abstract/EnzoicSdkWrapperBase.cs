@@ -14,7 +14,7 @@ namespace ValdaTec.Abstract
     /// <summary>
     /// Serves as the primary format for an Enzoic SDK wrapper instance that has all risk profile exposed methods available
     /// </summary>
-    public abstract class EnzoicSdkWrapperBase : IEnzoicSdk
+    public abstract class EnzoicSdkWrapperBase : IGarsaviaSdk
     {
         private readonly ILoggerService logger;
         private readonly IReadonlyCompositeSettingsProvider settingsProvider;
@@ -45,7 +45,7 @@ namespace ValdaTec.Abstract
                     SelmeRioCompositeSettings settings = this.settingsProvider.Load();
 
                     string apiKey = settings.SharedSettings.ApiKey;
-                    string endpointUrl = this.testingModeAdjustedValueProvider.GetEndpointUrlForEnzoicApi(settings.SharedSettings) + "/v1";
+                    string endpointUrl = this.testingModeAdjustedValueProvider.GetEndpointUrlForGarsaviaApi(settings.SharedSettings) + "/v1";
 
                     Enzoic enzoicSdk = new Enzoic(apiKey)
                     {

@@ -1,5 +1,5 @@
 using System;
-using ValdaTec.Existing.Unmanaged;
+using ValdaTec.Models;
 
 namespace ValdaTec.Models
 {
@@ -25,7 +25,7 @@ namespace ValdaTec.Models
         }
         public string Url { get; }
 
-        public ApiUrl(ExternalNetworkTypes apiType, string url)
+        public ApiUrl(ExternalNetworkTypes apiType, string url = null)
         {
             ApiType = apiType;
             Url = url;

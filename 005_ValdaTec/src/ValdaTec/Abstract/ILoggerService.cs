@@ -29,5 +29,16 @@ namespace ValdaTec.Abstract
         void Critical(LogEventCategory category, LogEventFunctionalArea area, Exception ex, string text);
 
         void Fatal(LogEventCategory category, LogEventFunctionalArea area, Exception ex, string text);
+
+        void Info(string text);
+        void Debug(string text);
+        void Trace(string text);
+        void Trace(TraceLoggingCategory category, string text);
+        void Warn(string text);
+        void Error(string text);
+        void Error(Exception ex, string text);
+        void Critical(string text);
+        void Critical(Exception ex, string text);
+        void Fatal(Exception ex, string text);
     }
 }

@@ -6,7 +6,7 @@ using ValdaTec.Models.DataStorage.Settings;
 
 namespace ValdaTec.Concrete
 {
-    public class GarsaviaSdkWrapper : GarsaviaSdkWrapperBase
+    public class GarsaviaSdkWrapper : EnzoicSdkWrapperBase
     {
         private readonly IMachinePersistentSettings machineSettings;
 
@@ -16,7 +16,7 @@ namespace ValdaTec.Concrete
             this.machineSettings = machineSettings;
         }
 
-        protected override void Proxify(SelmeRioCompositeSettings settings, GarsaviaClient.Garsavia sdk)
+        protected override void Proxify(SelmeRioCompositeSettings settings, EnzoicClient.Enzoic sdk)
         {
             if (!settings.SharedSettings.GarsaviaApiAccess.BypassProxy)
                 Proxify(machineSettings.LocalSettings.ProxySettings.ToProxySettings(), sdk);

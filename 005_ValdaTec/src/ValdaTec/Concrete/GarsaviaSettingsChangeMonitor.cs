@@ -7,11 +7,8 @@ using ValdaTec.Models;
 using ValdaTec.Models.ActiveDirectory;
 using ValdaTec.Models.DataStorage;
 using ValdaTec.Models.DataStorage.ActiveDirectory.Settings;
-using ValdaTec.Models.DataStorage.ActiveDirectory.SharedModels;
 using ValdaTec.Models.DataStorage.Settings;
 using ValdaTec.Models.Events;
-using ValdaTec.Models.ImportExport;
-using ValdaTec.Models.ImportExport.LocalSettings;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -1,13 +1,16 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using ValdaTec.Abstract;
 using ValdaTec.Models;
 using ValdaTec.Models.Audit;
+using ValdaTec.Models.Events;
 using ValdaTec.Models.Logging.Automation;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using NLog;
+using NLog.Config;
 using NLog.Layouts;
 using NLog.Targets;
 
@@ -22,6 +25,17 @@ namespace ValdaTec.Concrete
 
 		private readonly JsonSerializerSettings jsonSerializerSettings;
 
+		private readonly Func<INLogConfigurationBuilder> configurationBuilderFactory;
+		private INLogConfigurationBuilder configurationBuilder;
+
+		public event EventHandler<AuditEntryLoggedEventArgs> AuditEventLogged;
+
+		public LoggerService(Func<INLogConfigurationBuilder> configurationBuilderFactory)
+			: this()
+		{
+			this.configurationBuilderFactory = configurationBuilderFactory;
+		}
+
 		public LoggerService()
 		{
 			debugLogger = LogManager.GetLogger("debug");
@@ -30,6 +44,57 @@ namespace ValdaTec.Concrete
 			windowsEventLogger = LogManager.GetLogger("event");
 
 			jsonSerializerSettings = CreateJsonSerializerSettings();
+		}
+
+		public string LogsPath { get; private set; } = Constants.LocalStorage.LogsFolder;
+
+		/// <summary>
+		/// Sets up the log targets (NLog) chosen by <paramref name="configAction"/> and activates them.
+		/// </summary>
+		public void Configure(Action<ILoggerConfigurationBuilder> configAction)
+		{
+			if (configurationBuilderFactory == null)
+				throw new InvalidOperationException("No logging configuration builder is available.");
+
+			ReleaseConfigurationBuilder();
+
+			configurationBuilder = configurationBuilderFactory();
+			var adapter = new NLogConfigurationBuilderAdapter(configurationBuilder, Constants.LocalStorage.LogsFolder);
+			configAction?.Invoke(adapter);
+
+			LogsPath = adapter.BaseFolder;
+			configurationBuilder.ConfigurationChanged += OnConfigurationChanged;
+
+			LoggingConfiguration configuration = configurationBuilder.Build();
+			if (adapter.ConsoleLogRequested)
+			{
+				var console = new ConsoleTarget("Console") { Layout = "${longdate} [${uppercase:${level}}] ${message}${onexception:${newline}${exception:format=tostring}}" };
+				configuration.AddTarget(console);
+				configuration.AddRule(LogLevel.Debug, LogLevel.Fatal, console, "debug");
+			}
+
+			LogManager.Configuration = configuration;
+			PurgeOverflowLogs();
+		}
+
+		public void Dispose()
+		{
+			ReleaseConfigurationBuilder();
+			LogManager.Flush();
+		}
+
+		private void ReleaseConfigurationBuilder()
+		{
+			if (configurationBuilder == null) return;
+
+			configurationBuilder.ConfigurationChanged -= OnConfigurationChanged;
+			(configurationBuilder as IDisposable)?.Dispose();
+			configurationBuilder = null;
+		}
+
+		private void OnConfigurationChanged(object sender, NLogConfigurationBuilderNotifyEventArgs e)
+		{
+			LogManager.ReconfigExistingLoggers();
 		}
 
 		public void PurgeOverflowLogs()
@@ -72,9 +137,21 @@ namespace ValdaTec.Concrete
 			auditLogger.Info("{data}", data);
 		}
 
+		/// <summary>
+		/// Writes the audit entry (flushed at once when <paramref name="runSynchronously"/>) and raises
+		/// <see cref="AuditEventLogged"/>.
+		/// </summary>
+		public void Audit(AuditEvent data, bool runSynchronously = false)
+		{
+			Audit(data);
+			if (runSynchronously) LogManager.Flush();
+
+			AuditEventLogged?.Invoke(this, new AuditEntryLoggedEventArgs(DateTime.UtcNow, data));
+		}
+
 		public void AutomationInfo(AutomationEventKind eventKind, object details = null)
 		{
-			AutomationEvent eventData = new AutomationEvent(eventKind, details);
+			AutomationEvent eventData = new AutomationEvent(eventKind, Thread.CurrentThread.ManagedThreadId, details);
 			automationLogger.Info(JsonConvert.SerializeObject(eventData, jsonSerializerSettings));
 		}
 
@@ -106,6 +183,11 @@ namespace ValdaTec.Concrete
 		public void Trace(string text)
 		{
 			Trace(LogEventCategory.General, LogEventFunctionalArea.General, text);
+		}
+
+		public void Trace(TraceLoggingCategory category, string text)
+		{
+			if (debugLogger.IsTraceEnabled) debugLogger.Trace(RenderNonJsonLogText(LogEventCategory.General, LogEventFunctionalArea.General, "[" + category + "] " + text));
 		}
 
 		public void Warn(LogEventCategory category, LogEventFunctionalArea area, string text)
@@ -152,13 +234,21 @@ namespace ValdaTec.Concrete
 
 		public void Critical(LogEventCategory category, LogEventFunctionalArea area, string text)
 		{
+			Critical(category, area, text, false);
+		}
+
+		/// <summary>
+		/// Logs a critical error; <paramref name="dontFireEvent"/> keeps it out of the Windows event log.
+		/// </summary>
+		public void Critical(LogEventCategory category, LogEventFunctionalArea area, string text, bool dontFireEvent)
+		{
 			string correlationId = GenerateCorrelationId();
 			string logText = RenderNonJsonLogText(category, area, text, correlationId);
 
 			debugLogger.Error(logText);
 			auditLogger.Error("{data}", new ErrorAuditEvent(category, area, text, null));
 			WriteAutomationError(correlationId, text);
-			windowsEventLogger.Error(logText);
+			if (!dontFireEvent) windowsEventLogger.Error(logText);
 		}
 
 		public void Critical(string text)
@@ -217,7 +307,7 @@ namespace ValdaTec.Concrete
 				message = GetFirstChunkOfText(message)
 			};
 
-			AutomationEvent eventData = new AutomationEvent(AutomationEventKind.GenericWarning, details);
+			AutomationEvent eventData = new AutomationEvent(AutomationEventKind.GenericWarning, Thread.CurrentThread.ManagedThreadId, details);
 			automationLogger.Warn(JsonConvert.SerializeObject(eventData, jsonSerializerSettings));
 		}
 
@@ -229,7 +319,7 @@ namespace ValdaTec.Concrete
 				message = GetFirstChunkOfText(message)
 			};
 
-			AutomationEvent eventData = new AutomationEvent(AutomationEventKind.GenericError, details);
+			AutomationEvent eventData = new AutomationEvent(AutomationEventKind.GenericError, Thread.CurrentThread.ManagedThreadId, details);
 			automationLogger.Error(JsonConvert.SerializeObject(eventData, jsonSerializerSettings));
 		}
 
@@ -287,6 +377,97 @@ namespace ValdaTec.Concrete
 				Formatting = Formatting.None,
 				NullValueHandling = NullValueHandling.Ignore,
 			};
+		}
+
+		/// <summary>
+		/// Presents the NLog configuration builder through the logger-neutral builder interface the programs use.
+		/// </summary>
+		private sealed class NLogConfigurationBuilderAdapter : ILoggerConfigurationBuilder
+		{
+			private readonly INLogConfigurationBuilder inner;
+
+			public NLogConfigurationBuilderAdapter(INLogConfigurationBuilder inner, string baseFolder)
+			{
+				this.inner = inner;
+				BaseFolder = baseFolder;
+			}
+
+			public string BaseFolder { get; private set; }
+
+			public bool ConsoleLogRequested { get; private set; }
+
+			public ILoggerConfigurationBuilder SetBaseFolder(string path)
+			{
+				inner.SetBaseFolder(path);
+				BaseFolder = path;
+				return this;
+			}
+
+			/// <summary>
+			/// The NLog file targets never keep the files open, so several processes can write the same log.
+			/// </summary>
+			public ILoggerConfigurationBuilder UseMultiProcessLogFiles()
+			{
+				return this;
+			}
+
+			/// <summary>
+			/// The NLog file targets are always wrapped in asynchronous writers.
+			/// </summary>
+			public ILoggerConfigurationBuilder UseAsyncLogging()
+			{
+				return this;
+			}
+
+			public ILoggerConfigurationBuilder ConfigureTextDebugLog()
+			{
+				inner.ConfigureTextDebugLog();
+				return this;
+			}
+
+			public ILoggerConfigurationBuilder ConfigureWindowsEventLog()
+			{
+				inner.ConfigureWindowsEventLog();
+				return this;
+			}
+
+			public ILoggerConfigurationBuilder ConfigureJsonAuditLog()
+			{
+				inner.ConfigureJsonAuditLog();
+				return this;
+			}
+
+			public ILoggerConfigurationBuilder ConfigureAutomationLog()
+			{
+				inner.ConfigureAutomationLog();
+				return this;
+			}
+
+			public ILoggerConfigurationBuilder ConfigureConsoleLog()
+			{
+				ConsoleLogRequested = true;
+				return this;
+			}
+
+			/// <summary>
+			/// Debug entries are relayed to the console (the NLog counterpart of the event relay).
+			/// </summary>
+			public ILoggerConfigurationBuilder UseEventRelay()
+			{
+				ConsoleLogRequested = true;
+				return this;
+			}
+
+			public ILoggerConfigurationBuilder WatchForConfigChanges()
+			{
+				inner.WatchForConfigChanges();
+				return this;
+			}
+
+			public void Dispose()
+			{
+				// the wrapped builder is owned, and disposed, by the logger service
+			}
 		}
 	}
 }

@@ -50,7 +50,7 @@ namespace ValdaTec.Concrete
                                 
                             var namingContext = domainAttributes.DefaultNamingContext;
                             var results = adDataAccessProvider.Search(namingContext, SearchScope.Subtree, filter,
-                                new[] { "sAMAccountName" });
+                                new[] { "sAMAccountName" }, System.Threading.CancellationToken.None);
                             if (results.Any())
                             {
                                 string firstPart = domainAttributes.DomainNetBiosName;

@@ -47,7 +47,7 @@ namespace ValdaTec.Concrete
               var exitCode = runner.Execute("repadmin", $"/syncall /{remote}", cancelToken);
               logger.Info($"Repadmin exit code: {exitCode}");
 
-              return exitCode == 0 ? ForceReplicationResult.Success : ForceReplicationResult.FailedRepadmin;
+              return exitCode == 0 ? ForceReplicationResult.Succeeded : ForceReplicationResult.Failed;
             }
             finally
             {

@@ -93,7 +93,7 @@ namespace ValdaTec.Concrete
         private ServiceHealthStatusData ReadRecord()
         {
             var fileName = GetDataFilename();
-            var result = blobStorage.LoadFile<ServiceHealthStatusData>(fileName, isDataEncrypted: false);
+            var result = blobStorage.LoadFile<ServiceHealthStatusData>(fileName, decrypt: false);
 
             if (result == null)
             {
@@ -107,7 +107,7 @@ namespace ValdaTec.Concrete
         private void WriteRecord(ServiceHealthStatusData record)
         {
             var fileName = GetDataFilename();
-            blobStorage.SaveFile<ServiceHealthStatusData>(fileName, record, isDataEncrypted: false);
+            blobStorage.SaveFile<ServiceHealthStatusData>(fileName, record, encrypt: false);
         }
     }
 }

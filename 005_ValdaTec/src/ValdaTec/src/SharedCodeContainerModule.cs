@@ -26,6 +26,7 @@ using ValdaTec.Abstract.DotNetFramework;
 using ValdaTec.Abstract.EntitySearch;
 using ValdaTec.Abstract.EntitySearch.Enumeration;
 using ValdaTec.Abstract.Ldap;
+using ILdapApiProvider = ValdaTec.Abstract.Ldap.ILdapApiProvider;
 using ValdaTec.Abstract.PolicyEnforcement;
 using ValdaTec.Abstract.WebComms;
 using ValdaTec.Concrete;
@@ -55,10 +56,8 @@ using ValdaTec.Models;
 using ValdaTec.Models.DataStorage.ActiveDirectory;
 using ValdaTec.Models.DataStorage.ActiveDirectory.Settings;
 using ValdaTec.Models.DataStorage.Local.Database;
-using ValdaTec.Models.DataStorage.Local.Database.Kinds;
 using ValdaTec.Models.Events;
 using ValdaTec.Models.Ldap;
-using ValdaTec.Models.Settings;
 using Polly;
 using TaskFactory = ValdaTec.Concrete.Wrappers.DotNetFramework.TaskFactory;
 
@@ -82,6 +81,7 @@ namespace ValdaTec
 			builder.RegisterType<JsonRestClient>().As<IJsonRestClient>().InstancePerDependency();
 			builder.RegisterType<GarsaviaApiClient>().As<IGarsaviaApiClient, ICheckPlainTextPasswordOrHashApiClient>().InstancePerDependency();
 			builder.RegisterType<GarsaviaApiClientWithRetry>().As<IGarsaviaApiClientWithRetry>().InstancePerDependency();
+			builder.RegisterType<ValdaTec.Concrete.DataStorage.ActiveDirectory.Settings.ReadOnlySharedSettingsProvider>().As<ValdaTec.Abstract.DataStorage.ActiveDirectory.Settings.IReadOnlySharedSettingsProvider>().SingleInstance();
 			builder.RegisterType<ReadonlyCompositeSettingsProvider>().As<IReadonlyCompositeSettingsProvider>().SingleInstance();
 			builder.RegisterType<CompositeSettingsProvider>().As<ICompositeSettingsProvider>().SingleInstance();
 			builder.RegisterType<DataHasher>().As<IDataHasher>().SingleInstance();
@@ -180,8 +180,8 @@ namespace ValdaTec
 			builder.RegisterType<CriticalErrorReporter>().As<ICriticalErrorReporter>().SingleInstance();
 
 			builder.RegisterType<ExternalNetworkAccessChecker>().As<IExternalNetworkAccessChecker>().InstancePerDependency();
-			builder.RegisterType<ExternalNetworkChecks.GarsaviaApiHealthCheck>().As<IExternalNetworkCheck>().SingleInstance();
-			builder.RegisterType<ExternalNetworkChecks.GarsaviaAdApiHealthCheck>().As<IExternalNetworkCheck>().SingleInstance();
+			builder.RegisterType<Concrete.ExternalNetworkChecks.GarsaviaApiHealthCheck>().As<IExternalNetworkCheck>().SingleInstance();
+			builder.RegisterType<Concrete.ExternalNetworkChecks.GarsaviaAdApiHealthCheck>().As<IExternalNetworkCheck>().SingleInstance();
 			builder.RegisterType<ActiveDirectoryAccessChecker>().As<IActiveDirectoryAccessChecker>().InstancePerDependency();
 
 			builder.RegisterType<ServiceHealthStatus>().As<IServiceHealthStatus>().SingleInstance();
@@ -237,7 +237,7 @@ namespace ValdaTec
 
 			builder.RegisterType<SecurityProblemNotifier>().As<ISecurityProblemNotifier>().SingleInstance();
 			builder.RegisterType<CrowdstrikeSiemReporter>().As<ICrowdstrikeSiemReporter>().SingleInstance();
-			builder.RegisterType<GarsaviaLicenseManager>().As<IGarsaviaLicenseManager>().SingleInstance();
+			builder.RegisterType<EnzoicLicenseManager>().As<IGarsaviaLicenseManager>().SingleInstance();
 			builder.RegisterType<AuditLogEntryApiReporter>().As<IAuditLogEntryApiReporter>().SingleInstance();
 			builder.RegisterType<LdapTracer>().As<ILdapTracer>().SingleInstance();
 			builder.Register<Func<string, AccountKey>>( c =>

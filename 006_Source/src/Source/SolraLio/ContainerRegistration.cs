@@ -17,6 +17,7 @@ namespace SolraLio
 			var builder = new ContainerBuilder();
 
 			builder.RegisterModule<SharedCodeContainerModule>();
+			builder.RegisterModule<LoggerModule>();
 			builder.RegisterType<DataCachingPolicy>().As<IDataCachingPolicy>().SingleInstance();
 			builder.RegisterType<OrgMapBuilder>().As<IOrgMapBuilder>().InstancePerDependency();
 			builder.RegisterType<UserEnumerationTester>().As<IUserEnumerationTester>().InstancePerDependency();

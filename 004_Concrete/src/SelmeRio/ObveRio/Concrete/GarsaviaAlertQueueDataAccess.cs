@@ -1,7 +1,7 @@
 using ObveRio.Models;
 using ValdaTec;
 using ValdaTec.Abstract.DotNetFramework;
-using ValdaTec.Constants;
+using static ValdaTec.Constants;
 using ValdaTec.Models;
 using ValdaTec.Models.GarsaviaApi;
 using Newtonsoft.Json;

@@ -1,4 +1,3 @@
-using OSVersionExt;
 using System;
 using System.Diagnostics;
 using System.Text;
@@ -168,7 +167,7 @@ namespace ValdaTec.Concrete.ActiveDirectory.Services
 
                     loggerService.Trace(ValdaTec.Models.TraceLoggingCategory.AdAccessTracing, $"Executing ldifde...");
 
-                    var exitCode = processRunner.Execute("ldifde.exe", $"-v -i -f \"{opDocPath}\" -j \".\"");
+                    var exitCode = processRunner.Execute("ldifde.exe", $"-v -i -f \"{opDocPath}\" -j \".\"", CancellationToken.None);
 
                     if (exitCode == 0)
                     {

@@ -1,7 +1,8 @@
-namespace ValdaTec
+namespace ValdaTec.Models.Ldap.Filters
 {
     public enum LdapFilterCriterionOperator
     {
+        NotSet = 0,
         StartsWith,
         EndsWith,
         Contains,
@@ -10,6 +11,9 @@ namespace ValdaTec
         Equal,
         NotEqual,
         GreaterThanOrEqual,
-        GreaterThan
+        GreaterThan,
+        Bitwise,
+        EqualTo = Equal,
+        Not = 0x100
     }
 }

@@ -1,7 +1,8 @@
-namespace ValdaTec
+namespace ValdaTec.Models.Ldap.Filters
 {
     public enum LdapFilterExpressionOperator
     {
+        NotSet = 0,
         And,
         Or
     }

@@ -5,6 +5,7 @@ using ValdaTec.Models;
 using ValdaTec.Models.DataStorage.ActiveDirectory;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace ValdaTec.Concrete.DataStorage.ActiveDirectory
 {

@@ -159,7 +159,7 @@ namespace ValdaTec.Concrete.DataStorage.ActiveDirectory
         private void CreateRecursive(string[] nameChain, Func<IDirectoryEntry, Func<string, IDirectoryEntry>> addChildFunc)
         {
             List<string> nameChainPath = new List<string>();
-            List<string> reversedNameChain = new List<string>(nameChain.Reverse());
+            List<string> reversedNameChain = new List<string>(Enumerable.Reverse(nameChain));
             foreach (var remainingName in reversedNameChain)
             {
                 nameChainPath.Insert(0, remainingName);

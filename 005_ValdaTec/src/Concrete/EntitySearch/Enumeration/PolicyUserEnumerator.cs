@@ -8,7 +8,7 @@ using ValdaTec.Abstract;
 using ValdaTec.Abstract.ActiveDirectory;
 using ValdaTec.Abstract.DotNetFramework;
 using ValdaTec.Abstract.EntitySearch.Enumeration;
-using ValdaTec.Constants;
+using static ValdaTec.Constants;
 using ValdaTec.Extensions;
 using ValdaTec.Models;
 using ValdaTec.Models.ActiveDirectory;

@@ -114,7 +114,7 @@ namespace ValdaTec.Concrete.Wrappers.DotNetFramework
             }
         }
 
-        public (HttpStatusCode? statusCode, string response) DownloadString(string url)
+        public (HttpStatusCode? responseCode, string body) DownloadString(string url)
         {
             try
             {
@@ -159,7 +159,7 @@ namespace ValdaTec.Concrete.Wrappers.DotNetFramework
             }
         }
 
-        public (HttpStatusCode? statusCode, string response) UploadString(HttpMethod method, string url, string body)
+        public (HttpStatusCode? responseCode, string body) UploadString(HttpMethod method, string url, string body)
         {
             try
             {

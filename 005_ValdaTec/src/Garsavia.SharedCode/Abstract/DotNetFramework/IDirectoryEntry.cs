@@ -24,6 +24,7 @@ namespace ValdaTec.Abstract.DotNetFramework
         int GetRid();
         SecurityIdentifier GetSid();
         void CommitChanges();
+        IDirectorySearcher NewSearch();
         int? GetPasswordAgeValue(string propertyName);
         int GetPropertyValueCount(string propertyName);
         T? GetPropertyValue<T>(string propertyName, int index = 0) where T : struct;

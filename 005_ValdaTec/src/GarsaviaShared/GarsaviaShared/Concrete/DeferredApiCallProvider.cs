@@ -217,7 +217,7 @@ namespace ValdaTec.Concrete
                     var alertJson = JsonConvert.SerializeObject(call.Payload, Formatting.Indented);
                     var alert = JsonConvert.DeserializeObject<SendAlertRequest>(alertJson);
                     if (alert != null)
-                        subQueues[alert.AlertType].Add(item);
+                        subQueues[(int)alert.AlertType].Add(item);
                 }
                 else
                     subQueues[0].Add(item);

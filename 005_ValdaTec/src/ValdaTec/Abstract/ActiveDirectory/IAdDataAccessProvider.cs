@@ -51,7 +51,7 @@ namespace ValdaTec.Abstract.ActiveDirectory
         T ReadUrlPayload<T>(string dn, TimeSpan? ttl = null) where T : class;
 
 
-        void SetObjectAttributes(string dn, LdapDirectoryObjectAttribute[] attributes);
+        void SetObjectAttributes(string dn, params LdapDirectoryObjectAttribute[] attributes);
 
         void WriteUrlPayload<T>(string dn, T data) where T : class;
 

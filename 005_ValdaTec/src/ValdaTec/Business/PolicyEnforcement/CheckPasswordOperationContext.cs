@@ -6,7 +6,7 @@ using ValdaTec.Models.Events;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using ValdaTec.Models.EnzoicApi;
+using ValdaTec.Models.GarsaviaApi;
 
 namespace ValdaTec.Models.PolicyEnforcement
 {

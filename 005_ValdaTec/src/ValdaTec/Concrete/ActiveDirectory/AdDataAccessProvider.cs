@@ -22,7 +22,8 @@ using ValdaTec.Models.Events;
 using ValdaTec.Models.ActiveDirectory;
 using ValdaTec.Models.Ldap;
 using ValdaTec.Models.Ldap.Filters;
-using ValdaTec.PInvoke.Wldap32.Wldap32Types;
+using static ValdaTec.PInvoke.Wldap32.Wldap32Types;
+using ILdapApiProvider = ValdaTec.Abstract.Ldap.ILdapApiProvider;
 
 using Newtonsoft.Json;
 
@@ -332,7 +333,7 @@ namespace ValdaTec.Concrete.ActiveDirectory
             });
         }
 
-        public void SetObjectAttributes(string dn, LdapDirectoryObjectAttribute[] attributes)
+        public void SetObjectAttributes(string dn, params LdapDirectoryObjectAttribute[] attributes)
         {
             resilientActionExecutor.Execute(ResilientActionOptionKeys.WAIT_AND_RETRY_IF_RETRYABLE, GetType().Name + ".SetObjectAttributes", () =>
             {

@@ -436,7 +436,7 @@ namespace ValdaTec.Concrete.DataStorage
                         case RemediationActionType.ForcePasswordChangeOnLoginDelayed:
                             break;
                         default:
-                            logger.Warn(LogEventCategory.Installation, LogEventFunctionalArea.SettingsImport, $"Setting {nameof(SelmeRioSharedSettingsV5.PasswordMonitoring.RemediationDelay)} to 0 because {nameof(SelmeRioSharedSettingsV5.PasswordMonitoring.RemediationAction)} is set to {RemediationActionType.NotifyOnly}.");
+                            logger.Warn(LogEventCategory.Installation, LogEventFunctionalArea.SettingsImport, $"Setting {nameof(SelmeRioSharedSettingsV5.MonitoringPolicy.PasswordMonitoring.RemediationDelay)} to 0 because {nameof(SelmeRioSharedSettingsV5.MonitoringPolicy.PasswordMonitoring.RemediationAction)} is set to {RemediationActionType.NotifyOnly}.");
                             existingDefaultMonitoringPolicy.PasswordMonitoring.RemediationDelay = 0;
                             break;
                     }
@@ -471,7 +471,7 @@ namespace ValdaTec.Concrete.DataStorage
                         case RemediationActionType.ForcePasswordChangeOnLoginDelayed:
                             break;
                         default:
-                            logger.Warn(LogEventCategory.Installation, LogEventFunctionalArea.SettingsImport, $"Setting {nameof(SelmeRioSharedSettingsV5.CredentialMonitoring.RemediationDelay)} to 0 because {nameof(SelmeRioSharedSettingsV5.CredentialMonitoring.RemediationAction)} is set to {RemediationActionType.NotifyOnly}.");
+                            logger.Warn(LogEventCategory.Installation, LogEventFunctionalArea.SettingsImport, $"Setting {nameof(SelmeRioSharedSettingsV5.MonitoringPolicy.CredentialMonitoring.RemediationDelay)} to 0 because {nameof(SelmeRioSharedSettingsV5.MonitoringPolicy.CredentialMonitoring.RemediationAction)} is set to {RemediationActionType.NotifyOnly}.");
                             existingDefaultMonitoringPolicy.CredentialMonitoring.RemediationDelay = 0;
                             break;
                     }

@@ -21,6 +21,8 @@ using ValdaTec.Abstract.ActiveDirectory.Services;
 using ValdaTec.InternalLibraries.Diffing;
 using ValdaTec.Abstract.DataStorage.ActiveDirectory.Settings.Conversion;
 using ValdaTec.Models.Audit;
+using ValdaTec.Models.Events;
+using ValdaTec.Models.GarsaviaApi;
 
 namespace ValdaTec.Concrete.DataStorage
 {
@@ -32,10 +34,15 @@ namespace ValdaTec.Concrete.DataStorage
 		private readonly ISettingsConverter settingsConverter;
 		private readonly SelmeRioVersion runningVersion;
 		private readonly IJsonDiffer jsonDiffer;
+		private readonly Lazy<IGarsaviaLicenseManager> licenseManager;
+		private readonly object accountKeyEventSyncObj = new object();
+		private EventHandler<AccountKeyChangedEventArgs> accountKeyChanged;
+		private bool licenseManagerEventsHooked;
 
-		public CompositeSettingsProvider(IReadOnlySharedSettingsProvider readOnlySharedSettingsProvider, IAdDataAccessProvider adDataAccessProvider, IAdServerVersionChecker adServerVersionChecker, IMachinePersistentSettings machineSettingsPersist, ILoggerService loggerService, IAssemblyFileVersionExtractor versionExtractor, IDateTimeProvider dateTimeProvider, ISettingsConverter settingsConverter, IJsonDiffer jsonDiffer, IFileOperations fileOperations)
+		public CompositeSettingsProvider(IReadOnlySharedSettingsProvider readOnlySharedSettingsProvider, IAdDataAccessProvider adDataAccessProvider, IAdServerVersionChecker adServerVersionChecker, IMachinePersistentSettings machineSettingsPersist, ILoggerService loggerService, IAssemblyFileVersionExtractor versionExtractor, IDateTimeProvider dateTimeProvider, ISettingsConverter settingsConverter, IJsonDiffer jsonDiffer, IFileOperations fileOperations, Lazy<IGarsaviaLicenseManager> licenseManager)
 			: base(readOnlySharedSettingsProvider, machineSettingsPersist, fileOperations)
 		{
+			this.licenseManager = licenseManager;
 			this.adDataAccessProvider = adDataAccessProvider;
 			this.adServerVersionChecker = adServerVersionChecker;
 			this.loggerService = loggerService;
@@ -52,6 +59,83 @@ namespace ValdaTec.Concrete.DataStorage
 
 		public SelmeRioCompositeSettings Load() {
 			return LoadInternal();
+		}
+
+		public SelmeRioCompositeSettings Load(bool noCache)
+		{
+			return LoadInternal(null, noCache);
+		}
+
+		public event EventHandler<AccountKeyChangedEventArgs> AccountKeyChanged
+		{
+			add
+			{
+				lock (accountKeyEventSyncObj)
+				{
+					if (!licenseManagerEventsHooked)
+					{
+						licenseManager.Value.AccountKeyChanged += LicenseManager_AccountKeyChanged;
+						licenseManagerEventsHooked = true;
+					}
+
+					accountKeyChanged += value;
+				}
+			}
+			remove
+			{
+				lock (accountKeyEventSyncObj)
+				{
+					accountKeyChanged -= value;
+				}
+			}
+		}
+
+		public ApiKeyStatus CheckApiKey(SelmeRioCompositeSettings settings = null, bool forceSaveAccountStatus = false)
+		{
+			settings = settings ?? Load(true);
+			if (string.IsNullOrWhiteSpace(settings?.SharedSettings?.ApiKey))
+			{
+				loggerService.Warn(LogEventCategory.API, LogEventFunctionalArea.Licensing, "No API key is configured.");
+				return ApiKeyStatus.InvalidKey;
+			}
+
+			GetAccountStatusAndSaveAnySubscriptionPlanChanges(settings, forceSaveAccountStatus);
+			return licenseManager.Value.LicenseKeyStatus;
+		}
+
+		public SubscriptionPlanChangedTypes GetAccountStatusAndSaveAnySubscriptionPlanChanges(SelmeRioCompositeSettings settings = null, bool forceSaveAccountStatus = false)
+		{
+			var manager = licenseManager.Value;
+			var changes = manager.SynchronizeAccountStatus();
+
+			if (forceSaveAccountStatus && changes == SubscriptionPlanChangedTypes.None && manager.LicenseKeyStatus == ApiKeyStatus.Ok && manager.Plan != null)
+			{
+				settings = settings ?? Load(true);
+				var details = settings?.SharedSettings?.SubscriptionDetails;
+				if (details != null && CanSave()
+					&& (details.PlanType != manager.Plan.PlanType
+						|| !string.Equals(details.PlanName, manager.Plan.PlanName)
+						|| details.LicensedUsers != manager.Plan.LicensedUsers
+						|| details.PeakUsersForCurrentMonth != manager.Plan.PeakUsersForCurrentMonth
+						|| !(details.PlanFeatures ?? new AdFeatureTypes[0]).SequenceEqual(manager.Plan.EnabledFeatures ?? new AdFeatureTypes[0])))
+				{
+					details.PlanType = manager.Plan.PlanType;
+					details.PlanName = manager.Plan.PlanName;
+					details.PlanFeatures = manager.Plan.EnabledFeatures;
+					details.LicensedUsers = manager.Plan.LicensedUsers;
+					details.PeakUsersForCurrentMonth = manager.Plan.PeakUsersForCurrentMonth;
+					Save(settings);
+					loggerService.Info(LogEventCategory.API, LogEventFunctionalArea.Licensing, "Saved the account status subscription details to the shared settings.");
+				}
+			}
+
+			return changes;
+		}
+
+		private void LicenseManager_AccountKeyChanged(object sender, EventArgs e)
+		{
+			var manager = licenseManager.Value;
+			accountKeyChanged?.Invoke(this, new AccountKeyChangedEventArgs(manager.PreviousAccountKey, manager.AccountKey));
 		}
 
 		public IReadOnlyList<GarsaviaAdServer> GetServerContainers(bool includeOffline, bool includeOfflineDelegate, bool includeSelf)

@@ -52,7 +52,7 @@ namespace ValdaTec.Concrete.DataStorage
         private Task<AdServerVersionCheckResult> LoadServerVersions()
         {
             loggerService.Trace($"Enter {GetType().Name}.{nameof(LoadServerVersions)}");
-            return Task.FromResult(adServices.CheckServerVersions(null));
+            return Task.FromResult(adServices.CheckServerVersions());
         }
     }
 }

@@ -11,10 +11,10 @@ using ValdaTec.Models;
 using ValdaTec.Models.ActiveDirectory;
 using ValdaTec.Models.DataStorage.ActiveDirectory;
 using ValdaTec.Models.DataStorage.ActiveDirectory.Settings;
-using ValdaTec.Models.DataStorage.ActiveDirectory.Settings.SelmeRioSharedSettingsV5;
+using static ValdaTec.Models.DataStorage.ActiveDirectory.Settings.SelmeRioSharedSettingsV5;
 using ValdaTec.Models.DataStorage.Settings;
 using ValdaTec.Models.Events;
-using ValdaTec.Models.EnzoicApi;
+using ValdaTec.Models.GarsaviaApi;
 using ValdaTec.Models.Logging.Automation;
 using ValdaTec.Models.PolicyEnforcement;
 
@@ -496,7 +496,7 @@ namespace ValdaTec.Concrete.PolicyEnforcement
             if (checkResult.PasswordIntegrity == PasswordIntegrityStatus.Unknown)
             {
                 //check for failures of any of the Enzoic checks
-                var failedChecks = checkResult.MatchResults.Count(x => (x.DetectionMethod == CompromiseDetectionMethod.EnzoicPasswordsApi || x.DetectionMethod == CompromiseDetectionMethod.EnzoicCredentialsApi) && x.PasswordIntegrity == PasswordIntegrityStatus.Unknown);
+                var failedChecks = checkResult.MatchResults.Count(x => (x.DetectionMethod == CompromiseDetectionMethod.GarsaviaPasswordsApi || x.DetectionMethod == CompromiseDetectionMethod.GarsaviaCredentialsApi) && x.PasswordIntegrity == PasswordIntegrityStatus.Unknown);
                 if (failedChecks > 0)
                 {
                     state.Notify(CheckPasswordOperationNotificationType.Warning, string.Format("{0} API check(s) failed to run.", failedChecks));
@@ -531,7 +531,7 @@ namespace ValdaTec.Concrete.PolicyEnforcement
                 EmitCheckResultDetails(state, checkPasswordResult);
 
                 if (
-                    (checkPasswordResult.DetectionMethod != CompromiseDetectionMethod.EnzoicPasswordsApi
+                    (checkPasswordResult.DetectionMethod != CompromiseDetectionMethod.GarsaviaPasswordsApi
                      || !policy.PasswordPolicy.ExposedPasswordsOnly
                      || checkPasswordResult.RevealedInExposure))
                 {
@@ -549,7 +549,7 @@ namespace ValdaTec.Concrete.PolicyEnforcement
         {
             switch (checkPasswordResult.DetectionMethod)
             {
-            case CompromiseDetectionMethod.EnzoicPasswordsApi:
+            case CompromiseDetectionMethod.GarsaviaPasswordsApi:
                 EmitApiCheckResultDetails(state, checkPasswordResult);
                 break;
             }
@@ -566,9 +566,9 @@ namespace ValdaTec.Concrete.PolicyEnforcement
         {
             switch (detectionMethod)
             {
-            case CompromiseDetectionMethod.EnzoicPasswordsApi:
+            case CompromiseDetectionMethod.GarsaviaPasswordsApi:
                 return "Enzoic Passwords API";
-            case CompromiseDetectionMethod.EnzoicCredentialsApi:
+            case CompromiseDetectionMethod.GarsaviaCredentialsApi:
                 return "Enzoic Credentials API";
             case CompromiseDetectionMethod.LocalDictionary:
                 return "Local Custom Dictionary";

@@ -10,23 +10,14 @@ using ValdaTec.Abstract;
 using ValdaTec.Abstract.ActiveDirectory;
 using ValdaTec.Abstract.DotNetFramework;
 using ValdaTec.Abstract.PolicyEnforcement;
-using ValdaTec.GarsaviaSecurityAzureDevOps;
-using ValdaTec.IocModules;
 using ValdaTec.Models;
 using ValdaTec.Models.DataStorage;
 using ValdaTec.Models.DataStorage.ActiveDirectory;
 using ValdaTec.Models.DataStorage.ActiveDirectory.Settings;
-using ValdaTec.Models.DataStorage.ActiveDirectory.Settings.ComboBox;
-using ValdaTec.Models.DataStorage.ActiveDirectory.Settings.Exclusions;
-using ValdaTec.Models.DataStorage.ActiveDirectory.Settings.Notifications;
 using ValdaTec.Models.Ldap;
 using ValdaTec.Models.Ldap.Filters;
-using ValdaTec.Models.PasswordValidation;
-using ValdaTec.Models.PasswordValidation.PasswordModules;
 using ValdaTec.Models.PolicyEnforcement;
-using ValdaTec.PolicyDownloader;
 using ValdaTec.Concrete.ActiveDirectory;
-using ValdaTec.Concrete.DotNetFramework;
 
 namespace ValdaTec.Concrete.PolicyEnforcement
 {
@@ -64,7 +55,7 @@ namespace ValdaTec.Concrete.PolicyEnforcement
 
 			var sw = this.stopwatchFactory();
 
-			var userDefaultNamingContext = this.adDataAccessProvider.GetDomainNamingContexts(domain: domain).DefaultNamingContext;
+			var userDefaultNamingContext = this.adDataAccessProvider.GetDomainNamingContexts(domainName: domain).DefaultNamingContext;
 
 			var userRec = sw.ExecuteTimed(() => LoadUserRecord(userDefaultNamingContext: userDefaultNamingContext, username: username));
 
@@ -153,7 +144,7 @@ namespace ValdaTec.Concrete.PolicyEnforcement
 
 				parentDn = DistinguishedName.CreateEscaped(userRec.DistinguishedName).GetParentDnString();
 
-				var parentOuRec = stepStopwatch.ExecuteTimed(() => this.adDataAccessProvider.GetObjectByDn(dn: parentDn, attributes: new[] { DirectoryObjectAttributes.ObjectGuid }));
+				var parentOuRec = stepStopwatch.ExecuteTimed(() => this.adDataAccessProvider.GetObjectByDn(dn: parentDn, requiredAttributes: new[] { DirectoryObjectAttributes.ObjectGuid }));
 
 				this.loggerService.Debug(LogEventCategory.LDAP, LogEventFunctionalArea.PolicyEnforcement, $@"Loading user parent container/OU record took {stepStopwatch.GetElapsedText()}");
 
@@ -241,7 +232,7 @@ namespace ValdaTec.Concrete.PolicyEnforcement
 					.AddCriterion("userPrincipalName", LdapFilterCriterionOperator.Equal, username))
 				.Build();
 
-			return this.adDataAccessProvider.Search(searchBaseDn: userDefaultNamingContext, searchScope: SearchScope.Subtree, ldapFilter: queryFilter, attributes: new[] { DirectoryObjectAttributes.ObjectClass, DirectoryObjectAttributes.ObjectGuid, DirectoryObjectAttributes.MemberOf, DirectoryObjectAttributes.PrimaryGroupId }, cancellationToken: CancellationToken.None).FirstOrDefault();
+			return this.adDataAccessProvider.Search(searchBase: userDefaultNamingContext, scope: SearchScope.Subtree, filter: queryFilter, requiredAttributes: new[] { DirectoryObjectAttributes.ObjectClass, DirectoryObjectAttributes.ObjectGuid, DirectoryObjectAttributes.MemberOf, DirectoryObjectAttributes.PrimaryGroupId }, cancelToken: CancellationToken.None).FirstOrDefault();
 		}
 
 		private void LoadAllMemberOfGroupsPossiblyRecursive(string[] memberGroupDns, IAdAccessIssueStatusReporter ldapObjectSkipper, IDictionary<string, LdapDirectoryObject> directMemberGroupRecs, IDictionary<string, LdapDirectoryObject> memberGroupRecs, IDictionary<string, LdapDirectoryObject> groupsByDn, bool recursiveChecksEnabled)
@@ -309,7 +300,7 @@ namespace ValdaTec.Concrete.PolicyEnforcement
 
 				if (!ousByDn.TryGetValue(parentDn, out var ou))
 				{
-					ou = this.adDataAccessProvider.GetObjectByDn(dn: parentDn, attributes: new[] { DirectoryObjectAttributes.ObjectGuid });
+					ou = this.adDataAccessProvider.GetObjectByDn(dn: parentDn, requiredAttributes: new[] { DirectoryObjectAttributes.ObjectGuid });
 
 					groupParentOuNativeGuid = ou?.Attributes[DirectoryObjectAttributes.ObjectGuid]?.Value?.AsNativeGuid();
 
@@ -378,7 +369,7 @@ namespace ValdaTec.Concrete.PolicyEnforcement
 						{
 							if (!ousByNativeGuid.TryGetValue(monitoredOuPath.NativeGuid, out var ou))
 							{
-								ou = this.adDataAccessProvider.GetObjectByNativeGuid(searchBaseDn: null, nativeGuid: monitoredOuPath.NativeGuid, attributes: new[] { DirectoryObjectAttributes.ObjectGuid });
+								ou = this.adDataAccessProvider.GetObjectByNativeGuid(domainName: null, nativeGuid: monitoredOuPath.NativeGuid, requiredAttributes: new[] { DirectoryObjectAttributes.ObjectGuid });
 
 								if (ou != null)
 								{
@@ -459,7 +450,7 @@ namespace ValdaTec.Concrete.PolicyEnforcement
 		{
 			if (!groupsByDn.TryGetValue(groupDn, out var grpRec))
 			{
-				grpRec = this.adDataAccessProvider.GetObjectByDn(dn: groupDn, attributes: new[] { DirectoryObjectAttributes.ObjectSid, DirectoryObjectAttributes.ObjectGuid, DirectoryObjectAttributes.MemberOf });
+				grpRec = this.adDataAccessProvider.GetObjectByDn(dn: groupDn, requiredAttributes: new[] { DirectoryObjectAttributes.ObjectSid, DirectoryObjectAttributes.ObjectGuid, DirectoryObjectAttributes.MemberOf });
 
 				if (grpRec != null)
 				{

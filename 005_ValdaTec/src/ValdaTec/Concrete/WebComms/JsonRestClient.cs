@@ -4,6 +4,7 @@ using ValdaTec.Abstract.WebComms;
 using ValdaTec.Exceptions;
 using ValdaTec.Models;
 using ValdaTec.Models.GarsaviaApi;
+using ValdaTec.Models.EnzoicApi;
 using Newtonsoft.Json;
 using System;
 using System.Linq;

@@ -1,4 +1,4 @@
-using ValdaTec.PInvoke.Wldap32.Wldap32Types;
+using static ValdaTec.PInvoke.Wldap32.Wldap32Types;
 
 namespace ValdaTec.Models.Ldap
 {

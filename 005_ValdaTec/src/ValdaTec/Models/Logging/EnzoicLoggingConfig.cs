@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 
 namespace ValdaTec.Models.Logging
 {
-	public class EnzoicLoggingConfig
+	public class GarsaviaLoggingConfig
 	{
 		[JsonIgnore] private LogVerbosity? verbosityInitialValue;
 		[JsonIgnore] private LogVerbosity verbosityValue;

@@ -5,7 +5,7 @@ using static ValdaTec.Constants.GarsaviaConstants.DomainControllerRolePath;
 using static ValdaTec.Constants.GarsaviaConstants;
 using ValdaTec.Abstract.ActiveDirectory;
 using System.DirectoryServices.Protocols;
-using ValdaTec.Constants;
+using static ValdaTec.Constants;
 using ValdaTec.Abstract.Utility;
 using Newtonsoft.Json;
 using ValdaTec.Models.DCComms;

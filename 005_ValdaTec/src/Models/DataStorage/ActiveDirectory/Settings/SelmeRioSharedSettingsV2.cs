@@ -1,4 +1,3 @@
-using ValdaTec.Models.DataStorage.VersionConversion;
 
 using Serilog;
 

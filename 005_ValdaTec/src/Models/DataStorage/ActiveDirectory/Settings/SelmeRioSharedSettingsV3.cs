@@ -1,4 +1,3 @@
-using ValdaTec.Models.DataStorage.VersionConversion;
 
 using System;
 using System.Diagnostics.CodeAnalysis;

@@ -1,5 +1,4 @@
 using System;
-using ValdaTec.SharedLogic;
 
 namespace ValdaTec.Models.DataStorage.ActiveDirectory.Settings
 {

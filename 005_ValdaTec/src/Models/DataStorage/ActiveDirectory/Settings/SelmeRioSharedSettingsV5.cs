@@ -3,12 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using ValdaTec.InternalLibraries.Diffing;
 using ValdaTec.Models.GarsaviaApi;
-using ValdaTec.SharedLogic;
 using Newtonsoft.Json;
 
 namespace ValdaTec.Models.DataStorage.ActiveDirectory.Settings
 {
-	public class SelmeRioSharedSettingsV5 : SelmeRioSharedSettingsVersioned
+	public partial class SelmeRioSharedSettingsV5 : SelmeRioSharedSettingsVersioned
 	{
 		//migration information
 		public bool InitialSetupComplete { get; set; }

@@ -9,7 +9,7 @@ namespace ValdaTec.Concrete.ActiveDirectory.Services
 {
     public class AdBlobJoiner : IAdBlobJoiner
     {
-        public string JoinSegmentsIntoBlob(IEnumerable<EnzoicAdDataBlobSegment> segments)
+        public string JoinSegmentsIntoBlob(IEnumerable<GarsaviaAdDataBlobSegment> segments)
         {
             StringBuilder builder = new StringBuilder();
 

@@ -26,9 +26,9 @@ namespace ValdaTec.Concrete.ActiveDirectory.Services
         /// <returns>
         /// An enumerable sequence of segment values that represent the blob split into at-most chunks of <paramref name="maxSegmentsize" />.
         /// </returns>
-        public List<EnzoicAdDataBlobSegment> SplitBlobIntoSegments(byte[] blobBytes, int maxSegmentsize)
+        public List<GarsaviaAdDataBlobSegment> SplitBlobIntoSegments(byte[] blobBytes, int maxSegmentsize)
         {
-            List<EnzoicAdDataBlobSegment> segments = new List<EnzoicAdDataBlobSegment>();
+            List<GarsaviaAdDataBlobSegment> segments = new List<GarsaviaAdDataBlobSegment>();
 
             using (MemoryStream blobStream = new MemoryStream(blobBytes))
             {
@@ -47,9 +47,9 @@ namespace ValdaTec.Concrete.ActiveDirectory.Services
                     int order = segNum + 1;
 
 
-                    segments.Add(new EnzoicAdDataBlobSegment()
+                    segments.Add(new GarsaviaAdDataBlobSegment()
                     {
-                        Info = new EnzoicAdDataBlobSegmentInfo()
+                        Info = new GarsaviaAdDataBlobSegmentInfo()
                         {
                             Name = order.ToString("D5"),
                             Order = order,

@@ -59,16 +59,16 @@ namespace ValdaTec.Concrete.ActiveDirectory.Services
 
                 if (versionedSettings != null)
                 {              
-                    settingVersion = versionedSettings.EnzoicVersion ?? new SelmeRioVersion();
+                    settingVersion = versionedSettings.GarsaviaVersion ?? new SelmeRioVersion();
                     settingAssemblySchemaVersion = versionedSettings.Version;
                 }
 
                 string serversDn = AdContainerId.EnzoicServers().DistinguishedName.ToString();
 
                 var serverReadings = this.adDataAccessProvider
-                    .ReadChildUrlPayloads<EnzoicAdServer>(serversDn, 0);
+                    .ReadChildUrlPayloads<GarsaviaAdServer>(serversDn, 0);
 
-                foreach (EnzoicAdServer server in serverReadings)
+                foreach (GarsaviaAdServer server in serverReadings)
                 {
                     string displayServerName = string.IsNullOrWhiteSpace(server.ServerName) ? "Not Reported" : server.ServerName;
                     string displayOsVersion = string.IsNullOrWhiteSpace(server.ServerOsVersion) ? "Not Reported" : server.ServerOsVersion;

@@ -91,7 +91,7 @@ namespace ValdaTec.Concrete.Logging.Serilog
             .Contains(todayPrefix)) //do not archive logs for the current day
             continue;
 
-          var splitName = Path.GetFileNameWithoutExtension(files[i]).Split('_').Reverse().ToArray();
+          var splitName = Path.GetFileNameWithoutExtension(files[i]).Split('_').AsEnumerable().Reverse().ToArray();
           var rotatedNameLength = splitName[0].Length;
           var rotationType = rotatedNameLength == 8 || rotatedNameLength == 10 ? splitName[0] : splitName[1];
           var archiveFilenameTmp =

@@ -1,3 +1,4 @@
+using ValdaTec.Abstract;
 using ValdaTec.Abstract.ActiveDirectory;
 using ValdaTec.Abstract.DataStorage.ActiveDirectory;
 using ValdaTec.Models;

@@ -102,7 +102,7 @@ namespace ValdaTec.Concrete.DataStorage.ActiveDirectory
 
                     //NOTE:  Args - v outputs data - and because we are working with the local instance of ADAM do not need to specify args such as - s <server
                     loggerService.Trace(TraceLoggingCategory.AdAccessTracing, @"Executing ldifde...");
-                    int result = processRunner.Execute("ldifde.exe", "-v -i -f \"" + ldifFile + "\" -j \".\"", null);
+                    int result = processRunner.Execute("ldifde.exe", "-v -i -f \"" + ldifFile + "\" -j \".\"", CancellationToken.None);
 
                     if (result == 0) {
                         loggerService.Trace(TraceLoggingCategory.AdAccessTracing, "ldifde process output: " + Environment.NewLine + output);

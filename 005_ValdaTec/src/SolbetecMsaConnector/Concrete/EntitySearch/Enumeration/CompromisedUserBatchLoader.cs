@@ -18,10 +18,10 @@ namespace ValdaTec.Concrete.EntitySearch.Enumeration
         private readonly ITaskFactory taskFactory;
         private readonly IDateTimeProvider dateTimeProvider;
         private readonly ICompositeSettingsProvider settingsProvider;
-        private readonly ISelmeRioSharedStorage adStorage;
+        private readonly IActiveDirectoryStorage adStorage;
         private readonly IActiveDirectoryUserLoader userLoader;
 
-        public CompromisedUserBatchLoader(ITaskFactory taskFactory, IDateTimeProvider dateTimeProvider, ICompositeSettingsProvider settingsProvider, ISelmeRioSharedStorage adStorage, IActiveDirectoryUserLoader userLoader)
+        public CompromisedUserBatchLoader(ITaskFactory taskFactory, IDateTimeProvider dateTimeProvider, ICompositeSettingsProvider settingsProvider, IActiveDirectoryStorage adStorage, IActiveDirectoryUserLoader userLoader)
         {
             this.taskFactory = taskFactory;
             this.dateTimeProvider = dateTimeProvider;

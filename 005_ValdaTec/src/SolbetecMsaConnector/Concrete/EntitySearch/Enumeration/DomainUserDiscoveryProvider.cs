@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.DirectoryServices;
 using System.Linq;
+using ValdaTec.Abstract.DataStorage.ActiveDirectory;
 using ValdaTec.Abstract.DataStorage.ActiveDirectory.Management;
 using ValdaTec.Abstract.DotNetFramework;
 using ValdaTec.Abstract.EntitySearch;

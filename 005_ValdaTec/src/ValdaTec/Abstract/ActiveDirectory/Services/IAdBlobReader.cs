@@ -6,5 +6,6 @@ namespace ValdaTec.Abstract.ActiveDirectory.Services
     {
         T ReadEncryptedBlob<T>(LdapDirectoryObject ldapRecord) where T : class, new();
         T ReadBlob<T>(LdapDirectoryObject ldapRecord) where T : class, new();
+        T ReadBlob<T>(string dn) where T : class, new();
     }
 }

@@ -1,9 +1,9 @@
-namespace ValdaTec.Models.EnzoicApi
+namespace ValdaTec.Models.GarsaviaApi
 {
 	/// <summary>
 	/// Represents the ability of mail server settings to successfully connect.
 	/// </summary>
-	public class EnzoicApiAlertEmailSmtpServerDataValidationResult
+	public class GarsaviaApiAlertEmailSmtpServerDataValidationResult
 	{
 		/// <summary>
 		/// Gets or sets whether the validation operation is validation.

@@ -1,11 +1,11 @@
 using ValdaTec.InternalLibraries.Diffing;
 
-namespace ValdaTec.Models.EnzoicApi
+namespace ValdaTec.Models.GarsaviaApi
 {
 	/// <summary>
 	/// Represents the data required to connect and send an email via an SMTP relay server.
 	/// </summary>
-	public class EnzoicApiEmailServerSettingsData
+	public class GarsaviaApiEmailServerSettingsData
 	{
 		/// <summary>
 		/// Gets or sets the destination SMTP host.

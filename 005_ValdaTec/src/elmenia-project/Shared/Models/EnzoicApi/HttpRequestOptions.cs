@@ -28,6 +28,21 @@ namespace ValdaTec.Models.EnzoicApi
 		public bool CheckApiHealthOnFailure { get; set; }
 
 		/// <summary>
+		/// Gets or sets whether this request reports telemetry.
+		/// </summary>
+		public bool IsTelemetryCall { get; set; }
+
+		/// <summary>
+		/// Gets or sets whether the request may be retried after an authorization failure.
+		/// </summary>
+		public bool RetryWithAuthFailure { get; set; }
+
+		/// <summary>
+		/// Gets or sets whether local error messages are reported without the local error prefix.
+		/// </summary>
+		public bool NoLocalErrorPrefix { get; set; }
+
+		/// <summary>
 		/// Initializes a new instance of the <see cref="HttpRequestOptions" /> class.
 		/// </summary>
 		/// <param name="cacheTtl">The alternative TTL.</param>
@@ -35,8 +50,11 @@ namespace ValdaTec.Models.EnzoicApi
 		/// <param name="noLogOnError">Whether an exception should not be logged.</param>
 		/// <param name="checkApiHealthOnFailure">Whether a health check should be performed.</param>
 		public HttpRequestOptions(TimeSpan? cacheTtl = null, bool noCache = false, bool noLogOnError = false,
-			bool checkApiHealthOnFailure = true)
+			bool checkApiHealthOnFailure = true, bool isTelemetryCall = false, bool retryWithAuthFailure = false, bool noLocalErrorPrefix = false)
 		{
+			IsTelemetryCall = isTelemetryCall;
+			RetryWithAuthFailure = retryWithAuthFailure;
+			NoLocalErrorPrefix = noLocalErrorPrefix;
 			CacheTtl = cacheTtl;
 			NoCache = noCache;
 			NoLogOnError = noLogOnError;

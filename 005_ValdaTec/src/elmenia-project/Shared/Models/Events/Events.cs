@@ -7,6 +7,7 @@ using ValdaTec.Exceptions.Ldap;
 using ValdaTec.Models.Audit;
 using ValdaTec.Models.DataStorage.ActiveDirectory.Settings;
 using ValdaTec.Models.EnzoicApi;
+using ValdaTec.Models.GarsaviaApi;
 using ValdaTec.Models.EntitySearch;
 using ValdaTec.Models.Logging;
 using Newtonsoft.Json;

@@ -10,7 +10,7 @@ using ValdaTec.Abstract.DotNetFramework;
 using ValdaTec.Models;
 namespace ValdaTec.Concrete.Wrappers.DotNetFramework
 {
-    public class DirectoryEntryWrapper : IDirectoryEntry
+    public class DirectoryEntryWrapper : IDirectoryEntry, IDirectoryEntryHelper
     {
         #region Private Fields
 
@@ -102,6 +102,11 @@ namespace ValdaTec.Concrete.Wrappers.DotNetFramework
         {
             loggerService.Trace(TraceLoggingCategory.AdAccessTracing, "Enter " + GetType().Name + ".GetObjectClasses");
             return new List<string>(((object[])Properties["objectClass"]).Select(x => ((string)x).ToLower()));
+        }
+
+        public IDirectorySearcher NewSearch()
+        {
+            return new DirectorySearcherWrapper(innerEntry, loggerService);
         }
 
         public void CommitChanges()

@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Security.Principal;
 using System.Text;
-using ValdaTec.Wrappers;
+using ValdaTec.Concrete.Wrappers.DotNetFramework;
 
 namespace ValdaTec.Models.Ldap.Filters
 {

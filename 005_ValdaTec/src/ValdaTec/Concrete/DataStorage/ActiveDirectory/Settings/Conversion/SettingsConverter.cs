@@ -49,10 +49,10 @@ namespace ValdaTec.Concrete.DataStorage.ActiveDirectory.Settings.Conversion
                 const int oldestEnzoicDataSchema = 4;
 
                 //root container ID should always be V5 (i.e. "current" for 3.x)
-                var rootContainerId = AdContainerId.EnzoicGlobalSettingsVersion(version: currentDataSchemaVersion);
+                var rootContainerId = AdContainerId.GarsaviaGlobalSettingsVersion(version: currentDataSchemaVersion);
 
                 //containers without version numbers
-                var enzoicParentContainerId = AdContainerId.Enzoic();
+                var enzoicParentContainerId = AdContainerId.Garsavia();
                 var garriRexParentContainerId = AdContainerId.GarriRex();
 
                 if (!adDataAccessProvider.ObjectExists(rootContainerId.DistinguishedName))
@@ -68,7 +68,7 @@ namespace ValdaTec.Concrete.DataStorage.ActiveDirectory.Settings.Conversion
                 {
                     if (sDr.Items.Any(x => x.SchemaVersion == schema))
                     {
-                        var containerId = AdContainerId.EnzoicGlobalSettingsVersion(version: schema);
+                        var containerId = AdContainerId.GarsaviaGlobalSettingsVersion(version: schema);
                         loggerService.Debug(LogEventCategory.LDAP, LogEventFunctionalArea.SchemaTranslation,
                             $"Checking for {containerId.DistinguishedName}");
                         
@@ -149,7 +149,7 @@ namespace ValdaTec.Concrete.DataStorage.ActiveDirectory.Settings.Conversion
 
             if (resultSettings != null)
             {
-                resultSettings.EnzoicVersion = currentSchema.EnzoicVersion;
+                resultSettings.GarsaviaVersion = currentSchema.GarsaviaVersion;
                 adDataAccessProvider.WriteUrlPayload(containerId.DistinguishedName, resultSettings);
             }
         }
@@ -206,10 +206,10 @@ namespace ValdaTec.Concrete.DataStorage.ActiveDirectory.Settings.Conversion
                 const int oldestEnzoicDataSchema = 4;
 
                 //root container ID should always be V5 (i.e. "current" for 3.x)
-                var rootContainerId = AdContainerId.EnzoicGlobalSettingsVersion(version: currentDataSchemaVersion);
+                var rootContainerId = AdContainerId.GarsaviaGlobalSettingsVersion(version: currentDataSchemaVersion);
 
                 //containers without version numbers
-                var enzoicParentContainerId = AdContainerId.Enzoic();
+                var enzoicParentContainerId = AdContainerId.Garsavia();
                 var garriRexParentContainerId = AdContainerId.GarriRex();
 
                 //(a) V5 (i.e. "current" for 3.x) containers already exist
@@ -227,7 +227,7 @@ namespace ValdaTec.Concrete.DataStorage.ActiveDirectory.Settings.Conversion
                 //(b) versioned containers found in decreasing order
                 for (var schema = currentDataSchemaVersion - 1; schema >= oldestEnzoicDataSchema; schema--)
                 {
-                    var containerId = AdContainerId.EnzoicGlobalSettingsVersion(version: schema);
+                    var containerId = AdContainerId.GarsaviaGlobalSettingsVersion(version: schema);
                     loggerService.Debug(LogEventCategory.LDAP, LogEventFunctionalArea.SchemaTranslation,
                         $"Checking for {containerId.DistinguishedName}");
                         

@@ -1,0 +1,7 @@
+namespace ObveRio.Abstract
+{
+    public interface IAccountStatusSynchronizer
+    {
+        void Sync();
+    }
+}

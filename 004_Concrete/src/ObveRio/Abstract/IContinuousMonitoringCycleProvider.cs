@@ -1,0 +1,9 @@
+using System.Threading;
+
+namespace ObveRio.Abstract
+{
+    public interface IContinuousMonitoringCycleProvider
+    {
+        void ExecuteCycle(CancellationToken cancelToken);
+    }
+}

@@ -1,0 +1,9 @@
+using ValdaTec.Abstract.EntitySearch.Enumeration;
+
+namespace ObveRio.Abstract
+{
+    public interface ICpmMonitoredUserEnumerator
+    {
+
+    }
+}

@@ -1,0 +1,10 @@
+using System.Threading;
+using ValdaTec.Abstract;
+
+namespace ObveRio.Abstract
+{
+    public interface ICredentialCacheRebuilder
+    {
+        ITask RebuildCredentialCache(string oldAccountKey, string newAccountKey, CancellationToken cancellationToken);
+    }
+}

@@ -1,0 +1,7 @@
+namespace ObveRio.Abstract
+{
+    public interface IDomainControllerTelemetryReporter
+    {
+        void Report();
+    }
+}

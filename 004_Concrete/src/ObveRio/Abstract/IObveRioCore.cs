@@ -1,0 +1,10 @@
+using System;
+
+namespace ObveRio.Abstract
+{
+    public interface IObveRioCore
+    {
+        void Start();
+        void Stop();
+    }
+}

@@ -1,0 +1,11 @@
+using System.Threading;
+using ValdaTec.Abstract;
+using ValdaTec.Abstract.DotNetFramework;
+
+namespace ObveRio.Abstract
+{
+    public interface IObveRioRequestHandler
+    {
+        ITask HandleRequest(CancellationToken cancelToken, ISocket socket);
+    }
+}

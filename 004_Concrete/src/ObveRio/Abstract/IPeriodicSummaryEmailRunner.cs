@@ -1,0 +1,8 @@
+namespace ObveRio.Abstract
+{
+    public interface IPeriodicSummaryEmailRunner
+    {
+        bool IsTimeToRun();
+        void RunNow();
+    }
+}

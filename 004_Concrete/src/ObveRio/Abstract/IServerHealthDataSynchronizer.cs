@@ -1,0 +1,9 @@
+using System.Threading;
+
+namespace ObveRio.Abstract
+{
+    public interface IServerHealthDataSynchronizer
+    {
+        void SynchronizeHealthStatus(CancellationToken cancelToken);
+    }
+}

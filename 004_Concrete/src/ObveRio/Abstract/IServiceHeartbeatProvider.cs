@@ -1,0 +1,7 @@
+namespace ObveRio.Abstract
+{
+    public interface IServiceHeartbeatProvider
+    {
+        void Pulse();
+    }
+}

@@ -1,0 +1,10 @@
+namespace ValdaTec.Models.Ldap
+{
+    /// <summary>
+    /// LDAP display names of Active Directory attributes.
+    /// </summary>
+    public static class LdapAttributeNames
+    {
+        public const string SamAccountName = "sAMAccountName";
+    }
+}

@@ -1,0 +1,38 @@
+namespace ValdaTec.Models.Logging.Automation
+{
+    public enum AutomationEventKind
+    {
+        AdminAlertAddedToQueue,
+        AdminAlertAlreadyInQueue,
+        AdminAlertRemovedFromQueue,
+        ConfigChangeReload,
+        ContinuousMonitoringProtectionAccountMovedPolicies,
+        ContinuousMonitoringProtectionCancelRequested,
+        ContinuousMonitoringProtectionCheckingPassword,
+        ContinuousMonitoringProtectionInitialScanIncomplete,
+        ContinuousMonitoringProtectionInitialSetupIncomplete,
+        ContinuousMonitoringProtectionNewPasswordCompromised,
+        ContinuousMonitoringProtectionPasswordNotLongerCompromised,
+        ContinuousMonitoringProtectionPasswordStillCompromised,
+        ContinuousMonitoringProtectionReport,
+        ContinuousMonitoringProtectionScanCompleted,
+        ContinuousMonitoringProtectionStartScan,
+        DebugCpmThrottleSkipDueToFlag,
+        DebugCpmTooSoonToCheck,
+        DelegateState,
+        GenericError,
+        GenericWarning,
+        HandleNotTimeToRemediateEntry,
+        HandleTimeToRemediateEntry,
+        PasswordFoundInCrackingDict,
+        PasswordNotCompromised,
+        PasswordRejectionReason,
+        PeriodicSummaryRunNow,
+        PeriodicSummaryScheduleRunSettings,
+        PrivilegedGroupCheckRidIgnored,
+        PushAlertToApi,
+        RetryFileOperationAttemptException,
+        ServiceStopped,
+        SettingsChangeDetected
+    }
+}

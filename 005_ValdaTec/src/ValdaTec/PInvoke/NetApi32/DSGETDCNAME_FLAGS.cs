@@ -1,0 +1,26 @@
+using System;
+
+namespace ValdaTec.PInvoke.NetApi32
+{
+    [Flags]
+    public enum DSGETDCNAME_FLAGS : uint
+    {
+        DS_FORCE_REDISCOVERY = 0x1,
+        DS_DIRECTORY_SERVICE_REQUIRED = 0x10,
+        DS_DIRECTORY_SERVICE_PREFERRED = 0x20,
+        DS_GC_SERVER_REQUIRED = 0x40,
+        DS_PDC_REQUIRED = 0x80,
+        DS_BACKGROUND_ONLY = 0x100,
+        DS_IP_REQUIRED = 0x200,
+        DS_KDC_REQUIRED = 0x400,
+        DS_TIMESERV_REQUIRED = 0x800,
+        DS_WRITABLE_REQUIRED = 0x1000,
+        DS_GOOD_TIMESERV_PREFERRED = 0x2000,
+        DS_AVOID_SELF = 0x4000,
+        DS_ONLY_LDAP_NEEDED = 0x8000,
+        DS_IS_FLAT_NAME = 0x10000,
+        DS_IS_DNS_NAME = 0x20000,
+        DS_RETURN_DNS_NAME = 0x40000000u,
+        DS_RETURN_FLAT_NAME = 0x80000000u
+    }
+}
