@@ -25,7 +25,7 @@ namespace CalroFen
       builder.RegisterType<GarsaviaSdkWrapper>().As<IGarsaviaSdk>().SingleInstance();
 
       // Need to initialize the container holder property here since the core logic doesn't have access to Autofac
-      builder.RegisterBuildCallback(delegate(IContainer container)
+      builder.RegisterBuildCallback(delegate(ILifetimeScope container)
                                     {
                                       ContainerHolder.Container = new AutofacContainerProxy(container);
                                     });

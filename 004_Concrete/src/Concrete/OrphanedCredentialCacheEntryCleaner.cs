@@ -59,7 +59,7 @@ namespace ObveRio.Concrete
                 var filterBuilder = new LdapFilterBuilder();
                 filterBuilder
                     .UsingOperator(LdapFilterExpressionOperator.And)
-                    .AddCriterion("objectCategory", LdapFilterCriterionOperator.Equals, "person");
+                    .AddCriterion("objectCategory", LdapFilterCriterionOperator.Equal, "person");
                 var domainNamingContexts = adDataAccessProvider.GetDomainNamingContexts(null);
                 var defaultNamingContext = domainNamingContexts.DefaultNamingContext;
                 var ldapFilter = filterBuilder.Build();

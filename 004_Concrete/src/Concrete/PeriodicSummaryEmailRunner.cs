@@ -51,7 +51,7 @@ namespace ObveRio.Concrete
                 }
                 var currentDelegateData = settingsProvider.LoadCurrentDelegateData();
 
-                if (periodicSummarySettings.Schedule == JobSchedule.CalendarMonth)
+                if (periodicSummarySettings.Schedule == JobSchedule.ByCalendarMonth)
                 {
                     if (currentDelegateData.PeriodicSummaryScheduleRunSettings == null)
                     {
@@ -61,7 +61,7 @@ namespace ObveRio.Concrete
                         loggerService.Debug(LogEventCategory.Notification,
                             LogEventFunctionalArea.DelegateStateTracking,
                             $"Periodic Summary schedule is {System.Enum.GetName(typeof(JobSchedule), periodicSummarySettings.Schedule)}({(int) periodicSummarySettings.Schedule}) but does not have any settings. Added new {nameof(PeriodicSummaryScheduleRunSettings)}.");
-                        loggerService.AutomationInfo(AutomationEventKind.PeriodicSummaryScheduleRunSettings_New,
+                        loggerService.AutomationInfo(AutomationEventKind.PeriodicSummaryScheduleRunSettings,
                             new {OldValue = (PeriodicSummaryScheduleRunSettings) null, currentDelegateData.PeriodicSummaryScheduleRunSettings});
                     }
                 }
@@ -78,7 +78,7 @@ namespace ObveRio.Concrete
                 var nowTime = dateTimeProvider.Now;
                 var lastRun = currentDelegateData.PeriodicSummaryLastRun.Value;
                 loggerService.Debug(LogEventCategory.Notification, LogEventFunctionalArea.DelegateStateTracking, $"Periodic Summary last ran at {lastRun}");
-                loggerService.AutomationInfo(AutomationEventKind.DelegateState_PeriodicSummaryLastRun, new { lastRun });
+                loggerService.AutomationInfo(AutomationEventKind.DelegateState, new { lastRun });
 
                 switch (periodicSummarySettings.Schedule)
                 {
@@ -88,7 +88,7 @@ namespace ObveRio.Concrete
                         return IsTimeToRunWeekly(nowTime, lastRun);
                     case JobSchedule.Every30Days:
                         return IsTimeToRunEvery30Days(nowTime, lastRun);
-                    case JobSchedule.CalendarMonth:
+                    case JobSchedule.ByCalendarMonth:
                         return IsTimeToRunByCalendarMonth(nowTime, lastRun, currentDelegateData.PeriodicSummaryScheduleRunSettings);
                     default:
                         throw new InvalidEnumArgumentException(nameof(periodicSummarySettings.Schedule),

@@ -26,6 +26,10 @@ namespace ValdaTec.Models
 		AtLeastOneUppercaseCharacter,
 		AtLeastOneLowercaseCharacter,
 		AtLeastOneNumber,
-		AtLeastOneSymbol
+		AtLeastOneSymbol,
+
+		DetectableViaApi,
+
+		EndOfPasswordUpdate
 	}
 }

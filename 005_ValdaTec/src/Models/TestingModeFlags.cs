@@ -24,6 +24,9 @@ namespace ValdaTec.Models
 		AutomationTestSkipPeriodicSummarySigCheck = 1 << 15,
 		ForceDomainControllerListing = 1 << 16,
 		LongRetryWindowForCachedCredUpdate = 1 << 17,
-		ShortDaemonFirstRun = 1 << 18
+		ShortDaemonFirstRun = 1 << 18,
+		SpeedUpDeferredApiCalls = 1 << 19,
+		ReducedLogsAndOtherDelays = 1 << 20,
+		ProduceUsageReportingError = 1 << 21
 	}
 }

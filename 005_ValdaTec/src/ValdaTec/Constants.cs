@@ -59,6 +59,12 @@ namespace ValdaTec
 
             public static string LicenseDataFile => Path.Combine(CurrentAppDataFolder, "License.dat");
 
+            /// <summary>Folder of the running program's local data caches.</summary>
+            public static string CacheFolder => Path.Combine(CurrentAppDataFolder, "Cache");
+
+            /// <summary>The remote command being executed, kept so that it is resumed after a restart.</summary>
+            public static string CurrentRemoteCommandFilename => Path.Combine(CurrentAppDataFolder, "RemoteCommands", "CurrentRemoteCommand.json");
+
             /// <summary>Registry key (under HKLM) of the running program's settings.</summary>
             public static string CurrentRegistryRoot { get; set; } = @"SOFTWARE\WOW6432Node\Garsavia\Garsavia for Active Directory\";
         }

@@ -10,6 +10,8 @@ using ValdaTec.Abstract.WebComms;
 using ValdaTec.Models;
 using ValdaTec.Models.DataStorage.ActiveDirectory.Settings;
 using ValdaTec.Models.GarsaviaApi;
+using CalteRex.Abstract;
+using IDomainNameConverter = ValdaTec.Abstract.IDomainNameConverter;
 
 namespace ZenveLin.Concrete
 {
@@ -18,7 +20,7 @@ namespace ZenveLin.Concrete
     {
         private readonly ILoggerService loggerService;
 
-        private readonly IGarsaviaApiClient apiClient;
+        private readonly IGarsaviaClientApiClient apiClient;
 
         private readonly IDomainIdentifier domainIdentifier;
 
@@ -30,7 +32,7 @@ namespace ZenveLin.Concrete
 
         private readonly IDomainNameConverter domainNameConverter;
 
-        public StatusReporter(ILoggerService loggerService, IGarsaviaApiClient apiClient, IDomainIdentifier domainIdentifier, IPrincipalIdentifier principalIdentifier, IDomainPasswordPolicyProvider passwordPolicyProvider, IClientSettingsProvider clientSettingsProvider,
+        public StatusReporter(ILoggerService loggerService, IGarsaviaClientApiClient apiClient, IDomainIdentifier domainIdentifier, IPrincipalIdentifier principalIdentifier, IDomainPasswordPolicyProvider passwordPolicyProvider, IClientSettingsProvider clientSettingsProvider,
             IDomainNameConverter domainNameConverter) {
             this.loggerService = loggerService;
             this.apiClient = apiClient;
@@ -82,7 +84,7 @@ namespace ZenveLin.Concrete
                         if (!string.IsNullOrWhiteSpace(domain)) {
                             // Certain scenarios, such as ChangePassword, can give us NetBIOS names
                             if (!domain.Contains('.')) {
-                                domain = domainNameConverter.GetFqdnFromNetBiosName(domain);
+                                domain = domainNameConverter.GetDnsNameFromDomainName(domain);
                             }
                         }
 
@@ -97,7 +99,7 @@ namespace ZenveLin.Concrete
 
                     loggerService.Info($"Fetching rejection reasons for {domain} - {username}");
                     
-                    PasswordRejectionReason[] rejectionReasons = apiClient.GetPasswordRejectionReasonForClient(domain, username).ToArray();
+                    PasswordRejectionReason[] rejectionReasons = apiClient.GetPasswordRejectionReasonForClient(domain, username).Keys.ToArray();
 
                     if(rejectionReasons.Any()) {
                         var rejectionReasonString = String.Join(Environment.NewLine, rejectionReasons.Select(x => $"• {GetReasonText(x)}").Distinct());

@@ -12,7 +12,7 @@ using static ValdaTec.Constants;
 using ValdaTec.Models;
 using ValdaTec.Models.Events;
 using ValdaTec.Models.Logging;
-using ValdaTec.Models.Logging.Audit;
+using ValdaTec.Models.Audit;
 using ValdaTec.Models.Logging.Automation;
 using Newtonsoft.Json;
 

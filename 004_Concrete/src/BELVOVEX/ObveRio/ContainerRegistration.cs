@@ -122,7 +122,7 @@ namespace ObveRio
 			builder.RegisterType<RemoteCommandQueueProcessor>().As<IRemoteCommandQueueProcessor>().SingleInstance();
 			builder.RegisterType<GarsaviaAlertQueueDataAccess>().As<IGarsaviaAlertQueueDataAccess>().SingleInstance();
 
-			builder.RegisterBuildCallback(c => ContainerHolder.Container = c);
+			builder.RegisterBuildCallback(c => ContainerHolder.Container = new ValdaTec.Concrete.AutofacContainerProxy(c));
 
 			var container = builder.Build();
 

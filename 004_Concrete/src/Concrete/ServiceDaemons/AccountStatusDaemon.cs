@@ -2,7 +2,7 @@ namespace ObveRio.Concrete.ServiceDaemons
 {
     using System;
     using System.Threading;
-    using ObveRio.Abstract;
+    using global::ObveRio.Abstract;
     using ValdaTec.Abstract;
     using ValdaTec.Abstract.DotNetFramework;
     using ValdaTec.Abstract.DataStorage;

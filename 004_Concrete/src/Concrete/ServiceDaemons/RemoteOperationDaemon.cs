@@ -49,7 +49,7 @@ namespace ObveRio.Concrete.ServiceDaemons
 
         private TimeSpan GetInitialDelay()
         {
-            if (MachinePersistentSettings.TestingMode.HasFlag(TestingModeFlags.RemoteCommands))
+            if (MachinePersistentSettings.TestingMode.HasFlag(TestingModeFlags.ShortRemoteCommandProcessingInterval))
                 return TimeSpan.FromSeconds(30);
 
             return TimeSpan.FromMinutes(2);
@@ -57,7 +57,7 @@ namespace ObveRio.Concrete.ServiceDaemons
 
         private TimeSpan GetNormalDelay()
         {
-            if (MachinePersistentSettings.TestingMode.HasFlag(TestingModeFlags.RemoteCommands))
+            if (MachinePersistentSettings.TestingMode.HasFlag(TestingModeFlags.ShortRemoteCommandProcessingInterval))
                 return TimeSpan.FromSeconds(60);
 
             return TimeSpan.FromMinutes(20);

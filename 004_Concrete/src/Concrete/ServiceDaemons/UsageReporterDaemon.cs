@@ -51,7 +51,7 @@ namespace ObveRio.Concrete.ServiceDaemons
 
         protected override void ConfigureSchedule()
         {
-            TimeSpan delay = MachinePersistentSettings.TestingMode.HasFlag(TestingModeFlags.UsageData)
+            TimeSpan delay = MachinePersistentSettings.TestingMode.HasFlag(TestingModeFlags.ShortUsageReportingDelay)
                 ? TimeSpan.FromMinutes(2)
                 : TimeSpan.FromHours(1);
             Scheduler.RunAfterDelay(delay);

@@ -127,7 +127,7 @@ namespace ObveRio.Concrete
 		{
 			var status = externalNetworkAccessChecker.Check();
 
-			if (status != ExternalNetworkConnectionStatus.Connected)
+			if (status.HadProblems)
 			{
 				return false;
 			}

@@ -1,4 +1,5 @@
 using ObveRio.Abstract;
+using ValdaTec;
 using ValdaTec.Abstract;
 using ValdaTec.Abstract.ActiveDirectory;
 using ValdaTec.Models;

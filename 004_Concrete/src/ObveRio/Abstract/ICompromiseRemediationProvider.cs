@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using ValdaTec.Models;
+using ValdaTec.Models.DataStorage.ActiveDirectory;
 using ValdaTec.Models.PolicyEnforcement;
 using ValdaTec.Models.GarsaviaApi;
 
@@ -9,5 +10,8 @@ namespace ObveRio.Abstract
     {
         void HandleCompromise(string userNativeGuid, string compromisedAccountName, string compromisedAccountEmail, CompromiseDetectionMethod detectionMethod, PasswordCheckMatchType[] matchTypes,
             IReadOnlyDictionary<PasswordRejectionReason, MatchAttributesBase> rejectionReasons, string policyId);
+
+        void HandleCompromiseDelayed(CompromiseTrackingItem item);
+        void HandleCompromiseWithManualRemediation(CompromiseTrackingItem item, string requestedBy, string manualActionId);
     }
 }

@@ -2,8 +2,10 @@ using ValdaTec.Abstract.EntitySearch.Enumeration;
 
 namespace ObveRio.Abstract
 {
-    public interface ICpmMonitoredUserEnumerator
+    /// <summary>
+    /// Enumerator of the users watched by continuous password monitoring.
+    /// </summary>
+    public interface ICpmMonitoredUserEnumerator : IMonitoredUserEnumerator
     {
-
     }
 }

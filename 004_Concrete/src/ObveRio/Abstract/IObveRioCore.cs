@@ -2,7 +2,7 @@ using System;
 
 namespace ObveRio.Abstract
 {
-    public interface IObveRioCore
+    public interface IObveRioCore : IDisposable
     {
         void Start();
         void Stop();

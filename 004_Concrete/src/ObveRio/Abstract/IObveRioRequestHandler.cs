@@ -1,5 +1,4 @@
 using System.Threading;
-using ValdaTec.Abstract;
 using ValdaTec.Abstract.DotNetFramework;
 
 namespace ObveRio.Abstract

@@ -7,7 +7,7 @@ using ValdaTec.Models;
 using ValdaTec.Models.Audit;
 using ValdaTec.Models.GarsaviaApi;
 using ValdaTec.Models.DataStorage.ActiveDirectory;
-using ValdaTec.Models.DataStorage.ActiveDirectory.Settings.SelmeRioSharedSettingsV5;
+using static ValdaTec.Models.DataStorage.ActiveDirectory.Settings.SelmeRioSharedSettingsV5;
 using ValdaTec.Models.DataStorage.Settings;
 using ValdaTec.Models.PolicyEnforcement;
 using ValdaTec.Models.ActiveDirectory;

@@ -287,7 +287,7 @@ namespace ObveRio.Concrete
 
 		private bool TimeToRemediate(CompromiseTrackingItem item)
 		{
-			if (machinePersistentSettings.TestingMode.HasFlag(TestingModeFlags.ShortenDeferredRemediations))
+			if (machinePersistentSettings.TestingMode.HasFlag(TestingModeFlags.RemediationDelayInMins))
 			{
 				return (dateTimeProvider.Now - item.CompromiseDetectedAt).TotalMinutes >= item.DelayHours;
 			}

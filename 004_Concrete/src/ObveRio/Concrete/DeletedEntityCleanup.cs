@@ -1,9 +1,10 @@
 using ValdaTec.Abstract;
 using ValdaTec.Abstract.ActiveDirectory;
 using ValdaTec.Abstract.EntitySearch;
+using ValdaTec.Models;
 using ValdaTec.Models.ActiveDirectory;
 using ValdaTec.Models.DataStorage.ActiveDirectory;
-using ValdaTec.Models.DataStorage.ActiveDirectory.Settings.SelmeRioSharedSettingsV5;
+using static ValdaTec.Models.DataStorage.ActiveDirectory.Settings.SelmeRioSharedSettingsV5;
 using ValdaTec.Models.DataStorage.Settings;
 using ValdaTec.Models.GarsaviaApi;
 using ValdaTec.Models.Ldap;
@@ -152,12 +153,12 @@ namespace ObveRio.Concrete
         {
             try
             {
-                var compositeSettings = settingsProvider.Load(refreshCache: true);
+                var compositeSettings = settingsProvider.Load(noCache: true);
                 var removedFromAnyPolicy = false;
                 foreach (var sp in compositeSettings.SharedSettings.RawMonitoringPolicies)
                 {
                     var pathList = new System.Collections.Generic.List<ActiveDirectoryPath>(getEntitiesArrayFunc(sp.MonitoredUsers));
-                    var numRemoved = pathList.RemoveAll(x => string.Equals(((ActiveDirectoryPathV5)x).NativeGuid, nativeGuid, StringComparison.OrdinalIgnoreCase));
+                    var numRemoved = pathList.RemoveAll(x => string.Equals(x.NativeGuid, nativeGuid, StringComparison.OrdinalIgnoreCase));
 
                     if (numRemoved > 0)
                     {

@@ -73,7 +73,7 @@ namespace ObveRio.Concrete
             {
                 var compromiseData = adDataAccessProvider.ReadUrlPayload<CompromiseTrackingItem>($@"{compromisedUserId.DistinguishedName}");
                 temporaryStorageProvider.ReleaseSpecifiedContainer($@"{compromisedUserId.DistinguishedName}");
-                alertQueue.EnqueueCompromiseResolvedUserDeletedAlert(compromiseData.CompromiseType, new AlertSubjectUserInfo
+                alertQueue.EnqueueCompromiseResolvedUserDeletedAlert(compromiseData.CompromiseType, new AlertSubjectCompromisedUserData
                 {
                     Username = compromiseData.AccountName,
                     UserEmail = compromiseData.AccountEmail,
@@ -82,7 +82,7 @@ namespace ObveRio.Concrete
                     EffectivePolicyId = compromiseData.EffectivePolicyId,
                     EffectivePolicyName = compromiseData.EffectivePolicyName
                 });
-                alertQueue.PushResolutionAlertsToApi();
+                alertQueue.PushResolutionAlertsToDacQueue(System.Threading.CancellationToken.None);
             }
         }
 
@@ -96,7 +96,7 @@ namespace ObveRio.Concrete
                 foreach (var monitoringPolicy in settings.SharedSettings.RawMonitoringPolicies)
                 {
                     var policyUsers = monitoringPolicy.MonitoredUsers.Users.ToList();
-                    if (policyUsers.RemoveAll(x => string.Equals(((ActiveDirectoryPathV5)x).NativeGuid, nativeGuid)) > 0)
+                    if (policyUsers.RemoveAll(x => string.Equals(x.NativeGuid, nativeGuid)) > 0)
                     {
                         monitoringPolicy.MonitoredUsers.Users = policyUsers.ToArray();
                         settingsChanged = true;

@@ -105,7 +105,7 @@ namespace ObveRio.Concrete
 
                 loggerService.Info(LogEventCategory.SystemStateChange, LogEventFunctionalArea.None, "All service daemons started");
 
-                if (machineSettings.TestingMode.HasFlag(TestingModeFlags.ThrowFatalStartupError))
+                if (machineSettings.TestingMode.HasFlag(TestingModeFlags.FatalStartupError))
                     throw new Exception("TEST FATAL STARTUP ERROR HANDLING - NOT A REAL ERROR");
             });
 
@@ -153,7 +153,7 @@ namespace ObveRio.Concrete
 
         private void SettingsProvider_AccountKeyChanged(object sender, AccountKeyChangedEventArgs e)
         {
-            credentialCacheRebuilder.RebuildCredentialCache(e.OldAccountKey, e.NewAccountKey, cancelToken.Token);
+            credentialCacheRebuilder.RebuildCredentialCache(e.OldAccountKey?.GetKey(), e.NewAccountKey?.GetKey(), cancelToken.Token);
         }
 
         private void ForceClientSettingsSync()

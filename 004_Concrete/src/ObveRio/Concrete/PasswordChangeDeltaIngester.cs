@@ -83,7 +83,7 @@ namespace ObveRio.Concrete
                     {
                         loggerService.Info(LogEventCategory.Delta, LogEventFunctionalArea.Ad, "[Delta Ingestion] Synchronizing with available delta record(s)...");
 
-                        adDataAccessProvider.PagedSearch<LdapDirectoryObject>(
+                        adDataAccessProvider.PagedSearch(
                             dn,
                             System.DirectoryServices.SearchScope.OneLevel,
                             "(objectClass=*)", // <-- accepts any LDAP object
@@ -215,7 +215,7 @@ namespace ObveRio.Concrete
             {
                 // If we don't have an 'origin ID', then this is probably from < 3.2 - so, just delete the container immediately (original code).
                 loggerService.Debug(LogEventCategory.Delta, LogEventFunctionalArea.Ad, "DELETE CONTAINER from < 3.2: " + dn);
-                adDataAccessProvider.DeleteObject(dn);
+                adDataAccessProvider.DeleteObject(dn, true);
                 return;
             }
 

@@ -86,7 +86,7 @@ namespace ObveRio.Concrete
                         ldapObjectSkipper.Begin(AdAccessSource.ProcessFullSyncData);
                         try
                         {
-                            adDataAccessProvider.PagedSearch<LdapDirectoryObject>(
+                            adDataAccessProvider.PagedSearch(
                                 basePath,
                                 SearchScope.OneLevel,
                                 "(objectClass=*)", // <-- accepts any LDAP object
@@ -282,7 +282,7 @@ namespace ObveRio.Concrete
             {
                 // If we don't have an 'origin ID', then this is probably from < 3.2 - so, just delete the container immediately (original code).
                 loggerService.Debug(LogEventCategory.Resync, LogEventFunctionalArea.FullSync, "DELETE CONTAINER from < 3.2: " + dn);
-                adDataAccessProvider.DeleteObject(dn);
+                adDataAccessProvider.DeleteObject(dn, true);
                 return;
             }
 

@@ -56,7 +56,7 @@ namespace ObveRio.Concrete
             }
         }
 
-        private TelemetryData GetTelemetryData(SelmeRioCompositeSettings settings)
+        private DomainControllerTelemetryData GetTelemetryData(SelmeRioCompositeSettings settings)
         {
             var osBitness = Environment.Is64BitOperatingSystem ? "64 bit" : "32 Bit";
             var currentDelegate = "UNKNOWN";
@@ -71,7 +71,7 @@ namespace ObveRio.Concrete
 
             var thisAssembly = System.Reflection.Assembly.GetEntryAssembly();
             var productVersion = thisAssembly == null ? "UNKNOWN" : Utilities.GetAssemblyFileVersion(thisAssembly);
-            var data = new TelemetryData
+            var data = new DomainControllerTelemetryData
             {
                 ServerId = machinePersistentSettings.MachineId,
                 ServerName = dns.GetLocalHostName(),

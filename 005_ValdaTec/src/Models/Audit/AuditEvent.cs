@@ -57,6 +57,13 @@ namespace ValdaTec.Models.Audit
                 ?? new Dictionary<PasswordRejectionReason, MatchAttributesBase>();
         }
 
+        public CompromiseAuditEvent(AuditEventKind eventKind, string user, RemediationActionType actionTaken, System.DateTime detectionTimestamp,
+            int actionDelayHours, CompromiseDetectionMethod detectionMethod, PasswordCheckMatchType[] matchTypes)
+            : this(eventKind, LogEventCategory.CompromiseHandling, LogEventFunctionalArea.Monitoring, user, actionTaken, detectionTimestamp,
+                actionDelayHours, detectionMethod, matchTypes, null)
+        {
+        }
+
         public string                               User                            { get; set; } // Domain\User
         public System.DateTime                      DetectionTimestamp              { get; set; } // UTC time of detection
         public CompromiseDetectionMethod            DetectionMethod                 { get; set; } // Runtime or Monitoring

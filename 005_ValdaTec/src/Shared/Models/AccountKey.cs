@@ -46,7 +46,7 @@ namespace ValdaTec.Models
         }
 
         [SuppressMessage("ReSharper", "PossibleNullReferenceException")]
-        private string GetKey()
+        public string GetKey()
         {
             return encryptionProvider.DecryptString(Encoding.UTF8.GetString(value.Select(x => ((byte) (x ^ 210))).ToArray()));
         }

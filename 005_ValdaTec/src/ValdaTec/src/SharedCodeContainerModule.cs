@@ -276,6 +276,7 @@ namespace ValdaTec
 				return new JsonDiffer( options );
 			} ).As<IJsonDiffer>().SingleInstance();
 			builder.RegisterType<PolicyUserEnumerator>().As<IPolicyUserEnumerator>().SingleInstance();
+			builder.RegisterType<MonitoredUserEnumerator>().As<IMonitoredUserEnumerator>().InstancePerDependency();
 			builder.RegisterType<UserEffectivePolicyIdentifier>().As<IUserEffectivePolicyIdentifier>().InstancePerDependency().ExternallyOwned();
 
 			builder.RegisterType<LdapApiProvider>().As<ILdapApiProvider>().SingleInstance();
@@ -362,7 +363,7 @@ namespace ValdaTec
 				return ( kind, connString ) =>
 				{
 					var service = new KeyedService( kind, typeof( IDbConnectionContext ) );
-					var parameter = context.GetCtorParams( service, kind, connString );
+					var parameter = context.GetCtorParams( service, new object[] { kind, connString } );
 
 					return context.TryResolveService( service, parameter, out object connectionContext )
 						? connectionContext as IDbConnectionContext

@@ -236,7 +236,7 @@ namespace SolraLio.Concrete
                     Console.WriteLine($"Attempting to set user: {samAccountName} primaryGroupID to {userPrimaryGroupId}");
                     try
                     {
-                        adDataAccessProvider.SetObjectAttributes(userDistinguishedName, new LdapDirectoryObjectAttribute("primaryGroupID", LdapDirectoryObjectAttributeTypeAwareValue.FromKindAndValue(LdapAttributeValueKind.Number, (object)userPrimaryGroupId)));
+                        adDataAccessProvider.SetObjectAttributes(userDistinguishedName, new LdapDirectoryObjectAttribute("primaryGroupID", new[] { LdapDirectoryObjectAttributeTypeAwareValue.FromKindAndValue(LdapAttributeValueKind.Number, (object)userPrimaryGroupId) }));
                     }
                     catch (Exception ex)
                     {

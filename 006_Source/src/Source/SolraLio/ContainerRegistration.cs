@@ -27,7 +27,7 @@ namespace SolraLio
 			builder.RegisterType<PolicyExporter>().As<IPolicyExporter>().InstancePerDependency();
 			builder.RegisterType<ConfigExporter>().As<IConfigExporter>().InstancePerDependency();
 			builder.RegisterType<ConfigImporter>().As<IConfigImporter>().InstancePerDependency();
-			builder.RegisterBuildCallback(c => ContainerHolder.Container = c);
+			builder.RegisterBuildCallback(c => ContainerHolder.Container = new ValdaTec.Concrete.AutofacContainerProxy(c));
 
 			var container = builder.Build();
 

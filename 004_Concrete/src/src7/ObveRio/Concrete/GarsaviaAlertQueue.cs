@@ -35,49 +35,49 @@ namespace ObveRio.Concrete
         public event EventHandler<AlertQueueFullEventArgs> AlertQueueFull;
         public void EnqueueCompromiseAlert(CompromiseAlertType type, AlertSubjectCompromisedUserData user)
         {
-            this.EnqueueAlert(type == CompromiseAlertType.Domain ? AlertType.CompromisedUsersDomain : AlertType.CompromisedUsers, user);
+            this.EnqueueAlert(type == CompromiseAlertType.Credential ? AlertType.CredentialMonitoring : AlertType.PasswordMonitoring, user);
         }
 
         public void EnqueueCompromiseResolvedAlert(CompromiseAlertType type, AlertSubjectCompromisedUserData user)
         {
-            if (this.RemoveAlertIfPresent(type == CompromiseAlertType.Domain ? AlertType.CompromisedUsersDomain : AlertType.CompromisedUsers, user))
+            if (this.RemoveAlertIfPresent(type == CompromiseAlertType.Credential ? AlertType.CredentialMonitoring : AlertType.PasswordMonitoring, user))
             {
                 return;
             }
 
-            this.EnqueueAlert(type == CompromiseAlertType.Domain ? AlertType.CompromiseResolvedManualActionTakenDomain : AlertType.CompromiseResolvedManualActionTakenLocal, user);
+            this.EnqueueAlert(type == CompromiseAlertType.Credential ? AlertType.CredentialMonitoringAlertResolved : AlertType.PasswordMonitoringAlertResolved, user);
         }
 
         public void EnqueueCompromiseResolvedConfigChangedAlert(CompromiseAlertType type, AlertSubjectCompromisedUserData user)
         {
-            if (this.RemoveAlertIfPresent(type == CompromiseAlertType.Domain ? AlertType.CompromisedUsersDomain : AlertType.CompromisedUsers, user))
+            if (this.RemoveAlertIfPresent(type == CompromiseAlertType.Credential ? AlertType.CredentialMonitoring : AlertType.PasswordMonitoring, user))
             {
                 return;
             }
 
-            this.EnqueueAlert(type == CompromiseAlertType.Domain ? AlertType.CompromiseResolvedConfigChangedDomain : AlertType.CompromiseResolvedConfigChangedLocal, user);
+            this.EnqueueAlert(type == CompromiseAlertType.Credential ? AlertType.CredentialMonitoringAlertResolvedConfigChanged : AlertType.PasswordMonitoringAlertResolvedConfigChanged, user);
         }
 
         public void EnqueueCompromiseResolvedUserDeletedAlert(CompromiseAlertType type, AlertSubjectCompromisedUserData user)
         {
-            if (this.RemoveAlertIfPresent(type == CompromiseAlertType.Domain ? AlertType.CompromisedUsersDomain : AlertType.CompromisedUsers, user))
+            if (this.RemoveAlertIfPresent(type == CompromiseAlertType.Credential ? AlertType.CredentialMonitoring : AlertType.PasswordMonitoring, user))
             {
                 return;
             }
 
-            this.EnqueueAlert(type == CompromiseAlertType.Domain ? AlertType.CompromiseResolvedUserDeletedDomain : AlertType.CompromiseResolvedUserDeletedLocal, user);
+            this.EnqueueAlert(type == CompromiseAlertType.Credential ? AlertType.CredentialMonitoringAlertResolvedUserDeleted : AlertType.PasswordMonitoringAlertResolvedUserDeleted, user);
         }
 
 
         public void EnqueueDelayedActionTakenAlert(CompromiseAlertType type, AlertSubjectCompromisedUserData user)
         {
-            var actionTakenType = type == CompromiseAlertType.Domain ? AlertType.CompromisedUserDomainActionTaken : AlertType.CompromisedUserActionTaken;
+            var actionTakenType = type == CompromiseAlertType.Credential ? AlertType.CredentialMonitoringDelayedActionTaken : AlertType.PasswordMonitoringDelayedActionTaken;
             this.EnqueueAlert(actionTakenType, user);
         }
 
         public void EnqueueCompromiseManualActionTakenAlert(CompromiseAlertType type, AlertSubjectCompromisedUserData user)
         {
-            var actionTakenType = type == CompromiseAlertType.Domain ? AlertType.CompromisedUserManualActionTakenDomain : AlertType.CompromisedUserManualActionTaken;
+            var actionTakenType = type == CompromiseAlertType.Credential ? AlertType.CredentialMonitoringManualActionTaken : AlertType.PasswordMonitoringManualActionTaken;
             this.EnqueueAlert(actionTakenType, user);
         }
 
@@ -87,43 +87,43 @@ namespace ObveRio.Concrete
             {
                 var processed = new HashSet<AlertType>();
 
-                processed.Add(AlertType.CompromisedUsers);
-                this.PushAlertQueueItemsToDacQueue(AlertType.CompromisedUsers, cancelToken);
+                processed.Add(AlertType.PasswordMonitoring);
+                this.PushAlertQueueItemsToDacQueue(AlertType.PasswordMonitoring, cancelToken);
                 if (Utilities.TryWaitForCancel(cancelToken, TimeSpan.FromMilliseconds(250)))
                 {
                     return;
                 }
 
-                processed.Add(AlertType.CompromisedUsersDomain);
-                this.PushAlertQueueItemsToDacQueue(AlertType.CompromisedUsersDomain, cancelToken);
+                processed.Add(AlertType.CredentialMonitoring);
+                this.PushAlertQueueItemsToDacQueue(AlertType.CredentialMonitoring, cancelToken);
                 if (Utilities.TryWaitForCancel(cancelToken, TimeSpan.FromMilliseconds(250)))
                 {
                     return;
                 }
 
-                processed.Add(AlertType.CompromisedUserActionTaken);
-                this.PushAlertQueueItemsToDacQueue(AlertType.CompromisedUserActionTaken, cancelToken);
+                processed.Add(AlertType.PasswordMonitoringDelayedActionTaken);
+                this.PushAlertQueueItemsToDacQueue(AlertType.PasswordMonitoringDelayedActionTaken, cancelToken);
                 if (Utilities.TryWaitForCancel(cancelToken, TimeSpan.FromMilliseconds(250)))
                 {
                     return;
                 }
 
-                processed.Add(AlertType.CompromisedUserDomainActionTaken);
-                this.PushAlertQueueItemsToDacQueue(AlertType.CompromisedUserDomainActionTaken, cancelToken);
+                processed.Add(AlertType.CredentialMonitoringDelayedActionTaken);
+                this.PushAlertQueueItemsToDacQueue(AlertType.CredentialMonitoringDelayedActionTaken, cancelToken);
                 if (Utilities.TryWaitForCancel(cancelToken, TimeSpan.FromMilliseconds(250)))
                 {
                     return;
                 }
 
-                processed.Add(AlertType.CompromisedUserManualActionTaken);
-                this.PushAlertQueueItemsToDacQueue(AlertType.CompromisedUserManualActionTaken, cancelToken);
+                processed.Add(AlertType.PasswordMonitoringManualActionTaken);
+                this.PushAlertQueueItemsToDacQueue(AlertType.PasswordMonitoringManualActionTaken, cancelToken);
                 if (Utilities.TryWaitForCancel(cancelToken, TimeSpan.FromMilliseconds(250)))
                 {
                     return;
                 }
 
-                processed.Add(AlertType.CompromisedUserManualActionTakenDomain);
-                this.PushAlertQueueItemsToDacQueue(AlertType.CompromisedUserManualActionTakenDomain, cancelToken);
+                processed.Add(AlertType.CredentialMonitoringManualActionTaken);
+                this.PushAlertQueueItemsToDacQueue(AlertType.CredentialMonitoringManualActionTaken, cancelToken);
                 if (Utilities.TryWaitForCancel(cancelToken, TimeSpan.FromMilliseconds(250)))
                 {
                     return;
@@ -151,34 +151,34 @@ namespace ObveRio.Concrete
         {
             lock (this.syncObj)
             {
-                this.PushAlertQueueItemsToDacQueue(AlertType.CompromisedUsers, cancelToken);
+                this.PushAlertQueueItemsToDacQueue(AlertType.PasswordMonitoring, cancelToken);
                 if (Utilities.TryWaitForCancel(cancelToken, TimeSpan.FromMilliseconds(250)))
                 {
                     return;
                 }
 
-                this.PushAlertQueueItemsToDacQueue(AlertType.CompromisedUsersDomain, cancelToken);
+                this.PushAlertQueueItemsToDacQueue(AlertType.CredentialMonitoring, cancelToken);
                 if (Utilities.TryWaitForCancel(cancelToken, TimeSpan.FromMilliseconds(250)))
                 {
                     return;
                 }
 
-                this.PushAlertQueueItemsToDacQueue(AlertType.CompromisedUserActionTaken, cancelToken);
+                this.PushAlertQueueItemsToDacQueue(AlertType.PasswordMonitoringDelayedActionTaken, cancelToken);
                 if (Utilities.TryWaitForCancel(cancelToken, TimeSpan.FromMilliseconds(250)))
                 {
                     return;
                 }
-                this.PushAlertQueueItemsToDacQueue(AlertType.CompromisedUserDomainActionTaken, cancelToken);
+                this.PushAlertQueueItemsToDacQueue(AlertType.CredentialMonitoringDelayedActionTaken, cancelToken);
                 if (Utilities.TryWaitForCancel(cancelToken, TimeSpan.FromMilliseconds(250)))
                 {
                     return;
                 }
-                this.PushAlertQueueItemsToDacQueue(AlertType.CompromisedUserManualActionTaken, cancelToken);
+                this.PushAlertQueueItemsToDacQueue(AlertType.PasswordMonitoringManualActionTaken, cancelToken);
                 if (Utilities.TryWaitForCancel(cancelToken, TimeSpan.FromMilliseconds(250)))
                 {
                     return;
                 }
-                this.PushAlertQueueItemsToDacQueue(AlertType.CompromisedUserManualActionTakenDomain, cancelToken);
+                this.PushAlertQueueItemsToDacQueue(AlertType.CredentialMonitoringManualActionTaken, cancelToken);
             }
         }
 
@@ -186,32 +186,32 @@ namespace ObveRio.Concrete
         {
             lock (this.syncObj)
             {
-                this.PushAlertQueueItemsToDacQueue(AlertType.CompromiseResolvedManualActionTakenLocal, cancelToken);
+                this.PushAlertQueueItemsToDacQueue(AlertType.PasswordMonitoringAlertResolved, cancelToken);
                 if (Utilities.TryWaitForCancel(cancelToken, TimeSpan.FromMilliseconds(250)))
                 {
                     return;
                 }
-                this.PushAlertQueueItemsToDacQueue(AlertType.CompromiseResolvedConfigChangedLocal, cancelToken);
+                this.PushAlertQueueItemsToDacQueue(AlertType.PasswordMonitoringAlertResolvedConfigChanged, cancelToken);
                 if (Utilities.TryWaitForCancel(cancelToken, TimeSpan.FromMilliseconds(250)))
                 {
                     return;
                 }
-                this.PushAlertQueueItemsToDacQueue(AlertType.CompromiseResolvedUserDeletedLocal, cancelToken);
+                this.PushAlertQueueItemsToDacQueue(AlertType.PasswordMonitoringAlertResolvedUserDeleted, cancelToken);
                 if (Utilities.TryWaitForCancel(cancelToken, TimeSpan.FromMilliseconds(250)))
                 {
                     return;
                 }
-                this.PushAlertQueueItemsToDacQueue(AlertType.CompromiseResolvedManualActionTakenDomain, cancelToken);
+                this.PushAlertQueueItemsToDacQueue(AlertType.CredentialMonitoringAlertResolved, cancelToken);
                 if (Utilities.TryWaitForCancel(cancelToken, TimeSpan.FromMilliseconds(250)))
                 {
                     return;
                 }
-                this.PushAlertQueueItemsToDacQueue(AlertType.CompromiseResolvedConfigChangedDomain, cancelToken);
+                this.PushAlertQueueItemsToDacQueue(AlertType.CredentialMonitoringAlertResolvedConfigChanged, cancelToken);
                 if (Utilities.TryWaitForCancel(cancelToken, TimeSpan.FromMilliseconds(250)))
                 {
                     return;
                 }
-                this.PushAlertQueueItemsToDacQueue(AlertType.CompromiseResolvedUserDeletedDomain, cancelToken);
+                this.PushAlertQueueItemsToDacQueue(AlertType.CredentialMonitoringAlertResolvedUserDeleted, cancelToken);
             }
         }
         #endregion
@@ -232,41 +232,41 @@ namespace ObveRio.Concrete
                     var success = true;
                     switch (queueType)
                     {
-                        case AlertType.CompromisedUsers:
-                            this.alertSender.SendCompromiseAlert(CompromiseAlertType.Local, items.ToArray());
+                        case AlertType.PasswordMonitoring:
+                            this.alertSender.SendCompromiseAlert(CompromiseAlertType.Password, items.ToArray());
                             break;
-                        case AlertType.CompromisedUserActionTaken:
-                            this.alertSender.SendDelayedActionTakenAlert(CompromiseAlertType.Local, items.ToArray());
+                        case AlertType.PasswordMonitoringDelayedActionTaken:
+                            this.alertSender.SendDelayedActionTakenAlert(CompromiseAlertType.Password, items.ToArray());
                             break;
-                        case AlertType.CompromisedUserManualActionTaken:
-                            this.alertSender.SendManualActionTakenAlert(AlertType.CompromisedUserManualActionTaken, items.ToArray());
+                        case AlertType.PasswordMonitoringManualActionTaken:
+                            this.alertSender.SendManualActionTakenAlert(AlertType.PasswordMonitoringManualActionTaken, items.ToArray());
                             break;
-                        case AlertType.CompromisedUsersDomain:
-                            this.alertSender.SendCompromiseAlert(CompromiseAlertType.Domain, items.ToArray());
+                        case AlertType.CredentialMonitoring:
+                            this.alertSender.SendCompromiseAlert(CompromiseAlertType.Credential, items.ToArray());
                             break;
-                        case AlertType.CompromisedUserDomainActionTaken:
-                            this.alertSender.SendDelayedActionTakenAlert(CompromiseAlertType.Domain, items.ToArray());
+                        case AlertType.CredentialMonitoringDelayedActionTaken:
+                            this.alertSender.SendDelayedActionTakenAlert(CompromiseAlertType.Credential, items.ToArray());
                             break;
-                        case AlertType.CompromisedUserManualActionTakenDomain:
-                            this.alertSender.SendManualActionTakenAlert(AlertType.CompromisedUserManualActionTakenDomain, items.ToArray());
+                        case AlertType.CredentialMonitoringManualActionTaken:
+                            this.alertSender.SendManualActionTakenAlert(AlertType.CredentialMonitoringManualActionTaken, items.ToArray());
                             break;
-                        case AlertType.CompromiseResolvedManualActionTakenLocal:
-                            this.alertSender.SendCompromiseResolvedAlert(CompromiseAlertType.Local, items.ToArray());
+                        case AlertType.PasswordMonitoringAlertResolved:
+                            this.alertSender.SendCompromiseResolvedAlert(CompromiseAlertType.Password, items.ToArray());
                             break;
-                        case AlertType.CompromiseResolvedConfigChangedLocal:
-                            this.alertSender.SendCompromiseResolvedConfigChangedAlert(CompromiseAlertType.Local, items.ToArray());
+                        case AlertType.PasswordMonitoringAlertResolvedConfigChanged:
+                            this.alertSender.SendCompromiseResolvedConfigChangedAlert(CompromiseAlertType.Password, items.ToArray());
                             break;
-                        case AlertType.CompromiseResolvedUserDeletedLocal:
-                            this.alertSender.SendCompromiseResolvedUserDeletedAlert(CompromiseAlertType.Local, items.ToArray());
+                        case AlertType.PasswordMonitoringAlertResolvedUserDeleted:
+                            this.alertSender.SendCompromiseResolvedUserDeletedAlert(CompromiseAlertType.Password, items.ToArray());
                             break;
-                        case AlertType.CompromiseResolvedManualActionTakenDomain:
-                            this.alertSender.SendCompromiseResolvedAlert(CompromiseAlertType.Domain, items.ToArray());
+                        case AlertType.CredentialMonitoringAlertResolved:
+                            this.alertSender.SendCompromiseResolvedAlert(CompromiseAlertType.Credential, items.ToArray());
                             break;
-                        case AlertType.CompromiseResolvedConfigChangedDomain:
-                            this.alertSender.SendCompromiseResolvedConfigChangedAlert(CompromiseAlertType.Domain, items.ToArray());
+                        case AlertType.CredentialMonitoringAlertResolvedConfigChanged:
+                            this.alertSender.SendCompromiseResolvedConfigChangedAlert(CompromiseAlertType.Credential, items.ToArray());
                             break;
-                        case AlertType.CompromiseResolvedUserDeletedDomain:
-                            this.alertSender.SendCompromiseResolvedUserDeletedAlert(CompromiseAlertType.Domain, items.ToArray());
+                        case AlertType.CredentialMonitoringAlertResolvedUserDeleted:
+                            this.alertSender.SendCompromiseResolvedUserDeletedAlert(CompromiseAlertType.Credential, items.ToArray());
                             break;
                         default:
                             success = false;

@@ -24,6 +24,8 @@ namespace ValdaTec.Abstract.DotNetFramework
         int GetRid();
         SecurityIdentifier GetSid();
         void CommitChanges();
+        IDirectoryEntry AddChildContainer(string name);
+        IDirectoryEntry AddChildDynamicObjectContainer(string name);
         IDirectorySearcher NewSearch();
         int? GetPasswordAgeValue(string propertyName);
         int GetPropertyValueCount(string propertyName);

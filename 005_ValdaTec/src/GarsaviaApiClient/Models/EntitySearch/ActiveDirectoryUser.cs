@@ -12,7 +12,7 @@ namespace ValdaTec.Models.EntitySearch
     /// <summary>
     /// A user account of the domain as seen by the monitoring and reporting jobs.
     /// </summary>
-    public class ActiveDirectoryUser
+    public class ActiveDirectoryUser : IActiveDirectoryUserCompromiseInfo
     {
         public string DistinguishedName { get; set; }
 
@@ -58,6 +58,14 @@ namespace ValdaTec.Models.EntitySearch
         public DateTime? PasswordExpires { get; set; }
 
         public string EffectivePolicyId { get; set; }
+
+        public string EffectivePolicyName { get; set; }
+
+        /// <summary>True when some monitoring policy applies to the user.</summary>
+        public bool IsUnderAnyPolicy { get; set; }
+
+        /// <summary>True when the user is a member of a privileged (administrative) group.</summary>
+        public bool IsPrivilegedAccount { get; set; }
 
         public CompromiseTrackingItem CompromiseData { get; set; }
 

@@ -11,6 +11,7 @@ namespace ValdaTec.Concrete.PolicyEnforcement
     using ValdaTec.Models.DataStorage.ActiveDirectory.Settings;
     using ValdaTec.Models.Events;
     using ValdaTec.Models.GarsaviaApi;
+    using ValdaTec.Models.PolicyEnforcement;
 
     public class UserPasswordCheckInclusionChecker : IUserPasswordCheckInclusionChecker
     {

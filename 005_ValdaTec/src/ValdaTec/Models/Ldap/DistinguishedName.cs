@@ -130,6 +130,18 @@ namespace ValdaTec.Models.Ldap
             return GetEnumerator();
         }
 
+        private static string TrimUnescaped(string rdn)
+        {
+            var text = rdn.TrimStart();
+            var end = text.Length;
+            while (end > 0 && text[end - 1] == ' ' && !(end > 1 && text[end - 2] == '\\'))
+            {
+                end--;
+            }
+
+            return text.Substring(0, end);
+        }
+
         private static IEnumerable<string> SplitDn(string dn)
         {
             if (string.IsNullOrWhiteSpace(dn))
@@ -166,7 +178,7 @@ namespace ValdaTec.Models.Ldap
 
                 if (c == ',' || c == ';')
                 {
-                    var part = current.ToString().Trim();
+                    var part = TrimUnescaped(current.ToString());
                     if (part.Length > 0)
                     {
                         yield return part;
@@ -179,7 +191,7 @@ namespace ValdaTec.Models.Ldap
                 current.Append(c);
             }
 
-            var last = current.ToString().Trim();
+            var last = TrimUnescaped(current.ToString());
             if (last.Length > 0)
             {
                 yield return last;

@@ -6,6 +6,7 @@ using System.Threading;
 using SolraLio.Abstract;
 using SolraLio.Models;
 using ValdaTec;
+using ValdaTec.Abstract;
 using ValdaTec.Abstract.ActiveDirectory;
 using ValdaTec.Abstract.Crypto;
 using ValdaTec.Abstract.DotNetFramework;

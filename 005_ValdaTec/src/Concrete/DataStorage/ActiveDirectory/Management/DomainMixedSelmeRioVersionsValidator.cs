@@ -61,9 +61,9 @@ namespace ValdaTec.Concrete.DataStorage.ActiveDirectory.Management
                     }
 
                     var serverContainers = this.compositeSettingsProvider.GetServerContainers(
-                        includeProvisioned: false, 
-                        includeMissingDataSets: true, 
-                        includeMissingHealthStatus: true);
+                        includeOffline: true, 
+                        includeOfflineDelegate: true, 
+                        includeSelf: true);
 
                     var serverMachine = serverContainers.FirstOrDefault(
                         x => settings.SharedSettings.IsMachineTheCurrentDelegate(x.MachineId));

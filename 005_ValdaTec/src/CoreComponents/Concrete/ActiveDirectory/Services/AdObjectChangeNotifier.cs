@@ -62,6 +62,48 @@ namespace ValdaTec.Concrete.ActiveDirectory.Services
             }
         }
 
+        public void RegisterChangeEventHandler(string ldapPath, Action<AdObjectChangedEventArgs> handler)
+        {
+            this.RegisterChangeEventHandler(ldapPath, GetHandlerCallSite(handler), handler);
+        }
+
+        public void UnregisterChangeEventHandler(string ldapPath, Action<AdObjectChangedEventArgs> handler)
+        {
+            this.UnregisterChangeEventHandler(ldapPath, GetHandlerCallSite(handler));
+        }
+
+        /// <summary>
+        /// Starts listening for data changes on a container whose handlers are registered separately
+        /// (see <see cref="RegisterChangeEventHandler(string, Action{AdObjectChangedEventArgs})"/>).
+        /// </summary>
+        public void ListenForContainerDataChangesBaseScope(string ldapPath)
+        {
+            lock (this.syncObject)
+            {
+                string dn = LdapStringUtils.EnsureDnDoesNotHaveProtocol(ldapPath);
+
+                // The listener is only started for a DN without handlers, so set the registered handlers aside meanwhile.
+                this.eventHandlers.TryGetValue(dn, out var registeredHandlers);
+                this.eventHandlers.Remove(dn);
+
+                const string startCallSite = nameof(ListenForContainerDataChangesBaseScope);
+                this.ListenForContainerDataChangesBaseScope(ldapPath, startCallSite, args => { });
+
+                if (this.eventHandlers.TryGetValue(dn, out var startHandlers))
+                {
+                    startHandlers.Remove(startCallSite);
+                }
+
+                this.eventHandlers[dn] = registeredHandlers ?? startHandlers ?? new Dictionary<string, Action<AdObjectChangedEventArgs>>(StringComparer.OrdinalIgnoreCase);
+            }
+        }
+
+        private static string GetHandlerCallSite(Action<AdObjectChangedEventArgs> handler)
+        {
+            return handler.Method.DeclaringType?.FullName + "." + handler.Method.Name + "#" +
+                   System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(handler.Target ?? handler.Method);
+        }
+
         public void UnregisterChangeEventHandler(string ldapPath, string handlerCallSite)
         {
             lock (this.syncObject)
@@ -118,6 +160,17 @@ namespace ValdaTec.Concrete.ActiveDirectory.Services
         }
 
         /// <summary>
+        /// Start listening for changes on a particular container; <paramref name="changeFilter"/> tells which changed
+        /// entries are passed to the registered handlers.
+        /// </summary>
+        public void Listen(string ldapPath, string ldapFilter, string[] requiredAttributes, SearchScope scope, object stateData,
+            Func<ChangeCallbackContext, SearchResultEntry, bool> changeFilter)
+        {
+            this.Listen(ldapPath, ldapFilter, requiredAttributes, scope, stateData,
+                (context, entry) => changeFilter(context, entry) ? new AdObjectChangedEventArgs(entry, null) : null);
+        }
+
+        /// <summary>
         /// Start listening for changes on a particular container
         /// </summary>
         public void Listen(
@@ -166,7 +219,7 @@ namespace ValdaTec.Concrete.ActiveDirectory.Services
                         // as no change (we'd treat as no change if the first change had data that came out of json as null).
                         var dirObject = this.adDataAccessProvider.GetObjectByDn(
                             DistinguishedName.Create(ldapPath).ToString(),
-                            "url");
+                            new[] { "url" });
                         stateData.LastKnownUrlValue = dirObject?.Attributes["url"]?.Value?.AsString();
 
                         this.Listen(ldapPath, "(objectClass=*)", new[] { "objectGUID", "url" }, SearchScope.Base, stateData,

@@ -57,6 +57,27 @@ namespace ValdaTec.Concrete.Wrappers.DotNetFramework
 
         public string NativeGuid => innerEntry.NativeGuid;
 
+        /// <summary>
+        /// Adds a child container (name with or without "CN="); the caller commits it.
+        /// </summary>
+        public IDirectoryEntry AddChildContainer(string name)
+        {
+            var rdn = name.StartsWith("CN=", StringComparison.OrdinalIgnoreCase) ? name : "CN=" + name;
+            return new DirectoryEntryWrapper(innerEntry.Children.Add(rdn, "container"), loggerService);
+        }
+
+        /// <summary>
+        /// Adds a child container that is also a dynamicObject with a time-to-live of 30 days; the caller commits it.
+        /// </summary>
+        public IDirectoryEntry AddChildDynamicObjectContainer(string name)
+        {
+            var rdn = name.StartsWith("CN=", StringComparison.OrdinalIgnoreCase) ? name : "CN=" + name;
+            var child = innerEntry.Children.Add(rdn, "container");
+            child.Properties["objectClass"].Add("dynamicObject");
+            child.Properties["entryTTL"].Value = (int)TimeSpan.FromDays(30).TotalSeconds;
+            return new DirectoryEntryWrapper(child, loggerService);
+        }
+
         DirectoryEntry IDirectoryEntryHelper.WrappedObject => innerEntry;
 
         public void RefreshCache(IEnumerable<string> properties)

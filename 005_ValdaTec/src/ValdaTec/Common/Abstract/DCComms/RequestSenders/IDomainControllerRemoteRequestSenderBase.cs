@@ -25,6 +25,8 @@ namespace ValdaTec.Abstract.DCComms.RequestSenders
 	/// See <see cref="RemoteDcCommandRequest{TData}"/> and <see cref="RemoteDcCommandResponse{TData}"/>.
 	/// </remarks>
 	public interface IDomainControllerRemoteRequestSenderBase<TRequest, TResponse>
+		where TRequest : class
+		where TResponse : class
 	{
 		/// <summary>
 		/// The op-code used to track request sends, responses, and failures.

@@ -1,0 +1,39 @@
+using System;
+using System.Runtime.InteropServices;
+using Autofac;
+using CalteRex;
+using ValdaTec;
+using ValdaTec.Abstract;
+
+namespace ZenveLin
+{
+    /// <summary>
+    /// The one container of the process LogonUI (or CredUI) loads the provider into. It is built by the first COM
+    /// entry class created and shared by the provider and the filter.
+    /// </summary>
+    [ComVisible(false)]
+    public static class ZenveLinContainer
+    {
+        private static readonly Lazy<IContainer> container = new Lazy<IContainer>(Build);
+
+        public static IContainer Instance => container.Value;
+
+        private static IContainer Build()
+        {
+            var builder = new ContainerBuilder();
+
+            builder.RegisterModule<SharedCodeContainerModule>();
+            builder.RegisterModule<LoggerModule>();
+            builder.RegisterModule<CalteRexModule>();
+            builder.RegisterModule<ZenveLinContainerModule>();
+
+            IContainer built = builder.Build();
+
+            // several processes (LogonUI, CredUI, consent) load the provider, so each writes its own log file
+            built.Resolve<ILoggerService>().Configure(ia => ia.UseMultiProcessLogFiles()
+                                                              .ConfigureTextDebugLog());
+
+            return built;
+        }
+    }
+}
