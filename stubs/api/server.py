@@ -15,6 +15,7 @@ from urllib.parse import urlsplit, parse_qs
 HERE = os.path.dirname(os.path.abspath(__file__))
 LOCK = threading.Lock()
 STORE = {}          # path -> list of posted JSON bodies
+RECEIVED = {}       # path -> when each of them arrived
 SETTINGS = {}       # (path, domain, policyId) -> stored settings
 COMMANDS = []       # remote command queue
 
@@ -166,6 +167,7 @@ class Handler(BaseHTTPRequestHandler):
             payload = self.json_body()
             with LOCK:
                 STORE.setdefault(name, []).append(payload)
+                RECEIVED.setdefault(name, []).append(datetime.datetime.utcnow())
                 with open(os.path.join(self.data_dir, name.replace("/", "_") + ".jsonl"), "a") as f:
                     f.write(json.dumps(payload) + "\n")
             return self.reply(200, {})
@@ -214,17 +216,16 @@ class Handler(BaseHTTPRequestHandler):
             return self.reply(406, {"message": "SMTP server not reachable: %s" % e})
 
     def usage(self, q):
-        kind, month, year = int(q.get("usageType", -1)), int(q.get("month", 0)), int(q.get("year", 0))
+        """Usage of one kind for one month, from the usage the domain controllers posted in that month."""
+        kind, month, year = q.get("usageType", ""), int(q.get("month", 0)), int(q.get("year", 0))
         with LOCK:
-            posted = [u for u in STORE.get("usage", []) if isinstance(u, dict)]
-        peak, checks = 0, 0
-        for u in posted:
-            details = u.get("Details") or u.get("details") or {}
-            if isinstance(details, dict):
-                peak = max(peak, int(details.get("PeakUserCount", details.get("UserCount", 0)) or 0))
-                checks += int(details.get("PasswordChecks", details.get("CheckCount", 0)) or 0)
-        return self.reply(200, {"PeakUserCount": peak, "PasswordChecks": checks, "UsageType": kind,
-                                "Month": month, "Year": year})
+            posted = [(u, t) for u, t in zip(STORE.get("usage", []), RECEIVED.get("usage", []))
+                      if isinstance(u, dict) and str(u.get("UsageType")) == kind and t.month == month and t.year == year
+                      and str((u.get("Details") or {}).get("Domain", "")).lower() == q.get("domain", "").lower()]
+        details = [u.get("Details") or {} for u, _ in posted]
+        return self.reply(200, {"PeakUserCount": max([d.get("PolicyUserCount", 0) for d in details] or [0]),
+                                "Checks": sum(d.get("Checks", 0) for d in details),
+                                "TotalMatches": sum(d.get("TotalMatches", 0) for d in details)})
 
     def do_GET(self): self.route("GET")
     def do_POST(self): self.route("POST")

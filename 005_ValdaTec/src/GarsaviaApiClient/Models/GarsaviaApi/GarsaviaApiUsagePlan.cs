@@ -23,7 +23,10 @@ namespace ValdaTec.Models.GarsaviaApi
         /// </summary>
         public int AvailableLicenseCount { get; set; }
 
-        public bool EnableLicenseEnforcement { get; set; }
+        /// <summary>
+        /// Whether the licence count is enforced; a plan not (yet) confirmed by the account status enforces it.
+        /// </summary>
+        public bool EnableLicenseEnforcement { get; set; } = true;
 
         public int PeakUsersForCurrentMonth { get; set; }
 
