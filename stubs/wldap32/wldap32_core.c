@@ -17,6 +17,8 @@
  *  - paged search (ldap_search_init_page / ldap_get_next_page_s) with the simple paged results control (RFC 2696);
  *  - a host name that is the domain's name is located the way DsGetDcName does (GARSAVIA_AD_DOMAIN /
  *    GARSAVIA_AD_NETBIOS -> GARSAVIA_AD_HOST, port GARSAVIA_AD_PORT when set);
+ *  - objectCategory: set on add from the object's class (CN=Container,CN=Schema,CN=Configuration,... as AD does), and
+ *    the short names in filters, (objectCategory=person) etc., matched against the category's schema DN;
  *  - a negotiate bind without credentials is an anonymous simple bind.
  * Return codes are winldap.h's LDAP result codes; LdapGetLastError returns the calling thread's last one.
  */
@@ -148,6 +150,7 @@ typedef struct wl_session {
     char *bind_pw;
     size_t bind_pw_len;
     char **ncs;
+    char *schema_nc;
 } wl_session;
 
 typedef struct wl_page {
@@ -384,7 +387,16 @@ static int open_host(wl_session *s, const char *hostspec, LDAP **out, char **hos
     int port = s->port;
     snprintf(host, sizeof host, "%s", hostspec);
     char *colon = strrchr(host, ':');
-    if (colon && strchr(host, ':') == colon) {
+    if (host[0] == '[' && colon && colon > strchr(host, ']')) {
+        /* [IPv6]:port */
+        port = atoi(colon + 1);
+        *colon = 0;
+    }
+    if (host[0] == '[') {
+        memmove(host, host + 1, strlen(host));
+        char *close = strchr(host, ']');
+        if (close) *close = 0;
+    } else if (colon && strchr(host, ':') == colon) {
         port = atoi(colon + 1);
         *colon = 0;
     }
@@ -394,7 +406,8 @@ static int open_host(wl_session *s, const char *hostspec, LDAP **out, char **hos
         port = atoi(getenv("GARSAVIA_AD_PORT"));
 
     char uri[600];
-    snprintf(uri, sizeof uri, "ldap://%s:%d", target, port);
+    if (strchr(target, ':')) snprintf(uri, sizeof uri, "ldap://[%s]:%d", target, port); /* IPv6 address */
+    else snprintf(uri, sizeof uri, "ldap://%s:%d", target, port);
     LDAP *ld = NULL;
     int rc = ldap_initialize(&ld, uri);
     if (rc != LDAP_SUCCESS) return rc;
@@ -548,6 +561,7 @@ uint32_t wl_unbind(void *ld)
     pthread_mutex_destroy(&s->lock);
     free_list(s->hosts);
     free_list(s->ncs);
+    free(s->schema_nc);
     free(s->connected_host);
     free(s->connected_host_w);
     free(s->bind_dn);
@@ -739,18 +753,63 @@ static char *ad_time(const char *gt, size_t len)
     return out;
 }
 
+/* ---------- object categories ---------- */
+
+/* AD names an object's category by its class's schema entry: objectCategory=person means
+   objectCategory=CN=Person,CN=Schema,CN=Configuration,<forest>. */
+static const struct {
+    const char *name;
+    const char *schemaCn;
+} categories[] = {
+    { "computer", "Computer" },
+    { "user", "Person" },
+    { "person", "Person" },
+    { "group", "Group" },
+    { "msDS-PasswordSettings", "ms-DS-Password-Settings" },
+    { "domainDNS", "Domain-DNS" },
+    { "organizationalUnit", "Organizational-Unit" },
+    { "container", "Container" },
+    { NULL, NULL }
+};
+
+static const char *category_cn(const char *name, size_t len)
+{
+    for (int i = 0; categories[i].name; i++)
+        if (strlen(categories[i].name) == len && strncasecmp(categories[i].name, name, len) == 0) return categories[i].schemaCn;
+    return NULL;
+}
+
 /* ---------- filters ---------- */
 
-/* (objectGUID=<16 bytes>) also matches the entry whose entryUUID gives those bytes; (objectGUID=*) any entry. */
-static char *rewrite_filter(const char *f)
+/*
+ * (objectGUID=<16 bytes>) also matches the entry whose entryUUID gives those bytes; (objectGUID=*) any entry.
+ * (objectCategory=<class name>) matches the category's schema DN, as in AD.
+ */
+static char *rewrite_filter(const char *f, const char *schemaNc)
 {
     if (!f) return NULL;
     static const char key[] = "(objectGUID=";
-    size_t klen = sizeof key - 1;
+    static const char catKey[] = "(objectCategory=";
+    size_t klen = sizeof key - 1, catLen = sizeof catKey - 1;
     size_t cap = strlen(f) * 2 + 64, o = 0;
     char *out = malloc(cap);
     const char *p = f;
     while (*p) {
+        if (schemaNc && strncasecmp(p, catKey, catLen) == 0) {
+            const char *v = p + catLen;
+            const char *close = strchr(v, ')');
+            const char *cn = close ? category_cn(v, (size_t)(close - v)) : NULL;
+            if (cn) {
+                size_t need = o + strlen(cn) + strlen(schemaNc) + catLen + 8;
+                if (need >= cap) {
+                    cap = need * 2;
+                    out = realloc(out, cap);
+                }
+                o += (size_t)sprintf(out + o, "%sCN=%s,%s)", catKey, cn, schemaNc);
+                p = close + 1;
+                continue;
+            }
+        }
         if (strncasecmp(p, key, klen) == 0) {
             const char *v = p + klen;
             const char *close = strchr(v, ')');
@@ -805,7 +864,7 @@ static char *rewrite_filter(const char *f)
 static int load_naming_contexts(wl_session *s)
 {
     if (s->ncs) return LDAP_SUCCESS;
-    char *attrs[] = { "namingContexts", "defaultNamingContext", NULL };
+    char *attrs[] = { "namingContexts", "defaultNamingContext", "schemaNamingContext", NULL };
     LDAPMessage *res = NULL;
     int rc = ldap_search_ext_s(s->ld, "", LDAP_SCOPE_BASE, "(objectClass=*)", attrs, 0, NULL, NULL, NULL, 0, &res);
     if (rc != LDAP_SUCCESS) {
@@ -827,6 +886,11 @@ static int load_naming_contexts(wl_session *s)
             ncs[n++] = v;
             ncs[n] = NULL;
         }
+        if (vals) ldap_value_free_len(vals);
+    }
+    if (e) {
+        struct berval **vals = ldap_get_values_len(s->ld, e, "schemaNamingContext");
+        if (vals && vals[0]) s->schema_nc = strndup(vals[0]->bv_val, vals[0]->bv_len);
         if (vals) ldap_value_free_len(vals);
     }
     ldap_msgfree(res);
@@ -1064,8 +1128,68 @@ static LDAPMod **add_dynamic_object_class(LDAPMod **mods)
     return mods;
 }
 
+static long read_ttl(wl_session *s, const char *dn)
+{
+    char *attrs[] = { "entryTtl", NULL };
+    LDAPMessage *res = NULL;
+    long ttl = -1;
+    if (ldap_search_ext_s(s->ld, dn, LDAP_SCOPE_BASE, "(objectClass=*)", attrs, 0, NULL, NULL, NULL, 0, &res) == LDAP_SUCCESS) {
+        LDAPMessage *e = ldap_first_entry(s->ld, res);
+        struct berval **vals = e ? ldap_get_values_len(s->ld, e, "entryTtl") : NULL;
+        if (vals && vals[0]) ttl = strtol(vals[0]->bv_val, NULL, 10);
+        if (vals) ldap_value_free_len(vals);
+    }
+    if (res) ldap_msgfree(res);
+    return ttl;
+}
+
+/* gives a dynamic entry the time to live asked for (the one it got on creation, or one set with the refresh operation) */
+static LDAPMod *find_mod(LDAPMod **mods, const char *type)
+{
+    for (int i = 0; mods[i]; i++)
+        if (strcasecmp(mods[i]->mod_type, type) == 0) return mods[i];
+    return NULL;
+}
+
+static int has_value(LDAPMod *m, const char *value)
+{
+    for (int i = 0; m && m->mod_bvalues && m->mod_bvalues[i]; i++)
+        if (strcasecmp(m->mod_bvalues[i]->bv_val, value) == 0) return 1;
+    return 0;
+}
+
+/* AD gives every new object the category of its class; the stand-in's schema lets these classes hold it */
+static LDAPMod **add_object_category(LDAPMod **mods, const char *schemaNc)
+{
+    LDAPMod *classes = find_mod(mods, "objectClass");
+    if (!schemaNc || !classes || find_mod(mods, "objectCategory")) return mods;
+    const char *cn = NULL;
+    for (int i = 0; categories[i].name && !cn; i++) {
+        if (!has_value(classes, categories[i].name)) continue;
+        if (strcmp(categories[i].name, "organizationalUnit") == 0 && !has_value(classes, "adObject")) return mods;
+        cn = categories[i].schemaCn;
+    }
+    if (!cn) return mods;
+    int n = 0;
+    while (mods[n]) n++;
+    mods = realloc(mods, (size_t)(n + 2) * sizeof(LDAPMod *));
+    LDAPMod *m = calloc(1, sizeof *m);
+    m->mod_op = LDAP_MOD_ADD | LDAP_MOD_BVALUES;
+    m->mod_type = strdup("objectCategory");
+    m->mod_bvalues = calloc(2, sizeof(struct berval *));
+    size_t len = strlen(cn) + strlen(schemaNc) + 5;
+    char *value = malloc(len);
+    snprintf(value, len, "CN=%s,%s", cn, schemaNc);
+    m->mod_bvalues[0] = make_bv(value, strlen(value));
+    free(value);
+    mods[n] = m;
+    mods[n + 1] = NULL;
+    return mods;
+}
+
 static int refresh_ttl(wl_session *s, const char *dn, long ttl)
 {
+    if (read_ttl(s, dn) == ttl) return LDAP_SUCCESS;
     struct berval dnbv = { strlen(dn), (char *)dn };
     ber_int_t newttl = 0;
     return ldap_refresh_s(s->ld, &dnbv, (ber_int_t)ttl, &newttl, NULL, NULL);
@@ -1085,6 +1209,8 @@ uint32_t wl_add(void *ld, const wchar16 *dn, wmod **attrs, wcontrol **sctrls, wc
     LDAPControl **sc = convert_controls(sctrls, NULL), **cc = convert_controls(cctrls, NULL);
     int rc;
     pthread_mutex_lock(&s->lock);
+    RUN_OP(s, rc, load_naming_contexts(s));
+    if (rc == LDAP_SUCCESS) mods = add_object_category(mods, s->schema_nc);
     RUN_OP(s, rc, ldap_add_ext_s(s->ld, dn8, mods, sc, cc));
     if (rc == LDAP_SUCCESS && hasTtl) {
         /* AD sets the time to live with the add itself: when slapd refuses it, the add is undone */
@@ -1275,29 +1401,6 @@ static void remove_attr(wl_entry *e, const char *name)
     }
 }
 
-static void complete_entry_as_ad(wl_entry *e, const attr_plan *p)
-{
-    wl_attr *a;
-    if (p->want_guid && !find_attr(e, "objectGUID") && (a = find_attr(e, "entryUUID")) && a->nvals) {
-        unsigned char g[16];
-        if (uuid_text_to_ad_bytes(a->vals[0].data, g)) add_attr(e, "objectGUID", (const char *)g, 16);
-    }
-    if (p->want_changed && !find_attr(e, "whenChanged") && (a = find_attr(e, "modifyTimestamp")) && a->nvals) {
-        char *t = ad_time(a->vals[0].data, a->vals[0].len);
-        if (t) add_attr(e, "whenChanged", t, strlen(t));
-        free(t);
-    }
-    if (p->want_created && !find_attr(e, "whenCreated") && (a = find_attr(e, "createTimestamp")) && a->nvals) {
-        char *t = ad_time(a->vals[0].data, a->vals[0].len);
-        if (t) add_attr(e, "whenCreated", t, strlen(t));
-        free(t);
-    }
-    if (p->want_dn && !find_attr(e, "distinguishedName") && e->dn) add_attr(e, "distinguishedName", e->dn, strlen(e->dn));
-    if (p->hide_uuid) remove_attr(e, "entryUUID");
-    if (p->hide_modts) remove_attr(e, "modifyTimestamp");
-    if (p->hide_createts) remove_attr(e, "createTimestamp");
-}
-
 /* slapd gives DNs with lower-case attribute types (cn=..,dc=..); AD gives them upper-case (CN=..,DC=..) */
 static char *ad_dn(const char *dn)
 {
@@ -1316,6 +1419,49 @@ static char *ad_dn(const char *dn)
         }
     }
     return out;
+}
+
+/* the DN-valued attributes the product reads */
+static int is_dn_valued(const char *name)
+{
+    static const char *names[] = { "objectCategory", "member", "memberOf", "distinguishedName", "msDS-ResultantPSO",
+                                   "msDS-PSOAppliesTo", "defaultNamingContext", "schemaNamingContext",
+                                   "configurationNamingContext", "rootDomainNamingContext", "namingContexts", NULL };
+    for (int i = 0; names[i]; i++)
+        if (strcasecmp(names[i], name) == 0) return 1;
+    return 0;
+}
+
+static void complete_entry_as_ad(wl_entry *e, const attr_plan *p)
+{
+    wl_attr *a;
+    for (int i = 0; i < e->nattrs; i++) {
+        if (!is_dn_valued(e->attrs[i].name)) continue;
+        for (int j = 0; j < e->attrs[i].nvals; j++) {
+            char *v = ad_dn(e->attrs[i].vals[j].data);
+            free(e->attrs[i].vals[j].data);
+            e->attrs[i].vals[j].data = v;
+            e->attrs[i].vals[j].len = (uint32_t)strlen(v);
+        }
+    }
+    if (p->want_guid && !find_attr(e, "objectGUID") && (a = find_attr(e, "entryUUID")) && a->nvals) {
+        unsigned char g[16];
+        if (uuid_text_to_ad_bytes(a->vals[0].data, g)) add_attr(e, "objectGUID", (const char *)g, 16);
+    }
+    if (p->want_changed && !find_attr(e, "whenChanged") && (a = find_attr(e, "modifyTimestamp")) && a->nvals) {
+        char *t = ad_time(a->vals[0].data, a->vals[0].len);
+        if (t) add_attr(e, "whenChanged", t, strlen(t));
+        free(t);
+    }
+    if (p->want_created && !find_attr(e, "whenCreated") && (a = find_attr(e, "createTimestamp")) && a->nvals) {
+        char *t = ad_time(a->vals[0].data, a->vals[0].len);
+        if (t) add_attr(e, "whenCreated", t, strlen(t));
+        free(t);
+    }
+    if (p->want_dn && !find_attr(e, "distinguishedName") && e->dn) add_attr(e, "distinguishedName", e->dn, strlen(e->dn));
+    if (p->hide_uuid) remove_attr(e, "entryUUID");
+    if (p->hide_modts) remove_attr(e, "modifyTimestamp");
+    if (p->hide_createts) remove_attr(e, "createTimestamp");
 }
 
 static wl_msg *new_msg(int rc)
@@ -1397,7 +1543,8 @@ static int run_search(wl_session *s, const char *base, int scope, const char *fi
     }
     attr_plan plan;
     plan_attributes(user_attrs, &plan);
-    char *f = rewrite_filter(filter && *filter ? filter : "(objectClass=*)");
+    load_naming_contexts(s);
+    char *f = rewrite_filter(filter && *filter ? filter : "(objectClass=*)", s->schema_nc);
 
     int n = 0;
     while (sc && sc[n]) n++;

@@ -20,6 +20,12 @@ namespace ZenveLin
 
         private static IContainer Build()
         {
+            // the provider is part of the client product: it shares the client utility's folders (settings cache)
+            Constants.CurrentAppTitle = Constants.ClientProductTitle;
+            Constants.CurrentAppName = "ZenveLin";
+            Constants.LocalStorage.CurrentRegistryRoot = @"SOFTWARE\Garsavia\Garsavia for Active Directory Client\";
+            Constants.LocalStorage.CurrentAppDataFolder = Constants.LocalStorage.CommonDataFolder;
+
             var builder = new ContainerBuilder();
 
             builder.RegisterModule<SharedCodeContainerModule>();

@@ -65,9 +65,11 @@ namespace ObveRio.Concrete.ServiceDaemons
 
         protected override void ConfigureSchedule()
         {
+            // A cycle spreads its checks over about 22 hours (unless cycle spanning is skipped for testing), so the
+            // next cycle starts about a day after the previous one started.
             TimeSpan delay = MachinePersistentSettings.TestingMode.HasFlag(TestingModeFlags.SkipCmpCycleSpanning)
-                ? TimeSpan.FromMinutes(1)
-                : TimeSpan.FromHours(1);
+                ? TimeSpan.FromMinutes(5)
+                : TimeSpan.FromHours(2);
             Scheduler.RunAfterDelay(delay);
         }
     }

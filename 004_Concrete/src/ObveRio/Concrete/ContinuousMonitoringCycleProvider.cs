@@ -25,8 +25,6 @@ using ValdaTec.Models.EntitySearch.Enumeration;
 using ValdaTec.Models.GarsaviaApi;
 using ValdaTec.Models.Logging.Automation;
 using ValdaTec.Models.PolicyEnforcement;
-using ValdaTec.Models.RemediationActions;
-using ValdaTec.Models.RemediationActions.Settings;
 using ObveRio.Abstract;
 using ObveRio.Models;
 using static ValdaTec.Constants.ReportDataFilterPredicates;
@@ -70,7 +68,7 @@ namespace ObveRio.Concrete
         private bool corruptCredentialsReported;
         
         private bool pausesSkippedMessageEmitted;
-        private ValdaTec.Models.DataStorage.ActiveDirectory.CpmCycleData lastCompletedCycleData;
+        private ValdaTec.Models.DataStorage.ActiveDirectory.CmpCycleData lastCompletedCycleData;
         private DateTime cycleStartTimestamp;
         private Nullable<DateTime> scanningStartTimestamp;
         private DateTime cycleStopTimestamp;
@@ -202,7 +200,7 @@ namespace ObveRio.Concrete
             if (scanningStartTimestamp.HasValue && scanCompleted && totalDomainUserCount > 0)
             {
                 var delegateData = settingsProvider.LoadCurrentDelegateData() ?? new GarsaviaAdCurrentDelegate();
-                delegateData.CpmLastCompletedCycleData = new CpmCycleData(
+                delegateData.CmpLastCompletedCycleData = new CmpCycleData(
                     cycleStartTimestamp.ToUniversalTime(),
                     cycleStopTimestamp - cycleStartTimestamp,
                     cycleStopTimestamp - scanningStartTimestamp.Value,
@@ -217,7 +215,7 @@ namespace ObveRio.Concrete
             corruptCredentials.Clear();
             corruptCredentialsReported = false;
             pausesSkippedMessageEmitted = false;
-            lastCompletedCycleData = settingsProvider.LoadCurrentDelegateData()?.CpmLastCompletedCycleData;
+            lastCompletedCycleData = settingsProvider.LoadCurrentDelegateData()?.CmpLastCompletedCycleData;
             
             if (lastCompletedCycleData != null)
             {
@@ -242,8 +240,8 @@ namespace ObveRio.Concrete
             availableTimePerUser = null;
 
             var testingFlags = machinePersistentSettings.TestingMode;
-            forceCheckUsers = testingFlags.HasFlag(TestingModeFlags.ForceUserScans);
-            skipCycleSpanning = testingFlags.HasFlag(TestingModeFlags.SkipCycleSpanning);
+            forceCheckUsers = testingFlags.HasFlag(TestingModeFlags.IgnoreCmpUserLastCheckTime);
+            skipCycleSpanning = testingFlags.HasFlag(TestingModeFlags.SkipCmpCycleSpanning);
         }
 
         private void CheckIfMonitoringIsStillEnabled()
@@ -634,7 +632,7 @@ namespace ObveRio.Concrete
 
                 if (passwordCheckResult.DidNotCheck) return;
 
-                usageRecorder.CpmCheck(passwordCheckResult);
+                usageRecorder.CmpCheck(passwordCheckResult);
 
                 ProcessCheckResults(protectedEntity, credentials, passwordCheckResult, result);
 
@@ -664,8 +662,8 @@ namespace ObveRio.Concrete
                     monitoringPolicy,
                     credentials,
                     null,
-                    isAutomaticPasswordChange: false,
-                    fromContinuousMonitoringCycle: true));
+                    isSetOperation: false,
+                    isCmpCheck: true));
 
             return passwordCheckResult;
         }

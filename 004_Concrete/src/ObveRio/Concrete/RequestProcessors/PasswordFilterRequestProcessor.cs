@@ -42,12 +42,14 @@ namespace ObveRio.Concrete.RequestProcessors
         private readonly IClientRejectionReasonAdviser rejectionReasonAdviser;
         private readonly IActiveDirectoryUserLoader userLoader;
         private readonly IAccountPasswordChangeStateTracker stateTracker;
+        private readonly IUsageRecorder usageRecorder;
         private readonly Func<IAdAccessIssueStatusReporter> adAccessIssueStatusReporterFactory;
 
         public PasswordFilterRequestProcessor(ILoggerService loggerService, ICompositeSettingsProvider settingsProvider,
             IUserEffectivePolicyIdentifier policyIdentifier, IActiveDirectoryPasswordChecker passwordChecker,
             IClientRejectionReasonAdviser rejectionReasonAdviser, IActiveDirectoryUserLoader userLoader,
-            IAccountPasswordChangeStateTracker stateTracker, Func<IAdAccessIssueStatusReporter> adAccessIssueStatusReporterFactory)
+            IAccountPasswordChangeStateTracker stateTracker, IUsageRecorder usageRecorder,
+            Func<IAdAccessIssueStatusReporter> adAccessIssueStatusReporterFactory)
         {
             this.loggerService = loggerService;
             this.settingsProvider = settingsProvider;
@@ -56,6 +58,7 @@ namespace ObveRio.Concrete.RequestProcessors
             this.rejectionReasonAdviser = rejectionReasonAdviser;
             this.userLoader = userLoader;
             this.stateTracker = stateTracker;
+            this.usageRecorder = usageRecorder;
             this.adAccessIssueStatusReporterFactory = adAccessIssueStatusReporterFactory;
         }
 
@@ -98,6 +101,16 @@ namespace ObveRio.Concrete.RequestProcessors
                 if (!string.IsNullOrWhiteSpace(nativeGuid))
                     stateTracker.UpdateState(nativeGuid, AccountPasswordChangeState.Pending, isSetOperation);
 
+                var effectivePolicy = policyResult.EffectivePolicy;
+                if (isSetOperation && effectivePolicy != null && !(effectivePolicy.PasswordPolicy?.EnforceOnPasswordReset ?? true))
+                {
+                    loggerService.Info(LogEventCategory.PasswordFiltering, LogEventFunctionalArea.RequestHandler,
+                        $"Password set for {accountName} not checked: policy '{effectivePolicy.Name}' does not enforce on password reset.");
+                    if (!string.IsNullOrWhiteSpace(nativeGuid))
+                        stateTracker.UpdateState(nativeGuid, AccountPasswordChangeState.Resolved, isSetOperation);
+                    return true;
+                }
+
                 var credentials = new ActiveDirectoryUserCredentials
                 {
                     AccountName = accountName,
@@ -106,13 +119,16 @@ namespace ObveRio.Concrete.RequestProcessors
                     NativeGuid = nativeGuid
                 };
 
-                var context = new CheckPasswordOperationContext(settings, policyResult.EffectivePolicy, credentials, null, isSetOperation, false);
+                var context = new CheckPasswordOperationContext(settings, effectivePolicy, credentials, null, isSetOperation, false);
                 var result = passwordChecker.CheckPasswordOperation(context);
+
+                if (!result.DidNotCheck)
+                    usageRecorder.PasswordChangeCheck(result);
 
                 var accepted = result.DidNotCheck || result.PasswordIntegrity != PasswordIntegrityStatus.Compromised;
                 if (!accepted)
                 {
-                    var policy = context.Policy ?? policyResult.EffectivePolicy;
+                    var policy = context.Policy ?? effectivePolicy;
                     var user = string.IsNullOrWhiteSpace(nativeGuid)
                         ? null
                         : userLoader.CreateUserItemByNativeGuid(nativeGuid, policy?.Id, null, settings.SharedSettings, ldapObjectSkipper);

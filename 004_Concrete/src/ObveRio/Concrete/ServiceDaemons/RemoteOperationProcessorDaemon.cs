@@ -83,7 +83,7 @@ namespace ObveRio.Concrete.ServiceDaemons
             else
             {
                 // if there were no requests, then just go ahead and run replication anyway every 5 seconds so that the server can see files that got dropped into the directory manually
-                this.replicationExecutor.ForceReplication(cancelToken, ReplicationDirection.SystemVolume, false);
+                this.replicationExecutor.ForceReplication(cancelToken, ReplicationDirection.Pull, false);
             }
         }
 
