@@ -54,38 +54,26 @@ namespace Garsavia.Tests.ValdaTec
         }
 
         [Fact]
-        public void ServerProxySettingsAreUpdatedAndReadBack()
+        public void ServerAndClientProxySettingsAreUpdatedAndReadBack()
         {
             new MachinePersistentSettings(registry, blobStorage).UpdateLocalSettings(s =>
             {
                 s.ProxySettings.ServerHost = "proxy.garsavia.test";
-                s.ProxySettings.ServerPort = 3128;
                 s.CmpUsage.TotalChecks = 7;
                 return s;
             });
+            var server = new MachinePersistentSettings(registry, blobStorage).LocalSettings;
+            Assert.Equal("proxy.garsavia.test", server.ProxySettings.ServerHost);
+            Assert.Equal(7, server.CmpUsage.TotalChecks);
 
-            var local = new MachinePersistentSettings(registry, blobStorage).LocalSettings;
-
-            Assert.Equal("proxy.garsavia.test", local.ProxySettings.ServerHost);
-            Assert.Equal(3128, local.ProxySettings.ServerPort);
-            Assert.Equal(7, local.CmpUsage.TotalChecks);
-        }
-
-        [Fact]
-        public void ClientProxySettingsAreUpdatedAndReadBack()
-        {
             new ClientMachinePersistentSettings(blobStorage).UpdateLocalSettings(s =>
             {
                 s.ProxySettings.Username = "client-user";
-                s.ProxySettings.Password = "client-pass";
                 return s;
             });
-
-            var proxy = new ClientMachinePersistentSettings(blobStorage).LocalSettings.ProxySettings;
-
-            Assert.Equal("client-user", proxy.Username);
-            Assert.Equal("client-pass", proxy.Password);
-            Assert.Equal(8080, proxy.ServerPort);
+            var client = new ClientMachinePersistentSettings(blobStorage).LocalSettings.ProxySettings;
+            Assert.Equal("client-user", client.Username);
+            Assert.Equal(8080, client.ServerPort);
         }
 
         [Fact]

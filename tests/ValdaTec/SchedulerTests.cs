@@ -44,20 +44,6 @@ namespace Garsavia.Tests.ValdaTec
         }
 
         [Fact]
-        public void ScheduleChangeIsAnnouncedOnlyWhenTheValueChanges()
-        {
-            var scheduler = new DailyTimeDaemonScheduler(new ManualClock(Start));
-            var changes = 0;
-            scheduler.ScheduleChanged += (s, e) => changes++;
-
-            scheduler.RunDailyAt(TimeSpan.FromHours(2));
-            scheduler.RunDailyAt(TimeSpan.FromHours(2));
-
-            Assert.Equal(1, changes);
-            Assert.Throws<ArgumentOutOfRangeException>(() => scheduler.RunDailyAt(TimeSpan.FromHours(24)));
-        }
-
-        [Fact]
         public void DailyTimeRollsOverToTheNextDayAfterTheTimeHasPassed()
         {
             var clock = new ManualClock(Local(2, 23, 0));

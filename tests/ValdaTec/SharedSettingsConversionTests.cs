@@ -57,7 +57,17 @@ namespace Garsavia.Tests.ValdaTec
                 proxyServerHost = "proxy.garsavia.test", proxyServerPort = 3128, proxyServerUsername = "proxyuser", proxyServerPassword = "proxypass"
             };
 
-            var v5 = Upgrade(v1);
+            var v5 = Upgrade(v1, v2 =>
+            {
+                v2.NistComplianceSelected = true;
+                v2.General.FuzzyPasswordMatching = false;
+                v2.General.FuzzyRootPasswordDetection = true;
+                v2.General.BlockUserName = true;
+                v2.PasswordSimilarityBlocking.Enabled = true;
+                v2.PasswordSimilarityBlocking.MinimumRequiredDistance = 3;
+                v2.CustomPasswordDictionary.Enabled = true;
+                v2.CustomPasswordDictionary.DictionaryEntries = new[] { "garsavia" };
+            });
 
             Assert.Equal("api-key-1", v5.ApiKey);
             Assert.Equal(4500, v5.General.NetworkTimeout);
@@ -68,13 +78,23 @@ namespace Garsavia.Tests.ValdaTec
             Assert.Equal(RemediationActionType.DisableAccount, policy.PasswordMonitoring.RemediationAction);
             Assert.False(policy.PasswordPolicy.EnforceOnPasswordReset);
             Assert.True(policy.PasswordPolicy.ExposedPasswordsOnly);
+            Assert.Equal(new[] { false, true, true, true }, new[] { policy.PasswordPolicy.FuzzyPasswordMatching, policy.PasswordPolicy.RootPasswordDetection,
+                policy.PasswordPolicy.UserAttributeBlockingPolicy.BlockUserName, policy.PasswordPolicy.PasswordSimilarityBlockingPolicy.Enabled });
+            Assert.Equal(3, policy.PasswordPolicy.PasswordSimilarityBlockingPolicy.MinimumRequiredDistance);
+            Assert.Equal(new[] { "garsavia" }, v5.CustomPasswordDictionary.DictionaryEntries);
+            Assert.True(v5.General.NistComplianceSelected);
             // the user deleted from AD is dropped; the others are kept by native GUID
             Assert.Equal(new[] { NativeGuid(AliceDn) }, policy.MonitoredUsers.Users.Select(x => x.NativeGuid));
             Assert.Equal(new[] { NativeGuid(AdminsDn) }, policy.MonitoredUsers.Groups.Select(x => x.NativeGuid));
             Assert.Equal(new[] { NativeGuid(StaffDn) }, policy.MonitoredUsers.ContainersOUs.Select(x => x.NativeGuid));
             Assert.Equal("proxy.garsavia.test", machineSettings.LocalSettings.ProxySettings.ServerHost);
 
-            var back = Downgrade(v5);
+            var back = Downgrade(v5, out var backV2);
+
+            Assert.Equal(new[] { true, false, true, true, true, true }, new[] { backV2.NistComplianceSelected, backV2.General.FuzzyPasswordMatching,
+                backV2.General.FuzzyRootPasswordDetection, backV2.General.BlockUserName, backV2.PasswordSimilarityBlocking.Enabled, backV2.CustomPasswordDictionary.Enabled });
+            Assert.Equal(3, backV2.PasswordSimilarityBlocking.MinimumRequiredDistance);
+            Assert.Equal(new[] { "garsavia" }, backV2.CustomPasswordDictionary.DictionaryEntries);
 
             Assert.Equal(v1.apiKey, back.apiKey);
             Assert.True(back.initialSetupComplete);
@@ -100,13 +120,14 @@ namespace Garsavia.Tests.ValdaTec
 
             Assert.Equal(new[] { DomainUsersGuid.ToByteArray().ToHexString().ToLowerInvariant() }, v5.DefaultMonitoringPolicy.MonitoredUsers.Groups.Select(x => x.NativeGuid.ToLowerInvariant()));
             Assert.Empty(v5.DefaultMonitoringPolicy.MonitoredUsers.Users);
-            Assert.True(Downgrade(v5).enforceForAllUsers);
+            Assert.True(Downgrade(v5, out _).enforceForAllUsers);
         }
 
-        private SelmeRioSharedSettings Upgrade(SelmeRioSharedSettingsV1 v1)
+        private SelmeRioSharedSettings Upgrade(SelmeRioSharedSettingsV1 v1, Action<SelmeRioSharedSettingsV2> setAtV2 = null)
         {
             var v2 = new SelmeRioSharedSettingsV2();
             new SharedSettingsModelConverterV1ToV2(machineSettings).Convert(v1, v2);
+            setAtV2?.Invoke(v2);
             var v3 = new SelmeRioSharedSettingsV3();
             new SharedSettingsModelConverterV2ToV3().Convert(v2, v3);
             var v4 = new SelmeRioSharedSettingsV4();
@@ -119,13 +140,13 @@ namespace Garsavia.Tests.ValdaTec
             return v5;
         }
 
-        private SelmeRioSharedSettingsV1 Downgrade(SelmeRioSharedSettings v5)
+        private SelmeRioSharedSettingsV1 Downgrade(SelmeRioSharedSettings v5, out SelmeRioSharedSettingsV2 v2)
         {
             var v4 = new SelmeRioSharedSettingsV4();
             new SharedSettingsModelConverterV5ToV4(new LoggerService(), directory.AsProvider()).Convert(v5, v4);
             var v3 = new SelmeRioSharedSettingsV3();
             new SharedSettingsModelConverterV4ToV3().Convert(v4, v3);
-            var v2 = new SelmeRioSharedSettingsV2();
+            v2 = new SelmeRioSharedSettingsV2();
             new SharedSettingsModelConverterV3ToV2().Convert(v3, v2);
             var v1 = new SelmeRioSharedSettingsV1();
             new SharedSettingsModelConverterV2ToV1(machineSettings).Convert(v2, v1);
