@@ -37,7 +37,7 @@ namespace Garsavia.Tests.ValdaTec
             Assert.Equal(text, new AdBlobJoiner().JoinSegmentsIntoBlob(segments.AsEnumerable().Reverse()));
         }
 
-        [Fact(Skip = "Bug: AdBlobSplitter.SplitBlobIntoSegments (005_ValdaTec/src/SelleVel/Concrete/ActiveDirectory/Services/AdBlobSplitter.cs:42-44) cuts the UTF-8 bytes at the segment size and decodes each segment on its own, so a multi-byte character on a boundary becomes two U+FFFD: an unencrypted blob (AdBlobWriter.WriteBlob, JSON with non-ASCII names) over 1 MiB can no longer be read (hash mismatch).")]
+        [Fact]
         public void MultiByteCharacterOnASegmentBoundarySurvives()
         {
             var segments = new AdBlobSplitter().SplitBlobIntoSegments(Encoding.UTF8.GetBytes("aé"), 2);

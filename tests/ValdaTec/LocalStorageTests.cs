@@ -99,7 +99,7 @@ namespace Garsavia.Tests.ValdaTec
             Assert.Throws<ArgumentException>(() => store.FileExists("../outside.dat"));
         }
 
-        [Fact(Skip = "Bug: LocalDataStore.GetFullPath (005_ValdaTec/src/ShareCode/Concrete/DataStorage/Local/LocalDataStore.cs:152) checks StartsWith(StoreRoot) without a trailing separator, so '../S2/x' (a sibling folder whose name starts with the store's) is accepted as inside the store.")]
+        [Fact]
         public void SiblingFolderWithSamePrefixIsOutsideTheStore()
         {
             Assert.Throws<ArgumentException>(() => store.FileExists("../S2/outside.dat"));

@@ -37,6 +37,7 @@ namespace ValdaTec.Concrete.ActiveDirectory.Services
                 while (blobStream.Position < blobStream.Length)
                 {
                     long nextBufferSize = Math.Min((long)maxSegmentsize, blobStream.Length - blobStream.Position);
+                    while (blobStream.Position + nextBufferSize < blobStream.Length && (blobBytes[blobStream.Position + nextBufferSize] & 0xC0) == 0x80) nextBufferSize--;
                     byte[] nextBuffer = new byte[nextBufferSize];
 
                     blobStream.Read(nextBuffer, 0, nextBuffer.Length);

@@ -149,7 +149,7 @@ namespace ValdaTec.Concrete.DataStorage.Local
             var fullPath = Path.GetFullPath(Path.Combine(StoreRoot,
                 relative.Replace('/', Path.DirectorySeparatorChar)));
 
-            if (!fullPath.StartsWith(StoreRoot, StringComparison.OrdinalIgnoreCase))
+            if (!(fullPath + Path.DirectorySeparatorChar).StartsWith(StoreRoot.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new ArgumentException("The name refers to a location outside the data store: " + name, nameof(name));
 
             return fullPath;
