@@ -1,130 +1,26 @@
 using System;
-using System.Threading;
 using ValdaTec.Abstract;
 using ValdaTec.Abstract.DotNetFramework;
-using ValdaTec.Models;
 
 namespace ValdaTec.Concrete.Wrappers.DotNetFramework
 {
     /// <summary>
     /// Runs an action on its own thread (the value-less counterpart of <see cref="ThreadWrapper{T}"/>).
     /// </summary>
-    public class ThreadWrapper : ITaskAction
+    public class ThreadWrapper : ThreadWrapper<object>, ITaskAction
     {
-        private readonly object syncObject = new object();
-
-        private readonly ILoggerService loggerService;
-        private readonly ITaskTracker taskTracker;
-
-        private Thread innerThread;
-
-        public event EventHandler ThreadCompleted;
-
         public ThreadWrapper(ILoggerService loggerService, ITaskTracker taskTracker)
+            : base(loggerService, taskTracker)
         {
-            this.loggerService = loggerService;
-            this.taskTracker = taskTracker;
         }
-
-        public bool Completed { get; private set; }
-
-        public Exception ExecutionError { get; private set; }
-
-        public int ManagedThreadId
-        {
-            get
-            {
-                lock (syncObject)
-                {
-                    return innerThread?.ManagedThreadId ?? 0;
-                }
-            }
-        }
-
-        public string OriginStackTrace { get; private set; }
 
         public void SetExecute(Action action)
         {
-            lock (syncObject)
+            SetExecute(() =>
             {
-                if (innerThread != null)
-                {
-                    throw new InvalidOperationException("A thread is already running in this task.");
-                }
-            }
-
-            Completed = false;
-            ExecutionError = null;
-            OriginStackTrace = Environment.StackTrace;
-
-            var newThread = new Thread(() =>
-            {
-                taskTracker.RegisterTask(this);
-                try
-                {
-                    try
-                    {
-                        action();
-                    }
-                    catch (Exception exc)
-                    {
-                        ExecutionError = exc;
-                        loggerService.Error(LogEventCategory.General, LogEventFunctionalArea.General, exc, $"Background Thread Error: {exc.Message}");
-                    }
-
-                    Completed = true;
-                    ThreadCompleted?.Invoke(this, EventArgs.Empty);
-                }
-                finally
-                {
-                    taskTracker.DeregisterTask(this);
-                }
-
-                lock (syncObject)
-                {
-                    innerThread = null;
-                }
+                action();
+                return null;
             });
-
-            lock (syncObject)
-            {
-                innerThread = newThread;
-            }
-        }
-
-        public ITask Start()
-        {
-            Thread workingThread;
-            lock (syncObject)
-            {
-                workingThread = innerThread;
-            }
-
-            workingThread?.Start();
-
-            return this;
-        }
-
-        public bool WaitFor(TimeSpan timeSpan)
-        {
-            Thread workingThread;
-            lock (syncObject)
-            {
-                workingThread = innerThread;
-            }
-
-            return workingThread?.Join(timeSpan) ?? true;
-        }
-
-        public void WaitFor()
-        {
-            Thread workingThread;
-            lock (syncObject)
-            {
-                workingThread = innerThread;
-            }
-
-            workingThread?.Join();
         }
     }
 }
