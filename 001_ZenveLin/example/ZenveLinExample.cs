@@ -1,71 +1,41 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Runtime.Remoting.Messaging;
-using System.Runtime.Remoting.Proxies;
+using Autofac;
+using ZenveLin.Abstract;
+using ZenveLin.Models;
 
 namespace ZenveLin.Example
 {
     /// <summary>
     /// Does LogonUI's part for the "Change a password" screen (Ctrl+Alt+Del): creates the Garsavia filter by its
-    /// CLSID and lets it choose among the providers, then creates the Garsavia provider by its CLSID and asks it for
-    /// its fields and credentials. The credential provider interfaces are embedded interop types of ZenveLin.dll, so,
-    /// like LogonUI, this program calls them through the interfaces the objects implement, not through its own types.
-    /// Windows' password provider, which the Garsavia provider wraps, is a COM class of Windows: on Mono its creation
-    /// aborts the runtime, so there the provider part runs in a child process and its end is reported.
-    /// Usage: ZenveLinExample.exe [filter|provider]
+    /// CLSID and lets it choose among the providers; then, for the Garsavia provider's credential, asks for the two
+    /// texts it builds: the password policy shown in its extra field (when the credential is advised) and the status
+    /// text after LogonUI reported a failed change (ReportResult). The credential provider interfaces are embedded
+    /// interop types of ZenveLin.dll, so, like LogonUI, this program calls the filter through the interface the COM
+    /// object implements, not through its own types.
+    /// The provider itself is not created: its constructor creates Windows' own password provider through COM
+    /// (SystemPasswordCredentialProviderFactory), which only Windows can do; on Mono, COM activation aborts the
+    /// process. Every ICredentialProvider call goes to that Windows provider, so none of them can run here.
+    /// Usage: ZenveLinExample.exe [DOMAIN\user]   (the user as the change-password tile holds it; GARSAVIA\alice)
     /// </summary>
     public static class Program
     {
         private static readonly Guid SmartcardCredentialProviderClsid = new Guid("8FD7E19C-3BF7-489B-A72C-846AB3678C96");
 
+        /// <summary>NTSTATUS LogonUI reports when the domain controller refused the new password.</summary>
+        private const int STATUS_PASSWORD_RESTRICTION = unchecked((int)0xC000006C);
+
         private static readonly Assembly ProviderAssembly = typeof(ComConstants).Assembly;
 
         public static int Main(string[] args)
         {
-            string part = args.Length > 0 ? args[0] : string.Empty;
-            if (part == "provider")
-            {
-                return RunProvider();
-            }
+            string user = args.Length > 0 ? args[0] : @"GARSAVIA\alice";
 
             int result = RunFilter();
-            if (part == "filter")
-            {
-                return result;
-            }
-
-            if (Type.GetType("Mono.Runtime") == null)
-            {
-                return RunProvider();
-            }
-
-            var child = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName,
-                "\"" + Assembly.GetExecutingAssembly().Location + "\" provider")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            };
-
-            using (var process = Process.Start(child))
-            {
-                var error = process.StandardError.ReadToEndAsync();
-                string[] output = process.StandardOutput.ReadToEnd().Split('\n');
-                process.WaitForExit();
-
-                // the child's own lines, then the runtime's crash report (if any): show the first line of that
-                foreach (string line in output.TakeWhile(x => !x.StartsWith("* Assertion") && !x.StartsWith("=====")))
-                {
-                    Console.WriteLine(line.TrimEnd());
-                }
-
-                string reason = output.Concat(error.Result.Split('\n')).FirstOrDefault(x => x.StartsWith("* Assertion"))?.Trim();
-                Console.WriteLine($"Provider process ended with exit code {process.ExitCode}{(reason != null ? ": " + reason : string.Empty)}");
-                return process.ExitCode;
-            }
+            RunProvider(user);
+            return result;
         }
 
         private static int RunFilter()
@@ -108,65 +78,26 @@ namespace ZenveLin.Example
             }
         }
 
-        private static int RunProvider()
+        private static void RunProvider(string user)
         {
             Console.WriteLine("== Credential provider {" + ComConstants.GarsaviaCredentialProviderClsid + "}");
-            Console.Out.Flush();
-            object provider = CreateComObject(ComConstants.GarsaviaCredentialProviderClsid);
-            const string itf = "ZenveLin.Interop.ICredentialProvider";
+            Console.WriteLine("Not created: its constructor creates Windows' password provider {" + ComConstants.SystemPasswordCredentialProviderClsid +
+                              "} through COM (SystemPasswordCredentialProviderFactory), which Mono cannot do; SetUsageScenario, Advise, " +
+                              "GetFieldDescriptorCount/At, GetCredentialCount/At and the credential's GetSerialization go to that provider.");
 
-            int hr = Call(provider, itf, "SetUsageScenario", Scenario("CPUS_CHANGE_PASSWORD"), 0u);
-            Console.WriteLine($"SetUsageScenario(CPUS_CHANGE_PASSWORD) = 0x{hr:X8}");
+            // the services the provider's credential is given, from the container the COM entry classes share
+            var statusReporter = ZenveLinContainer.Instance.Resolve<IStatusReporter>();
 
-            Type eventsType = ProviderAssembly.GetType("ZenveLin.Interop.ICredentialProviderEvents", true);
-            hr = Call(provider, itf, "Advise", new EventSink(eventsType).GetTransparentProxy(), 1UL);
-            Console.WriteLine($"Advise = 0x{hr:X8}");
+            // Advise: the credential reads the tile's user SID and user name field and builds the policy text
+            Console.WriteLine($"== Credential: password policy field ({FieldIds.SFI_PASSWORD_POLICIES}) for {user}");
+            string policyText = statusReporter.GetPasswordPolicyDescriptiveText(null, user);
+            Console.WriteLine(string.IsNullOrEmpty(policyText) ? "(no policy text)" : policyText);
 
-            object[] countArgs = { 0u };
-            hr = Call(provider, itf, "GetFieldDescriptorCount", countArgs);
-            uint fieldCount = (uint)countArgs[0];
-            Console.WriteLine($"GetFieldDescriptorCount = 0x{hr:X8}, {fieldCount} fields");
-
-            Type descriptorType = ProviderAssembly.GetType("ZenveLin.Interop._CREDENTIAL_PROVIDER_FIELD_DESCRIPTOR", true);
-            IntPtr slot = Marshal.AllocHGlobal(IntPtr.Size);
-            try
-            {
-                for (uint i = 0; i < fieldCount; i++)
-                {
-                    Marshal.WriteIntPtr(slot, IntPtr.Zero);
-                    hr = Call(provider, itf, "GetFieldDescriptorAt", i, slot);
-                    IntPtr descriptorPointer = Marshal.ReadIntPtr(slot);
-                    if (hr != 0 || descriptorPointer == IntPtr.Zero)
-                    {
-                        Console.WriteLine($"  GetFieldDescriptorAt({i}) = 0x{hr:X8}");
-                        continue;
-                    }
-
-                    object descriptor = Marshal.PtrToStructure(descriptorPointer, descriptorType);
-                    Console.WriteLine($"  GetFieldDescriptorAt({i}): id {descriptorType.GetField("dwFieldID").GetValue(descriptor)}, " +
-                                      $"{descriptorType.GetField("cpft").GetValue(descriptor)}, \"{descriptorType.GetField("pszLabel").GetValue(descriptor)}\"");
-                }
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(slot);
-            }
-
-            object[] credentialCountArgs = { 0u, 0u, 0 };
-            hr = Call(provider, itf, "GetCredentialCount", credentialCountArgs);
-            uint credentialCount = (uint)credentialCountArgs[0];
-            Console.WriteLine($"GetCredentialCount = 0x{hr:X8}, {credentialCount} credentials, default {credentialCountArgs[1]}, auto logon {credentialCountArgs[2]}");
-
-            for (uint i = 0; i < credentialCount; i++)
-            {
-                object[] credentialArgs = { i, null };
-                hr = Call(provider, itf, "GetCredentialAt", credentialArgs);
-                Console.WriteLine($"  GetCredentialAt({i}) = 0x{hr:X8}, {credentialArgs[1]?.GetType().FullName ?? "null"}");
-            }
-
-            hr = Call(provider, itf, "UnAdvise");
-            Console.WriteLine($"UnAdvise = 0x{hr:X8}");
-            return 0;
+            // ReportResult: LogonUI reports the failed change; the credential lets the status reporter build the text
+            Console.WriteLine($"== Credential: ReportResult(0x{STATUS_PASSWORD_RESTRICTION:X8}) for {user}");
+            ReportStatusResult status = statusReporter.ReportStatus(STATUS_PASSWORD_RESTRICTION, 0, null, user, 0, StatusIconKind.None, null);
+            Console.WriteLine($"icon: {status.IconKind}");
+            Console.WriteLine(string.IsNullOrEmpty(status.Text) ? "(no text: Windows' own tile text would be shown)" : status.Text);
         }
 
         /// <summary>
@@ -203,24 +134,6 @@ namespace ZenveLin.Example
             {
                 Console.WriteLine($"  {method} threw {ex.InnerException?.GetType().Name}: {ex.InnerException?.Message}");
                 return ex.InnerException?.HResult ?? ex.HResult;
-            }
-        }
-
-        /// <summary>
-        /// LogonUI's event sink: prints each notification it receives and answers S_OK.
-        /// </summary>
-        private class EventSink : RealProxy
-        {
-            public EventSink(Type interfaceType)
-                : base(interfaceType)
-            {
-            }
-
-            public override IMessage Invoke(IMessage msg)
-            {
-                var call = (IMethodCallMessage)msg;
-                Console.WriteLine($"  event {call.MethodName}({string.Join(", ", call.InArgs)})");
-                return new ReturnMessage(0, null, 0, call.LogicalCallContext, call);
             }
         }
     }

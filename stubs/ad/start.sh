@@ -4,6 +4,7 @@
 # seed when none exists (or with "reset"). The domain controller's name is pointed at this machine in /etc/hosts.
 # Settings: GARSAVIA_AD_PORT (389), GARSAVIA_AD_DATA (stubs/ad/data), GARSAVIA_AD_HOST (dc01.garsavia.test),
 #           GARSAVIA_AD_PASSWORD (password of CN=Administrator,CN=Users,...).
+#           GARSAVIA_AD_SEED (seed.ldif; empty.ldif for a domain with only its standard containers).
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 port=${GARSAVIA_AD_PORT:-389}
@@ -28,10 +29,12 @@ dNSHostName: $host
 EOR
 if [ ! -d "$data/db" ]; then
   mkdir -p "$data/db"
-  slapadd -q -f "$data/slapd.conf" -l "$here/seed.ldif"
+  slapadd -q -f "$data/slapd.conf" -l "${GARSAVIA_AD_SEED:-$here/seed.ldif}"
 fi
 grep -q " $host" /etc/hosts || echo "127.0.0.1 $host garsavia.test" >> /etc/hosts
-slapd -f "$data/slapd.conf" -h "ldap://127.0.0.1:$port/"
+# The directory runs under the name of the domain controller's directory process (lsass), as programs look it up by name.
+[ -x "$data/lsass" ] || cp "$(command -v slapd)" "$data/lsass"
+"$data/lsass" -f "$data/slapd.conf" -h "ldap://127.0.0.1:$port/"
 for _ in $(seq 50); do
   ldapsearch -x -H "ldap://127.0.0.1:$port" -b "" -s base >/dev/null 2>&1 && exit 0
   sleep 0.2

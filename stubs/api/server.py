@@ -6,9 +6,11 @@ compromised passwords shipped beside it (compromised-passwords.txt, hashed here)
 SDK stand-in (stubs/EnzoicClient) against exposed-credentials.txt, and stores what the programs
 post (telemetry, usage, alerts, audit log, password events, settings, command queue, log archives) so it can be
 read back. The account-status / API-key check always refuses: the licence check stays in force.
+Kept in DIR across restarts: each posted body as a line of <path>.jsonl (its arrival time in <path>.received), the
+settings and the command queue in state.json, uploaded log archives as logs-<commandQueueID>.zip.
 Usage: server.py --port 8443 --cert cert.pem --key key.pem --data DIR
 """
-import argparse, hashlib, json, os, socket, ssl, struct, threading, uuid, datetime
+import argparse, hashlib, json, os, socket, ssl, struct, threading, uuid, datetime, email.parser, email.policy
 from http.server import ThreadingHTTPServer, BaseHTTPRequestHandler
 from urllib.parse import urlsplit, parse_qs
 
@@ -84,6 +86,43 @@ def load_credentials():
 CREDENTIALS = load_credentials()
 
 
+def alert_email_template(q):
+    """The alert e-mail the service sends for a user: logo sizes and the HTML with the user, action and delay."""
+    action = {"1": "will have to change its password at the next logon", "2": "will be disabled",
+              "3": "should have its password changed"}.get(q.get("action"), "should have its password changed")
+    hours = int(q.get("hoursDelay") or 0)
+    what = "credentials (username and password)" if q.get("isCredentialsAlert") == "true" else "password"
+    when = " within %d hours" % hours if hours else ""
+    html = ("<html><body>{{Logo}}<p>{{IntroText}}</p><p>The %s of account <b>%s</b> was found in a known data exposure. "
+            "The account %s%s.</p><p>{{FooterText}}</p></body></html>") % (what, q.get("username", ""), action, when)
+    return {"DefaultLogoWidth": 200, "DefaultLogoHeight": 50, "DefaultLogoPadding": 10, "CustomLogoWidth": 300,
+            "CustomLogoHeight": 100, "CustomLogoPadding": 10, "DefaultLogo": "", "HtmlTemplate": html}
+
+
+def load_state(data_dir):
+    """What earlier runs stored: posted bodies (*.jsonl, arrival times in *.received), settings, command queue."""
+    for fn in sorted(os.listdir(data_dir)):
+        if fn.endswith(".jsonl"):
+            name = fn[:-6].replace("_", "/")
+            with open(os.path.join(data_dir, fn), encoding="utf-8") as f:
+                STORE[name] = [json.loads(line) for line in f if line.strip()]
+            received = os.path.join(data_dir, fn[:-6] + ".received")
+            times = open(received).read().split() if os.path.exists(received) else []
+            RECEIVED[name] = [datetime.datetime.fromisoformat(t) for t in times] + \
+                [datetime.datetime.utcfromtimestamp(os.path.getmtime(os.path.join(data_dir, fn)))] * (len(STORE[name]) - len(times))
+    state = os.path.join(data_dir, "state.json")
+    if os.path.exists(state):
+        with open(state, encoding="utf-8") as f:
+            saved = json.load(f)
+        SETTINGS.update({tuple(k): v for k, v in saved.get("settings", [])})
+        COMMANDS.extend(saved.get("commands", []))
+
+
+def save_state(data_dir):
+    with open(os.path.join(data_dir, "state.json"), "w", encoding="utf-8") as f:
+        json.dump({"settings": [[list(k), v] for k, v in SETTINGS.items()], "commands": COMMANDS}, f)
+
+
 class Handler(BaseHTTPRequestHandler):
     protocol_version = "HTTP/1.1"
     data_dir = "."
@@ -101,6 +140,14 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(raw)
 
     def body(self):
+        if (self.headers.get("Transfer-Encoding") or "").lower() == "chunked":
+            raw = b""
+            while True:
+                n = int(self.rfile.readline().split(b";")[0].strip() or b"0", 16)
+                chunk = self.rfile.read(n + 2)[:n]
+                if n == 0:
+                    return raw
+                raw += chunk
         n = int(self.headers.get("Content-Length") or 0)
         return self.rfile.read(n) if n else b""
 
@@ -135,20 +182,31 @@ class Handler(BaseHTTPRequestHandler):
         if name == "command-queue":
             return self.command_queue(method, q)
         if name == "ad-log-upload" and method == "POST":
-            target = os.path.join(self.data_dir, "logs-%s.upload" % q.get("commandQueueID", "unknown"))
+            form = email.parser.BytesParser(policy=email.policy.HTTP).parsebytes(
+                b"Content-Type: " + (self.headers.get("Content-Type") or "").encode("latin-1") + b"\r\n\r\n" + self.body())
+            files = [part for part in form.iter_parts() if part.get_param("name", header="content-disposition") == "file"] \
+                if form.is_multipart() else []
+            if not files:
+                return self.reply(400, {"message": "Expected a multipart form with a 'file' part"})
+            target = os.path.join(self.data_dir, "logs-%s.zip" % os.path.basename(q.get("commandQueueID", "unknown")))
             with open(target, "wb") as f:
-                f.write(self.body())
+                f.write(files[0].get_payload(decode=True))
             return self.reply(200, {"stored": os.path.basename(target)})
         if name in ("email-branding-settings", "credential-email-branding-settings", "email-server-settings"):
             key = (name, q.get("domain"), q.get("policyId"))
             with LOCK:
-                if method == "GET":
-                    return self.reply(200, SETTINGS[key]) if key in SETTINGS else self.reply(404, {"message": "Not found"})
+                if method == "GET":  # no custom branding: empty settings; no custom mail server: 404 (the clients read it so)
+                    if key in SETTINGS or name != "email-server-settings":
+                        return self.reply(200, SETTINGS.get(key, {}))
+                    return self.reply(404, {"message": "Not found"})
                 if method == "PUT":
                     SETTINGS[key] = self.json_body()
                 else:
                     SETTINGS.pop(key, None)
+                save_state(self.data_dir)
             return self.reply(200, {})
+        if name == "alert-email-template" and method == "GET":
+            return self.reply(200, alert_email_template(q))
         if name == "email-server-settings/verify" and method == "POST":
             return self.verify_smtp(self.json_body() or {})
         if name == "password-rejection-reason" and method == "GET":
@@ -165,11 +223,15 @@ class Handler(BaseHTTPRequestHandler):
             return self.usage(q)
         if method == "POST":
             payload = self.json_body()
+            now = datetime.datetime.utcnow()
             with LOCK:
                 STORE.setdefault(name, []).append(payload)
-                RECEIVED.setdefault(name, []).append(datetime.datetime.utcnow())
-                with open(os.path.join(self.data_dir, name.replace("/", "_") + ".jsonl"), "a") as f:
+                RECEIVED.setdefault(name, []).append(now)
+                stem = os.path.join(self.data_dir, name.replace("/", "_"))
+                with open(stem + ".jsonl", "a") as f:
                     f.write(json.dumps(payload) + "\n")
+                with open(stem + ".received", "a") as f:
+                    f.write(now.isoformat() + "\n")
             return self.reply(200, {})
         if method == "GET" and name in STORE:
             with LOCK:
@@ -180,7 +242,8 @@ class Handler(BaseHTTPRequestHandler):
         with LOCK:
             if method == "GET":
                 server = q.get("activeDirectoryServerID")
-                return self.reply(200, [c for c in COMMANDS if server is None or c["activeDirectoryServerID"] == server])
+                return self.reply(200, [c for c in COMMANDS if c["commandState"] == 0
+                                        and (server is None or str(c["activeDirectoryServerID"]).lower() == server.lower())])
             if method == "POST":
                 body = self.json_body() or {}
                 server = body.get("ActiveDirectoryServerID") or body.get("activeDirectoryServerID")
@@ -191,6 +254,7 @@ class Handler(BaseHTTPRequestHandler):
                 now = datetime.datetime.utcnow().isoformat() + "Z"
                 COMMANDS.append({"_id": uuid.uuid4().hex, "commandType": kind, "commandState": 0,
                                  "activeDirectoryServerID": server, "created": now, "modified": now})
+                save_state(self.data_dir)
                 return self.reply(200, COMMANDS[-1])
             if method == "PUT":
                 body = self.json_body() or {}
@@ -199,6 +263,7 @@ class Handler(BaseHTTPRequestHandler):
                         c["commandState"] = body.get("status", c["commandState"])
                         c["results"] = body.get("results")
                         c["modified"] = datetime.datetime.utcnow().isoformat() + "Z"
+                        save_state(self.data_dir)
                         return self.reply(200, c)
                 return self.reply(404, {"message": "Not found"})
         return self.reply(405, {"message": "Method not allowed"})
@@ -216,14 +281,17 @@ class Handler(BaseHTTPRequestHandler):
             return self.reply(406, {"message": "SMTP server not reachable: %s" % e})
 
     def usage(self, q):
-        """Usage of one kind for one month, from the usage the domain controllers posted in that month."""
+        """Usage of one kind for one month, from the usage the domain controllers posted in that month. The kinds
+        asked for (UserCount 1, PasswordChangeChecks 2, CmpChecks 3) are reported as TierIVPeakPasswordUserCount 4,
+        TierIVPasswordChangeStats 7 and TierIVCppStats 6 (UsageTypeKind)."""
         kind, month, year = q.get("usageType", ""), int(q.get("month", 0)), int(q.get("year", 0))
+        kinds = {kind, {"1": "4", "2": "7", "3": "6"}.get(kind, kind)}
         with LOCK:
             posted = [(u, t) for u, t in zip(STORE.get("usage", []), RECEIVED.get("usage", []))
-                      if isinstance(u, dict) and str(u.get("UsageType")) == kind and t.month == month and t.year == year
+                      if isinstance(u, dict) and str(u.get("UsageType")) in kinds and t.month == month and t.year == year
                       and str((u.get("Details") or {}).get("Domain", "")).lower() == q.get("domain", "").lower()]
         details = [u.get("Details") or {} for u, _ in posted]
-        return self.reply(200, {"PeakUserCount": max([d.get("PolicyUserCount", 0) for d in details] or [0]),
+        return self.reply(200, {"PeakUserCount": max([d.get("UserCount", d.get("PolicyUserCount", 0)) for d in details] or [0]),
                                 "Checks": sum(d.get("Checks", 0) for d in details),
                                 "TotalMatches": sum(d.get("TotalMatches", 0) for d in details)})
 
@@ -242,6 +310,7 @@ def main():
     args = ap.parse_args()
     os.makedirs(args.data, exist_ok=True)
     Handler.data_dir = args.data
+    load_state(args.data)
     server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
     if args.cert:
         ctx = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)

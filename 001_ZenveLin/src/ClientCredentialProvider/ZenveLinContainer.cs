@@ -4,6 +4,7 @@ using Autofac;
 using CalteRex;
 using ValdaTec;
 using ValdaTec.Abstract;
+using ValdaTec.Concrete;
 
 namespace ZenveLin
 {
@@ -32,6 +33,9 @@ namespace ZenveLin
             builder.RegisterModule<LoggerModule>();
             builder.RegisterModule<CalteRexModule>();
             builder.RegisterModule<ZenveLinContainerModule>();
+
+            // the shared code reaches some services (e.g. the joined domain's name) through the container holder
+            builder.RegisterBuildCallback(c => ContainerHolder.Container = new AutofacContainerProxy(c));
 
             IContainer built = builder.Build();
 

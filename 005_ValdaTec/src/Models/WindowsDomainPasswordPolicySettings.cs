@@ -10,7 +10,7 @@ namespace ValdaTec.Models
         {
         }
 
-        public WindowsDomainPasswordPolicySettings(string policyName, int? passwordHistoryLength, int? maximumPasswordAge, int? minimumPasswordAge, int? minimumPasswordLength, bool complexityRequirementsEnabled)
+        public WindowsDomainPasswordPolicySettings(string policyName, int? passwordHistoryLength, int? minimumPasswordAge, int? maximumPasswordAge, int? minimumPasswordLength, bool complexityRequirementsEnabled)
         {
             PolicyName = policyName;
             PasswordHistoryLength = passwordHistoryLength;

@@ -628,7 +628,7 @@ namespace ValdaTec
                 case bool flag:
                     return Encoding.UTF8.GetBytes(flag ? "TRUE" : "FALSE");
                 default:
-                    return Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(value));
+                    return Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(value, new SecurityIdentifierJsonConverter()));
             }
         }
 
@@ -642,7 +642,7 @@ namespace ValdaTec
             if (type == typeof(Guid)) return new Guid(bytes);
             if (type == typeof(bool)) return bool.Parse(Encoding.UTF8.GetString(bytes));
 
-            return JsonConvert.DeserializeObject(Encoding.UTF8.GetString(bytes), type);
+            return JsonConvert.DeserializeObject(Encoding.UTF8.GetString(bytes), type, new SecurityIdentifierJsonConverter());
         }
 
         public static string[] SplitIntoArray(string value, string[] defaultValue)
@@ -925,5 +925,18 @@ namespace ValdaTec
         }
 
         #endregion
+
+        /// <summary>
+        /// A SID as its string form (S-1-5-...) in JSON.
+        /// </summary>
+        private sealed class SecurityIdentifierJsonConverter : JsonConverter
+        {
+            public override bool CanConvert(Type objectType) => objectType == typeof(SecurityIdentifier);
+
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => writer.WriteValue(((SecurityIdentifier)value).Value);
+
+            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) =>
+                reader.Value == null ? null : new SecurityIdentifier((string)reader.Value);
+        }
     }
 }

@@ -30,6 +30,7 @@ namespace ObveRio
 			
 			builder.RegisterType<CpmMonitoredUserEnumerator>().As<ICpmMonitoredUserEnumerator>()
 				.SingleInstance();
+			builder.RegisterType<ValdaTec.Concrete.GarsaviaSdkWrapper>().As<IGarsaviaSdk>().SingleInstance();
 			builder.RegisterType<ObveRioRelay>().As<IObveRioRelay>().InstancePerLifetimeScope();
 			builder.RegisterType<ObveRioRequestHandler>().As<IObveRioRequestHandler>()
 				.InstancePerLifetimeScope();

@@ -9,7 +9,7 @@ namespace ObveRio.Concrete
 {
     /// <summary>
     /// Collects the directory objects the service had to skip, logs them when the operation ends and reports them in
-    /// the service's health status (an operation that skipped nothing clears its earlier report).
+    /// the service's health status (an operation that skipped nothing reports nothing).
     /// </summary>
     public class AdAccessIssueHealthStatusReporter : IAdAccessIssueStatusReporter
     {
@@ -48,7 +48,8 @@ namespace ObveRio.Concrete
         {
             var skippedObjects = loggingReporter.GetSkippedObjects();
             loggingReporter.End();
-            healthStatusReporter.ReportAdAttributeAccessIssues(loggingReporter.AdAccessSource, skippedObjects);
+            if (skippedObjects.Count > 0)
+                healthStatusReporter.ReportAdAttributeAccessIssues(loggingReporter.AdAccessSource, skippedObjects);
         }
     }
 }

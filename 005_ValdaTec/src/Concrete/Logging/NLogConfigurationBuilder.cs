@@ -74,7 +74,7 @@ namespace ValdaTec.Concrete.Logging
             }
 
             var textFile = new NLog.Targets.FileTarget("TextDebugLogFile");
-            textFile.FileName = baseLogFolder + @"\${var:appName}_${date:format=yyyy-MM-dd}.log";
+            textFile.FileName = System.IO.Path.Combine(baseLogFolder, "${var:appName}_${date:format=yyyy-MM-dd}.log");
             textFile.KeepFileOpen = false;
             textFile.Layout = "${date:universalTime=false:format=yyyy-MM-dd HH\\:mm\\:ss.ffffK} ${threadid}- ${level:uppercase=true}: ${message}"
                                 +"${onexception:${newline}EXCEPTION: ${exception:format=ToString}}";
@@ -113,7 +113,7 @@ namespace ValdaTec.Concrete.Logging
         public INLogConfigurationBuilder ConfigureJsonAuditLog()
         {
             var jsonAuditFile = new NLog.Targets.FileTarget("JSONAuditLogFile");
-            jsonAuditFile.FileName = baseLogFolder + @"\${var:appName}_${date:format=yyyy-MM-dd}.json";
+            jsonAuditFile.FileName = System.IO.Path.Combine(baseLogFolder, "${var:appName}_${date:format=yyyy-MM-dd}.json");
             jsonAuditFile.KeepFileOpen = false;
 
             var layout = new JsonLayout();
@@ -152,7 +152,7 @@ namespace ValdaTec.Concrete.Logging
             if (machinePersistentSettings.TestingMode.HasFlag(TestingModeFlags.UseDevEndpoint))
             {
                 var dest = new NLog.Targets.FileTarget("AutomationEventLogFile");
-                dest.FileName = baseLogFolder + @"\${var:appName}_automation_${date:format=yyyy-MM-dd}.log";
+                dest.FileName = System.IO.Path.Combine(baseLogFolder, "${var:appName}_automation_${date:format=yyyy-MM-dd}.log");
                 dest.Layout = new SimpleLayout("[[${date:universalTime=true:format=yyyy-MM-ddTHH\\:mm\\:ss.fff}]] [[${message}]]");
                 dest.KeepFileOpen = false;
 

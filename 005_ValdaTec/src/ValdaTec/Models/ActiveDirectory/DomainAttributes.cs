@@ -1,4 +1,5 @@
 using System.Security.Principal;
+using Newtonsoft.Json;
 
 namespace ValdaTec.Models.ActiveDirectory
 {
@@ -26,6 +27,7 @@ namespace ValdaTec.Models.ActiveDirectory
 
         public string DefaultNamingContext { get; }
 
+        [JsonConverter(typeof(SecurityIdentifierJsonConverter))]
         public SecurityIdentifier DomainSid { get; }
 
         /// <summary>The domain part of the SID after "S-1-5-21-" (e.g. "1004336348-1177238915-682003330").</summary>

@@ -88,7 +88,7 @@ namespace ValdaTec.Concrete.Logging.Serilog
         for (var i = 0; i < files.Length; i++)
         {
           if (Path.GetFileNameWithoutExtension(files[i])
-            .Contains(todayPrefix)) //do not archive logs for the current day
+            .Contains(todayPrefix) || Path.GetFileNameWithoutExtension(files[i]).Contains(today.ToString("yyyy-MM-dd"))) //do not archive logs for the current day
             continue;
 
           var splitName = Path.GetFileNameWithoutExtension(files[i]).Split('_').AsEnumerable().Reverse().ToArray();

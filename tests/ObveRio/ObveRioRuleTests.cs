@@ -1,0 +1,88 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using Garsavia.Tests.ValdaTec;
+using ValdaTec.Abstract;
+using ValdaTec.Abstract.DataStorage.Local;
+using ValdaTec.Concrete.DataStorage.Local;
+using ValdaTec.Concrete.Logging.Serilog;
+using ValdaTec.Concrete.Wrappers.DotNetFramework;
+using Xunit;
+
+namespace Garsavia.Tests.ObveRioService
+{
+    /// <summary>The rules under remove-user-store (erasing the local stores) and the log clean-up daemon.</summary>
+    public class ObveRioRuleTests : IDisposable
+    {
+        private readonly string root = Path.Combine(Path.GetTempPath(), "garsavia-obverio-rules-" + Guid.NewGuid().ToString("N"));
+
+        public ObveRioRuleTests()
+        {
+            Directory.CreateDirectory(root);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(root, true);
+        }
+
+        private SerilogLogArchiver Archiver(DateTime today) =>
+            new SerilogLogArchiver(new FileOperations(), new Fake<ILoggerService>().On("get_LogsPath", (m, a) => root).Object, new ManualClock(today));
+
+        [Fact]
+        public void LogArchiverZipsEarlierDaysAndLeavesTodaysLogInPlace()
+        {
+            File.WriteAllText(Path.Combine(root, "ObveRio_2026-12-09.log"), "yesterday");
+            File.WriteAllText(Path.Combine(root, "ObveRio_2026-12-10.log"), "today");
+
+            Archiver(new DateTime(2026, 12, 10, 12, 0, 0)).ArchivePreviousAndPurgeOverflow("ObveRio", 30);
+
+            Assert.True(File.Exists(Path.Combine(root, "ObveRio_2026-12-10.log")));
+            Assert.False(File.Exists(Path.Combine(root, "ObveRio_2026-12-09.log")));
+            using (var zip = ZipFile.OpenRead(Path.Combine(root, "Archive", "ObveRio_Debug_2026-12-09.zip")))
+                Assert.Equal(new[] { "ObveRio_2026-12-09.log" }, zip.Entries.Select(e => e.Name));
+        }
+
+        [Fact]
+        public void LogArchiverKeepsOnlyTheNewestArchives()
+        {
+            foreach (var day in new[] { "2026-12-07", "2026-12-08", "2026-12-09" })
+                File.WriteAllText(Path.Combine(root, "ObveRio_" + day + ".log"), day);
+
+            Archiver(new DateTime(2026, 12, 10)).ArchivePreviousAndPurgeOverflow("ObveRio", 2);
+
+            Assert.Equal(new[] { "ObveRio_Debug_2026-12-08.zip", "ObveRio_Debug_2026-12-09.zip" },
+                Directory.GetFiles(Path.Combine(root, "Archive")).Select(Path.GetFileName).OrderBy(x => x));
+        }
+
+        [Fact]
+        public void DataStoreCleanUpRemovesEmptyFoldersButKeepsThoseWithFiles()
+        {
+            var store = new LocalDataStore(Path.Combine(root, "S"));
+            store.CreateDirectory("U/3f");
+            store.CreateDirectory("D/empty");
+            File.WriteAllText(Path.Combine(root, "S", "U", "3f", "record"), "kept");
+
+            store.CleanUp();
+
+            Assert.True(File.Exists(Path.Combine(root, "S", "U", "3f", "record")));
+            Assert.False(Directory.Exists(Path.Combine(root, "S", "D")));
+
+            File.Delete(Path.Combine(root, "S", "U", "3f", "record"));
+            store.CleanUp();
+            Assert.False(Directory.Exists(Path.Combine(root, "S")));
+        }
+
+        [Fact]
+        public void CredentialStoreEraseFailsWhenRecordsRemain()
+        {
+            var storage = new Fake<ISecureDataStorage>().On("ClearStorage", (m, a) => false).Object;
+            var names = new Fake<IStorageFilenameGenerator>().On("GetPathForUser", (m, a) => "U").Object;
+            var credentialStore = new SecureUserCredentialStorage(storage, names, null, null, new Fake<ILoggerService>().Object);
+
+            var error = Assert.Throws<IOException>(() => credentialStore.EraseCredentialStore());
+            Assert.Contains("could not be erased completely: U", error.Message);
+        }
+    }
+}
