@@ -136,9 +136,9 @@ namespace Garsavia.Tests.ZenveLin
         [Fact]
         public void Credential_ReportResult_ShowsTheReasonsTheDomainControllerPosted()
         {
-            // what the service on the domain controller posts after its password filter refused bob's new password
+            // what the service on the domain controller posts after its password filter refused carol's new password
             const string rejection = "{\"ClientId\":\"3b0c6c1e9f8a4d2b8e5f7a6c1d2e3f40\",\"Domain\":\"GARSAVIA.TEST\",\"EffectivePolicyId\":\"00000000000000000000000000000000\"," +
-                                     "\"EffectivePolicyName\":\"Primary\",\"Username\":\"BOB\",\"Upn\":\"BOB@GARSAVIA.TEST\",\"EmailAddress\":\"bob@garsavia.test\"," +
+                                     "\"EffectivePolicyName\":\"Primary\",\"Username\":\"CAROL\",\"Upn\":\"CAROL@GARSAVIA.TEST\",\"EmailAddress\":\"carol@garsavia.test\"," +
                                      "\"Timestamp\":\"2026-12-10T19:00:00Z\",\"RejectionReasons\":[\"Fuzzy\",\"CustomDictionary\"]," +
                                      "\"RejectionReasonItems\":[{\"RejectionReason\":1,\"Data\":null},{\"RejectionReason\":3,\"Data\":null}],\"IsAdministrativeReset\":false}";
             using (var client = new WebClient())
@@ -149,7 +149,7 @@ namespace Garsavia.Tests.ZenveLin
             }
 
             ReportStatusResult result = ZenveLinContainer.Instance.Resolve<IStatusReporter>()
-                .ReportStatus(STATUS_PASSWORD_RESTRICTION, 0, null, @"GARSAVIA\bob", 0, StatusIconKind.Error, "stock text");
+                .ReportStatus(STATUS_PASSWORD_RESTRICTION, 0, null, @"GARSAVIA\carol", 0, StatusIconKind.Error, "stock text");
 
             Assert.Equal(StatusIconKind.Error, result.IconKind);
             Assert.Equal(string.Join(Environment.NewLine, "Your new password was rejected because it", "",

@@ -925,18 +925,5 @@ namespace ValdaTec
         }
 
         #endregion
-
-        /// <summary>
-        /// A SID as its string form (S-1-5-...) in JSON.
-        /// </summary>
-        private sealed class SecurityIdentifierJsonConverter : JsonConverter
-        {
-            public override bool CanConvert(Type objectType) => objectType == typeof(SecurityIdentifier);
-
-            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer) => writer.WriteValue(((SecurityIdentifier)value).Value);
-
-            public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer) =>
-                reader.Value == null ? null : new SecurityIdentifier((string)reader.Value);
-        }
     }
 }
