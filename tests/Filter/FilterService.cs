@@ -75,6 +75,8 @@ namespace Garsavia.Tests.Filter
                 createdDn = settingsDn;
             ImportPolicy(ad);
 
+            // as the service's start does before it opens the relay: the product's containers exist in AD
+            Container.Resolve<global::ValdaTec.Abstract.DataStorage.ActiveDirectory.ICustomAdContainerInitializer>().EnsureInitialized();
             relay = Container.Resolve<IObveRioRelay>();
             relay.Start();
             WaitUntilListening();
