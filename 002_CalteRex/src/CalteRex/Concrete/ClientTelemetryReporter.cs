@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
-using System.Reflection;
 using CalteRex.Abstract;
 using ValdaTec;
 using ValdaTec.Abstract;
 using ValdaTec.Abstract.DataStorage.ActiveDirectory.Settings;
 using ValdaTec.Abstract.DotNetFramework;
+using ValdaTec.Concrete;
 using ValdaTec.Models;
 
 namespace CalteRex.Concrete
@@ -15,31 +14,20 @@ namespace CalteRex.Concrete
     /// Sends this client's telemetry (machine facts, client id, logon server) to the AD API at most once a day, once
     /// the product's initial setup is complete. The time of the last report sent is kept in the registry.
     /// </summary>
-    public class ClientTelemetryReporter : IClientTelemetryReporter
+    public class ClientTelemetryReporter : TelemetryReporterBase, IClientTelemetryReporter
     {
         private static readonly TimeSpan ReportInterval = TimeSpan.FromHours(24);
         private const string ClientIdValue = "ClientId";
         private const string LastReportValue = "LastClientTelemetryReport";
 
-        private readonly ILoggerService logger;
-        private readonly IReadOnlySharedSettingsProvider settingsProvider;
         private readonly IGarsaviaClientApiClient apiClient;
-        private readonly IWmiQueryProvider wmiQueryProvider;
-        private readonly IDns dns;
-        private readonly Func<IExternalProcessRunner> processRunnerFactory;
-        private readonly IRegistryOperations registryOperations;
 
         public ClientTelemetryReporter(ILoggerService logger, IReadOnlySharedSettingsProvider settingsProvider,
             IGarsaviaClientApiClient apiClient, IWmiQueryProvider wmiQueryProvider, IDns dns,
             Func<IExternalProcessRunner> processRunnerFactory, IRegistryOperations registryOperations)
+            : base(logger, settingsProvider, dns, wmiQueryProvider, processRunnerFactory, registryOperations)
         {
-            this.logger = logger;
-            this.settingsProvider = settingsProvider;
             this.apiClient = apiClient;
-            this.wmiQueryProvider = wmiQueryProvider;
-            this.dns = dns;
-            this.processRunnerFactory = processRunnerFactory;
-            this.registryOperations = registryOperations;
         }
 
         public void ReportIfNeeded()
@@ -87,36 +75,11 @@ namespace CalteRex.Concrete
         private ClientTelemetryData GetTelemetryData(string clientId)
         {
             logger.Debug(LogEventCategory.Telemetry, LogEventFunctionalArea.TelemetryReport, GetType().Name + ".GetTelemetryData - Load system info");
-            var sysInfo = Utilities.LoadSystemInfo(processRunnerFactory(), logger);
-
-            var entryAssembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
-            var osBitness = Environment.Is64BitOperatingSystem ? "64 bit" : "32 bit";
-
-            return new ClientTelemetryData
-            {
-                ClientId = clientId,
-                MachineName = dns.GetLocalHostName(),
-                LogonServer = GetLogonServer(),
-                Domain = GetDomainName(),
-                ProductVersion = Utilities.GetAssemblyFileVersion(entryAssembly),
-                WindowsVersion = $"{Utilities.GetOsVersionString()} Platform: {Environment.OSVersion.Platform}, {osBitness}",
-                NetFrameworkVersion = IdentifyDotNetFramework.Execute(),
-                InstallDate = Utilities.GetApplicationInstallDate(),
-                SystemLocale = GetSysInfoValue(sysInfo, "System Locale") ?? CultureInfo.InstalledUICulture.Name,
-                InputLocale = GetSysInfoValue(sysInfo, "Input Locale") ?? CultureInfo.CurrentCulture.Name,
-                Processors = GetSysInfoValue(sysInfo, "Processor(s)") ?? Environment.ProcessorCount + " Processor(s)",
-                TotalPhysicalMemory = GetSysInfoValue(sysInfo, "Total Physical Memory") ?? GetWmiTotalPhysicalMemory(),
-                AvailablePhysicalMemory = GetSysInfoValue(sysInfo, "Available Physical Memory"),
-                VirtualMemory = GetSysInfoValue(sysInfo, "Virtual Memory: Max Size"),
-                HotFixesInstalled = GetSysInfoValue(sysInfo, "Hotfix(s)")
-            };
-        }
-
-        private static string GetSysInfoValue(IReadOnlyDictionary<string, string> sysInfo, string name)
-        {
-            if (sysInfo != null && sysInfo.TryGetValue(name, out var value) && !string.IsNullOrWhiteSpace(value))
-                return value;
-            return null;
+            var telemetryData = CreateTelemetryData<ClientTelemetryData>(Utilities.LoadSystemInfo(processRunnerFactory(), logger));
+            telemetryData.ClientId = clientId;
+            telemetryData.MachineName = dns.GetLocalHostName();
+            telemetryData.LogonServer = GetLogonServer();
+            return telemetryData;
         }
 
         /// <summary>
@@ -126,36 +89,6 @@ namespace CalteRex.Concrete
         {
             var logonServer = Environment.GetEnvironmentVariable("LOGONSERVER");
             return string.IsNullOrWhiteSpace(logonServer) ? null : logonServer.TrimStart('\\');
-        }
-
-        private string GetDomainName()
-        {
-            try
-            {
-                var domain = wmiQueryProvider.GetJoinedDomainName();
-                if (!string.IsNullOrWhiteSpace(domain))
-                    return domain;
-            }
-            catch (Exception ex)
-            {
-                logger.Debug(LogEventCategory.Telemetry, LogEventFunctionalArea.TelemetryReport, "Unable to query the joined domain: " + ex.Message);
-            }
-
-            return Environment.UserDomainName;
-        }
-
-        private string GetWmiTotalPhysicalMemory()
-        {
-            try
-            {
-                var bytes = wmiQueryProvider.TotalPhysicalMemory();
-                return bytes == 0 ? null : (bytes / (1024 * 1024)).ToString("N0", CultureInfo.InvariantCulture) + " MB";
-            }
-            catch (Exception ex)
-            {
-                logger.Debug(LogEventCategory.Telemetry, LogEventFunctionalArea.TelemetryReport, "Unable to query the physical memory: " + ex.Message);
-                return null;
-            }
         }
     }
 }

@@ -6,6 +6,7 @@ using ValdaTec.Abstract.DataStorage.ActiveDirectory.Settings;
 using ValdaTec.Abstract.DataStorage.Local.Settings;
 using ValdaTec.Abstract.DotNetFramework;
 using ValdaTec.Abstract.WebComms;
+using ValdaTec.Concrete;
 using ValdaTec.Models;
 using ValdaTec.Models.ActiveDirectory;
 using ValdaTec.Models.DataStorage.ActiveDirectory;

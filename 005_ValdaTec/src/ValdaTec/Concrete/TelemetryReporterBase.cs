@@ -8,7 +8,7 @@ using ValdaTec.Abstract.DataStorage.ActiveDirectory.Settings;
 using ValdaTec.Abstract.DotNetFramework;
 using ValdaTec.Models;
 
-namespace ObveRio.Concrete
+namespace ValdaTec.Concrete
 {
     /// <summary>
     /// Gathers the machine facts every telemetry report carries (product, OS, .NET Framework, locale, memory,
