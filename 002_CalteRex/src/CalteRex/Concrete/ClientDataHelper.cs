@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using CalteRex.Abstract;
 using ValdaTec.Abstract;
 using ValdaTec.Abstract.ActiveDirectory;
+using ValdaTec.Abstract.CredentialManagement;
 using ValdaTec.Abstract.DotNetFramework;
 using ValdaTec.Abstract.EntitySearch;
 using ValdaTec.Abstract.PolicyEnforcement;
@@ -25,24 +26,19 @@ namespace CalteRex.Concrete
         public static readonly TimeSpan ClientConnectTimeout = TimeSpan.FromSeconds(5);
         public static readonly TimeSpan ClientSearchTimeout = TimeSpan.FromSeconds(15);
 
-        private static readonly string[] UserAttributes =
-        {
-            "objectGUID", "sAMAccountName", "userPrincipalName", "cn", "givenName", "sn", "displayName", "mail", "proxyAddresses"
-        };
-
         private readonly IAdDataAccessProvider adDataAccessProvider;
         private readonly IEntityFinder entityFinder;
         private readonly IDomainPasswordPolicyProvider domainPasswordPolicyProvider;
         private readonly IUserEffectivePolicyIdentifier userEffectivePolicyIdentifier;
         private readonly IAdAccessIssueStatusReporter adAccessIssueStatusReporter;
         private readonly IPrincipalIdentifier principalIdentifier;
-        private readonly IDateTimeProvider dateTimeProvider;
+        private readonly IActiveDirectoryUserCredentialBuilder credentialBuilder;
         private readonly ILoggerService logger;
 
         public ClientDataHelper(IAdDataAccessProvider adDataAccessProvider, IEntityFinder entityFinder,
             IDomainPasswordPolicyProvider domainPasswordPolicyProvider, IUserEffectivePolicyIdentifier userEffectivePolicyIdentifier,
             IAdAccessIssueStatusReporter adAccessIssueStatusReporter, IPrincipalIdentifier principalIdentifier,
-            IDateTimeProvider dateTimeProvider, ILoggerService logger)
+            IActiveDirectoryUserCredentialBuilder credentialBuilder, ILoggerService logger)
         {
             this.adDataAccessProvider = adDataAccessProvider;
             this.entityFinder = entityFinder;
@@ -50,7 +46,7 @@ namespace CalteRex.Concrete
             this.userEffectivePolicyIdentifier = userEffectivePolicyIdentifier;
             this.adAccessIssueStatusReporter = adAccessIssueStatusReporter;
             this.principalIdentifier = principalIdentifier;
-            this.dateTimeProvider = dateTimeProvider;
+            this.credentialBuilder = credentialBuilder;
             this.logger = logger;
         }
 
@@ -93,37 +89,7 @@ namespace CalteRex.Concrete
             if (lookup == null || string.IsNullOrWhiteSpace(lookup.NativeGuid))
                 return null;
 
-            var user = adDataAccessProvider.GetObjectByNativeGuid(domainName, lookup.NativeGuid, UserAttributes);
-            if (user == null)
-                return null;
-
-            var objectGuid = user.Attributes["objectGUID"]?.Value?.AsGuid();
-            var samAccountName = user.Attributes["sAMAccountName"]?.Value?.AsString();
-            if (!objectGuid.HasValue || string.IsNullOrWhiteSpace(samAccountName))
-            {
-                adAccessIssueStatusReporter.ReportSkippedObject(user, objectGuid.HasValue ? "sAMAccountName" : "objectGUID");
-                return null;
-            }
-
-            var firstName = user.Attributes["givenName"]?.Value?.AsString();
-            var lastName = user.Attributes["sn"]?.Value?.AsString();
-            var displayName = user.Attributes["displayName"]?.Value?.AsString();
-            var fullName = !string.IsNullOrWhiteSpace(displayName)
-                ? displayName
-                : string.Join(" ", new[] { firstName, lastName }.Where(x => !string.IsNullOrWhiteSpace(x)));
-
-            return new ActiveDirectoryUserCredentials
-            {
-                Timestamp = dateTimeProvider.Now,
-                AccountName = samAccountName,
-                FullName = string.IsNullOrWhiteSpace(fullName) ? user.Attributes["cn"]?.Value?.AsString() : fullName,
-                FirstName = firstName,
-                LastName = lastName,
-                ObjectGuid = objectGuid.Value,
-                NativeGuid = lookup.NativeGuid,
-                UserPrincipalName = user.Attributes["userPrincipalName"]?.Value?.AsString(),
-                EmailAddresses = user.CollectEmailAddresses()
-            };
+            return credentialBuilder.BuildByNativeGuid(domainName, lookup.NativeGuid, adAccessIssueStatusReporter);
         }
 
         /// <summary>

@@ -6,5 +6,7 @@ namespace ValdaTec.Abstract.CredentialManagement
     public interface IActiveDirectoryUserCredentialBuilder
     {
         ActiveDirectoryUserCredentials BuildBySamAccountNameUpnOrNativeGuid(string identity, IAdAccessIssueStatusReporter ldapObjectSkipper);
+
+        ActiveDirectoryUserCredentials BuildByNativeGuid(string domainName, string nativeGuid, IAdAccessIssueStatusReporter ldapObjectSkipper);
     }
 }

@@ -42,7 +42,12 @@ namespace ValdaTec.Concrete.CredentialManagement
                 return null;
             }
 
-            var user = adDataAccessProvider.GetObjectByNativeGuid(null, lookup.NativeGuid, UserAttributes);
+            return BuildByNativeGuid(null, lookup.NativeGuid, ldapObjectSkipper);
+        }
+
+        public ActiveDirectoryUserCredentials BuildByNativeGuid(string domainName, string nativeGuid, IAdAccessIssueStatusReporter ldapObjectSkipper)
+        {
+            var user = adDataAccessProvider.GetObjectByNativeGuid(domainName, nativeGuid, UserAttributes);
             if (user == null)
             {
                 return null;
@@ -71,7 +76,7 @@ namespace ValdaTec.Concrete.CredentialManagement
                 FirstName = firstName,
                 LastName = lastName,
                 ObjectGuid = objectGuid.Value,
-                NativeGuid = lookup.NativeGuid,
+                NativeGuid = nativeGuid,
                 UserPrincipalName = user.Attributes["userPrincipalName"]?.Value?.AsString(),
                 EmailAddresses = user.CollectEmailAddresses()
             };
