@@ -21,6 +21,8 @@ if [ ! -f "$tls/server.pem" ]; then
   printf 'subjectAltName=%s\n' "$(printf 'DNS:%s,' $names)IP:127.0.0.1" > "$tls/san.ext"
   openssl x509 -req -in "$tls/server.csr" -CA "$tls/ca.pem" -CAkey "$tls/ca.key" -CAcreateserial -days 30 \
     -extfile "$tls/san.ext" -out "$tls/server.pem" 2>/dev/null
+fi
+if ! cmp -s "$tls/ca.pem" /usr/local/share/ca-certificates/garsavia-api-standin.crt; then
   cp "$tls/ca.pem" /usr/local/share/ca-certificates/garsavia-api-standin.crt
   update-ca-certificates >/dev/null 2>&1
   if command -v cert-sync >/dev/null; then cert-sync --quiet /etc/ssl/certs/ca-certificates.crt >/dev/null 2>&1 || true; fi

@@ -1329,8 +1329,8 @@ uint32_t wl_rename(void *ld, const wchar16 *dn, const wchar16 *newRdn, const wch
 
 typedef struct attr_plan {
     char **send;
-    int want_guid, want_changed, want_created, want_dn;
-    int hide_uuid, hide_modts, hide_createts;
+    int want_guid, want_changed, want_created, want_dn, want_pso;
+    int hide_uuid, hide_modts, hide_createts, hide_classes, hide_memberof;
 } attr_plan;
 
 static void list_push(char ***l, int *n, const char *v)
@@ -1364,6 +1364,16 @@ static void plan_attributes(char **user, attr_plan *p)
     if (p->want_created && !list_has(p->send, "createTimestamp")) {
         list_push(&p->send, &n, "createTimestamp");
         p->hide_createts = !plus;
+    }
+    /* constructed from the entry's classes and groups, and only when asked for by name, as AD does */
+    p->want_pso = list_has(user, "msDS-ResultantPSO");
+    if (p->want_pso && !all && !list_has(p->send, "objectClass")) {
+        list_push(&p->send, &n, "objectClass");
+        p->hide_classes = 1;
+    }
+    if (p->want_pso && !all && !list_has(p->send, "memberOf")) {
+        list_push(&p->send, &n, "memberOf");
+        p->hide_memberof = 1;
     }
 }
 
@@ -1432,7 +1442,65 @@ static int is_dn_valued(const char *name)
     return 0;
 }
 
-static void complete_entry_as_ad(wl_entry *e, const attr_plan *p)
+/* msDS-ResultantPSO of a user, as AD constructs it: of the password settings objects applied to the user itself, else of
+   those applied to its groups (here its direct memberships), the one of lowest msDS-PasswordSettingsPrecedence */
+static void add_resultant_pso(LDAP *ld, wl_entry *e)
+{
+    wl_attr *classes = find_attr(e, "objectClass"), *groups = find_attr(e, "memberOf");
+    int user = 0;
+    for (int i = 0; classes && i < classes->nvals; i++) {
+        if (strcasecmp(classes->vals[i].data, "computer") == 0) return;
+        user |= strcasecmp(classes->vals[i].data, "user") == 0;
+    }
+    const char *domain = e->dn ? strcasestr(e->dn, "DC=") : NULL;
+    if (!user || !domain) return;
+
+    int n = groups ? groups->nvals : 0;
+    char *f = strdup("(&(objectClass=msDS-PasswordSettings)(|");
+    size_t len = strlen(f);
+    for (int i = -1; i < n; i++) {
+        const char *dn = i < 0 ? e->dn : groups->vals[i].data;
+        char *one = escaped_filter("msDS-PSOAppliesTo", (const unsigned char *)dn, strlen(dn));
+        f = realloc(f, len + strlen(one) + 3);
+        strcpy(f + len, one);
+        len += strlen(one);
+        free(one);
+    }
+    strcpy(f + len, "))");
+
+    char *attrs[] = { "msDS-PasswordSettingsPrecedence", "msDS-PSOAppliesTo", NULL };
+    LDAPMessage *res = NULL;
+    char *best = NULL;
+    long bestRank = 0;
+    if (ldap_search_ext_s(ld, domain, LDAP_SCOPE_SUBTREE, f, attrs, 0, NULL, NULL, NULL, 0, &res) == LDAP_SUCCESS) {
+        for (LDAPMessage *m = ldap_first_entry(ld, res); m; m = ldap_next_entry(ld, m)) {
+            struct berval **prec = ldap_get_values_len(ld, m, attrs[0]), **to = ldap_get_values_len(ld, m, attrs[1]);
+            int direct = 0;
+            for (int i = 0; to && to[i]; i++) {
+                char *v = strndup(to[i]->bv_val, to[i]->bv_len), *norm = ad_dn(v);
+                direct |= strcasecmp(norm, e->dn) == 0;
+                free(v);
+                free(norm);
+            }
+            long rank = (direct ? 0 : 1L << 40) + (prec && prec[0] ? atol(prec[0]->bv_val) : 0);
+            if (!best || rank < bestRank) {
+                char *dn = ldap_get_dn(ld, m);
+                free(best);
+                best = ad_dn(dn);
+                ldap_memfree(dn);
+                bestRank = rank;
+            }
+            if (prec) ldap_value_free_len(prec);
+            if (to) ldap_value_free_len(to);
+        }
+    }
+    if (res) ldap_msgfree(res);
+    free(f);
+    if (best) add_attr(e, "msDS-ResultantPSO", best, strlen(best));
+    free(best);
+}
+
+static void complete_entry_as_ad(LDAP *ld, wl_entry *e, const attr_plan *p)
 {
     wl_attr *a;
     for (int i = 0; i < e->nattrs; i++) {
@@ -1459,6 +1527,9 @@ static void complete_entry_as_ad(wl_entry *e, const attr_plan *p)
         free(t);
     }
     if (p->want_dn && !find_attr(e, "distinguishedName") && e->dn) add_attr(e, "distinguishedName", e->dn, strlen(e->dn));
+    if (p->want_pso && !find_attr(e, "msDS-ResultantPSO")) add_resultant_pso(ld, e);
+    if (p->hide_classes) remove_attr(e, "objectClass");
+    if (p->hide_memberof) remove_attr(e, "memberOf");
     if (p->hide_uuid) remove_attr(e, "entryUUID");
     if (p->hide_modts) remove_attr(e, "modifyTimestamp");
     if (p->hide_createts) remove_attr(e, "createTimestamp");
@@ -1507,7 +1578,7 @@ static wl_msg *convert_result(LDAP *ld, LDAPMessage *res, const attr_plan *p)
             ldap_memfree(an);
         }
         if (ber) ber_free(ber, 0);
-        complete_entry_as_ad(we, p);
+        complete_entry_as_ad(ld, we, p);
     }
     for (int i = 0; i < m->nentries; i++) m->entries[i].msg = m;
 

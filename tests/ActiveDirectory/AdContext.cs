@@ -4,7 +4,6 @@ using System.Linq;
 using Autofac;
 using Garsavia.Tests.ValdaTec;
 using ValdaTec.Abstract.ActiveDirectory;
-using ValdaTec.Models.Ldap;
 
 namespace Garsavia.Tests.ActiveDirectory
 {
@@ -16,7 +15,6 @@ namespace Garsavia.Tests.ActiveDirectory
     {
         public const string Domain = "DC=garsavia,DC=test";
         private readonly List<string> created = new List<string>();
-        private readonly List<string> groups = new List<string>();
 
         public AdContext()
         {
@@ -36,25 +34,10 @@ namespace Garsavia.Tests.ActiveDirectory
             return dn;
         }
 
-        /// <summary>
-        /// Deletes the group <paramref name="dn"/> when the test ends. It is given a member first: the AD stand-in's
-        /// memberOf upkeep (slapd's memberof overlay) stops the server when a group without members is deleted.
-        /// </summary>
-        public void CreatedGroup(string dn)
-        {
-            Created(dn);
-            groups.Add(dn);
-        }
-
         public void Dispose()
         {
             foreach (var dn in created.Where(Ad.ObjectExists))
             {
-                if (groups.Contains(dn))
-                {
-                    Ad.SetObjectAttributes(dn, new LdapDirectoryObjectAttribute("member", new[] { LdapDirectoryObjectAttributeTypeAwareValue.FromKindAndValue(LdapAttributeValueKind.String, (object)("CN=Administrator,CN=Users," + Domain)) }));
-                }
-
                 Ad.DeleteObject(dn, true);
             }
 

@@ -1,13 +1,16 @@
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Security.Principal;
 using Autofac;
 using ValdaTec.Abstract;
+using ValdaTec.Abstract.ActiveDirectory.Services;
 using ValdaTec.Abstract.DotNetFramework;
 using ValdaTec.Concrete.DataStorage.ActiveDirectory;
 using ValdaTec.Concrete.Wrappers.DotNetFramework;
 using ValdaTec.Models.ActiveDirectory;
 using ValdaTec.Models.DataStorage.ActiveDirectory;
+using ValdaTec.Models.Events;
 using Xunit;
 
 namespace Garsavia.Tests.ActiveDirectory
@@ -67,6 +70,38 @@ namespace Garsavia.Tests.ActiveDirectory
 
                 ad.Ad.DeleteObject(renamed, true);
                 Assert.False(ad.Ad.ObjectExists(renamed));
+            }
+        }
+
+        [Fact]
+        public void ChangeNotificationPassesOnEachNewPayloadOfAWatchedContainer()
+        {
+            using (var ad = new AdContext())
+            {
+                var machineId = "test-" + Guid.NewGuid().ToString("N");
+                var dn = AdContainerId.GarsaviaServer(machineId).DistinguishedName.ToString();
+                foreach (var parent in new[] { AdContainerId.GarsaviaServers(), AdContainerId.Garsavia() }.Select(x => x.DistinguishedName.ToString()))
+                {
+                    if (!ad.Ad.ObjectExists(parent)) ad.Created(parent);
+                }
+
+                ad.Created(dn);
+                ad.Ad.WriteUrlPayload(dn, new GarsaviaAdServer { MachineId = machineId, ServerName = "DC01" });
+                var changes = new BlockingCollection<AdObjectChangedEventArgs>();
+                var notifier = ad.Container.Resolve<IAdObjectChangeNotifier>();
+                notifier.ListenForContainerDataChangesBaseScope(dn, "test", changes.Add);
+
+                ad.Ad.WriteUrlPayload(dn, new GarsaviaAdServer { MachineId = machineId, ServerName = "DC01" });
+                ad.Ad.WriteUrlPayload(dn, new GarsaviaAdServer { MachineId = machineId, ServerName = "DC02" });
+                Assert.True(changes.TryTake(out var change, TimeSpan.FromSeconds(20)));
+                Assert.Equal(("DC01", "DC02"), (change.TryParsePreviousJsonData<GarsaviaAdServer>().ServerName, change.TryParseCurrentJsonData<GarsaviaAdServer>().ServerName));
+                Assert.Equal(dn, change.DistinguishedName, StringComparer.OrdinalIgnoreCase);
+
+                // the same payload written again is no change
+                ad.Ad.WriteUrlPayload(dn, new GarsaviaAdServer { MachineId = machineId, ServerName = "DC02" });
+                notifier.UnregisterChangeEventHandler(dn, "test");
+                ad.Ad.WriteUrlPayload(dn, new GarsaviaAdServer { MachineId = machineId, ServerName = "DC03" });
+                Assert.False(changes.TryTake(out _, TimeSpan.FromSeconds(2)));
             }
         }
 
@@ -131,7 +166,7 @@ namespace Garsavia.Tests.ActiveDirectory
                     if (admins.DistinguishedName != null) return;
                     admins.Description = "Administers Garsavia";
                     admins.Save();
-                    ad.CreatedGroup(admins.DistinguishedName);
+                    ad.Created(admins.DistinguishedName);
 
                     var stored = ad.Ad.GetObjectBySid("garsavia.test", admins.Sid, new[] { "sAMAccountName", "groupType", "description" });
                     Assert.Equal(GroupPrincipalFactory.GarsaviaAdminsGroupName, stored.Attributes["sAMAccountName"].Value.AsString());

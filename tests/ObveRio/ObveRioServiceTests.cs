@@ -47,12 +47,7 @@ namespace Garsavia.Tests.ObveRioService
             setupOutput = Run("bash", "stubs/ad/start.sh reset", Repo);
             // the container the product's setup makes for the directory access check
             setupOutput += Run("bash", "-c \"printf 'dn: CN=GarsaviaTest,CN=System,DC=garsavia,DC=test\\nobjectClass: container\\ncn: GarsaviaTest\\n' | ldapadd " + AdBind + "\"", Root);
-            var settingsFile = Path.Combine(Root, "shared-settings.json");
-            File.WriteAllText(settingsFile, "{ \"InitialSetupComplete\": true, \"ApiKey\": \"obverio-test-key\", " +
-                                            "\"General\": { \"NetworkTimeout\": 20000, \"DelegateServerMachineId\": \"" + MachineId + "\" }, " +
-                                            "\"GarsaviaApiAccess\": { \"GarsaviaApiEndpoint\": \"https://api.vendor.example\" } }");
-            setupOutput += Run("unshare", InPrivateShare(Share, "mono SolraLio.exe --import-config '" + settingsFile + "'"),
-                Path.Combine(Repo, "006_Source", "bin", "Debug", "net48"), Registry);
+            setupOutput += ImportSettings(cmpTriggerHour: 2);
 
             var service = Start("unshare", InPrivateShare(Share, "exec mono /usr/lib/mono/4.5/mono-service.exe -l:'" +
                                                                   Path.Combine(Root, "obverio.lock") + "' -d:. -m:ObveRio ObveRio.exe"), ObveRioBin);
@@ -72,6 +67,10 @@ namespace Garsavia.Tests.ObveRioService
                              "CredentialSynchronizationDaemon has paused", "DelayedRemediationDaemon has paused",
                              "PeriodicSummaryEmailDaemon has paused", "AccountStatusDaemon has paused", "DeferredApiCallProcessorDaemon has paused" })
                     WaitForLog(daemon, TimeSpan.FromSeconds(150));
+
+                // the administrator changes the shared settings while the service runs
+                setupOutput += ImportSettings(cmpTriggerHour: 4);
+                WaitForLog("DIFF:", TimeSpan.FromSeconds(60));
             }
             finally
             {
@@ -82,6 +81,17 @@ namespace Garsavia.Tests.ObveRioService
         }
 
         public string DataDir => Path.Combine(Share, "Garsavia for Active Directory");
+
+        /// <summary>Writes the domain's shared settings as SolraLio.exe --import-config does for the administrator.</summary>
+        private string ImportSettings(int cmpTriggerHour)
+        {
+            var settingsFile = Path.Combine(Root, "shared-settings.json");
+            File.WriteAllText(settingsFile, "{ \"InitialSetupComplete\": true, \"ApiKey\": \"obverio-test-key\", " +
+                                            "\"General\": { \"NetworkTimeout\": 20000, \"cpmTriggerHour\": " + cmpTriggerHour + ", \"DelegateServerMachineId\": \"" + MachineId + "\" }, " +
+                                            "\"GarsaviaApiAccess\": { \"GarsaviaApiEndpoint\": \"https://api.vendor.example\" } }");
+            return Run("unshare", InPrivateShare(Share, "mono SolraLio.exe --import-config '" + settingsFile + "'"),
+                Path.Combine(Repo, "006_Source", "bin", "Debug", "net48"), Registry);
+        }
 
         /// <summary>The service's text log of today.</summary>
         public string Log => ReadLog(DataDir);
@@ -226,6 +236,13 @@ namespace Garsavia.Tests.ObveRioService
             Assert.Contains("After core stop", log);
             Assert.Contains("dn: cn=HealthStatus,cn=" + ObveRioServiceRun.MachineId + ",cn=Servers,cn=Garsavia,cn=System,dc=garsavia,dc=test",
                 Ldap("-b 'CN=Servers,CN=Garsavia,CN=System,DC=garsavia,DC=test' dn").Replace("\n ", ""));
+        }
+
+        [Fact]
+        public void SettingsChangedInTheDomainReachTheRunningService()
+        {
+            Assert.Matches("DIFF:[^{]*\\{\\s*\"General\": \\{\\s*\"CmpTriggerHour\": \\{\\s*\"Old\": 2,\\s*\"New\": 4", run.Log);
+            Assert.Contains("GARSAVIA SETTINGS CHANGE", run.Log);
         }
 
         [Fact]

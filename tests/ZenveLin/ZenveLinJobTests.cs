@@ -115,6 +115,7 @@ namespace Garsavia.Tests.ZenveLin
         [Fact]
         public void Credential_PolicyText_DescribesDomainSettingsAndWindowsPolicy()
         {
+            // alice is in Finance, so the Finance PSO (14 characters) is her Windows policy rather than the domain's (8)
             string text = ZenveLinContainer.Instance.Resolve<IStatusReporter>().GetPasswordPolicyDescriptiveText(null, @"GARSAVIA\alice");
 
             Assert.Equal(string.Join(Environment.NewLine,
@@ -130,7 +131,7 @@ namespace Garsavia.Tests.ZenveLin
                 "• not be similar to your login name",
                 "• contain a numeric character",
                 "• contain a special character",
-                "• contain at least 8 characters"), text);
+                "• contain at least 14 characters"), text);
         }
 
         [Fact]
