@@ -6,6 +6,10 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using Autofac;
+using Garsavia.Tests.ValdaTec;
+using ValdaTec.Abstract.DCComms.RequestSenders;
+using ValdaTec.Models.DCComms;
 using Xunit;
 
 namespace Garsavia.Tests.ObveRioService
@@ -33,6 +37,7 @@ namespace Garsavia.Tests.ObveRioService
         public readonly DateTime StartedAt = DateTime.UtcNow;
         public readonly bool RelayAnsweredConnect;
         public readonly bool ExitedAfterSigterm;
+        public readonly BroadcastActionResult<object> PingResult;
         private readonly StringBuilder serviceOutput = new StringBuilder();
         private readonly string setupOutput;
 
@@ -71,6 +76,9 @@ namespace Garsavia.Tests.ObveRioService
                 // the administrator changes the shared settings while the service runs
                 setupOutput += ImportSettings(cmpTriggerHour: 4);
                 WaitForLog("DIFF:", TimeSpan.FromSeconds(60));
+
+                // another domain controller (its console) pings this server through AD
+                PingResult = PingFromAnotherServer();
             }
             finally
             {
@@ -81,6 +89,27 @@ namespace Garsavia.Tests.ObveRioService
         }
 
         public string DataDir => Path.Combine(Share, "Garsavia for Active Directory");
+
+        /// <summary>Sends a ping to this server as a domain controller's console does, from this process.</summary>
+        private static BroadcastActionResult<object> PingFromAnotherServer()
+        {
+            var adPort = System.Environment.GetEnvironmentVariable("GARSAVIA_AD_PORT");
+            System.Environment.SetEnvironmentVariable("GARSAVIA_AD_PORT", AdPort.ToString());
+            try
+            {
+                RegistryCollection.ResetTestRoot();
+                using (var console = global::SolraLio.ContainerRegistration.RegisterServices())
+                {
+                    var ping = console.Resolve<IDomainControllerPingRequestSender>().Send(MachineId, null, TimeSpan.FromSeconds(60), CancellationToken.None);
+                    ping.WaitFor();
+                    return ping.Result ?? throw new InvalidOperationException("The ping failed.", ping.ExecutionError);
+                }
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("GARSAVIA_AD_PORT", adPort);
+            }
+        }
 
         /// <summary>Writes the domain's shared settings as SolraLio.exe --import-config does for the administrator.</summary>
         private string ImportSettings(int cmpTriggerHour)
@@ -206,6 +235,7 @@ namespace Garsavia.Tests.ObveRioService
             "UserCredentialMonitorStatusSynchronizerDaemon", "GarbageCollectionDaemon", "LogCleanupDaemon", "DeferredApiCallProcessorDaemon",
             "ServiceHealthDaemon", "PeriodicSummaryEmailDaemon", "DomainPasswordPolicyReplicatorDaemon", "AlertQueuePublishDaemon",
             "TelemetryReportingDaemon", "AccountStatusDaemon", "TrashedContainerDisposalDaemon", "RemoteOperationDaemon",
+            "RemoteOperationProcessorDaemon",
         };
 
         private readonly ObveRioServiceRun run;
@@ -243,6 +273,17 @@ namespace Garsavia.Tests.ObveRioService
         {
             Assert.Matches("DIFF:[^{]*\\{\\s*\"General\": \\{\\s*\"CmpTriggerHour\": \\{\\s*\"Old\": 2,\\s*\"New\": 4", run.Log);
             Assert.Contains("GARSAVIA SETTINGS CHANGE", run.Log);
+        }
+
+        [Fact]
+        public void RemoteOperationProcessorAnswersAnotherServersPing()
+        {
+            Assert.Null(run.PingResult.TransportError);
+            var response = Assert.Single(run.PingResult.ResultItems);
+            Assert.Equal((RemoteDcCommandOperationCode.Ping, ObveRioServiceRun.MachineId), (response.OpCode, response.ResponseHostId));
+            Assert.Null(response.TransportError);
+            Assert.Null(response.ErrorPayload);
+            Assert.Contains("Processing remote op: CN=", run.Log);
         }
 
         [Fact]

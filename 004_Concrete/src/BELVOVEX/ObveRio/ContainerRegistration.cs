@@ -90,6 +90,7 @@ namespace ObveRio
 			builder.RegisterType<AccountStatusDaemon>().As<IDaemon>().InstancePerDependency().ExternallyOwned();
 			builder.RegisterType<TrashedContainerDisposalDaemon>().As<IDaemon>().InstancePerDependency().ExternallyOwned();
 			builder.RegisterType<RemoteOperationDaemon>().As<IDaemon>().InstancePerDependency().ExternallyOwned();
+			builder.RegisterType<RemoteOperationProcessorDaemon>().As<IDaemon>().InstancePerDependency().ExternallyOwned();
 			builder.RegisterType<PasswordChangeServerNotifier>().As<IPasswordChangeServerNotifier>().InstancePerDependency();
 
 			builder.RegisterType<ObveRioCore>().As<IObveRioCore>().InstancePerDependency().ExternallyOwned();

@@ -30,6 +30,11 @@ using ILdapApiProvider = ValdaTec.Abstract.Ldap.ILdapApiProvider;
 using ValdaTec.Abstract.PolicyEnforcement;
 using ValdaTec.Abstract.WebComms;
 using ValdaTec.Concrete;
+using ValdaTec.Abstract.DCComms;
+using ValdaTec.Abstract.DCComms.RequestSenders;
+using ValdaTec.Concrete.DCComms;
+using ValdaTec.Concrete.DCComms.RequestSenders;
+using ValdaTec.Models.DCComms;
 using ValdaTec.Concrete.ActiveDirectory;
 using ValdaTec.Concrete.ActiveDirectory.Services;
 using ValdaTec.Concrete.CredentialManagement;
@@ -232,6 +237,18 @@ namespace ValdaTec
 			builder.RegisterType<AdDataAccessSession>().As<IAdDataAccessSession>().InstancePerDependency().ExternallyOwned();
 			builder.RegisterType<AdDataAccessSessionManager>().As<IAdDataAccessSessionManager>().SingleInstance();
 			builder.RegisterType<AdTemporaryStorageProvider>().As<IAdTemporaryStorageProvider>().SingleInstance();
+			builder.RegisterType<ReplicationExecutor>().As<IReplicationExecutor>().SingleInstance();
+			builder.RegisterType<DomainControllerRemoteRequestReceiver>().As<IDomainControllerRemoteRequestReceiver>().SingleInstance();
+			builder.RegisterType<PingRemoteOperationHandler>().Keyed<IRemoteOperationHandler>(RemoteDcCommandOperationCode.Ping).InstancePerDependency();
+			builder.RegisterType<InvalidateCacheRemoteOperationHandler>().Keyed<IRemoteOperationHandler>(RemoteDcCommandOperationCode.InvalidateCache).InstancePerDependency();
+			builder.Register(c =>
+				{
+					var ctx = c.Resolve<IComponentContext>();
+					return new Func<RemoteDcCommandOperationCode, IRemoteOperationHandler>(opCode => ctx.ResolveKeyed<IRemoteOperationHandler>(opCode));
+				}
+			);
+			builder.RegisterType<DomainControllerPingRequestSender>().As<IDomainControllerPingRequestSender>().SingleInstance();
+			builder.RegisterType<DomainControllerInvalidateCacheRequestSender>().As<IDomainControllerInvalidateCacheRequestSender>().SingleInstance();
 			builder.RegisterType<FileSystemPathAccessRestrictions>().As<IFileSystemPathAccessRestrictions>().SingleInstance();
 			builder.RegisterType<GroupPrincipalFactory>().As<IGroupPrincipalFactory>().SingleInstance();
 

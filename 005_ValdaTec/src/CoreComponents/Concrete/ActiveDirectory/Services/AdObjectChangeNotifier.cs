@@ -317,7 +317,7 @@ namespace ValdaTec.Concrete.ActiveDirectory.Services
                             $"AD change notification result: {JsonConvert.SerializeObject(result, JsonHelpers.GetSerializerSettings(Formatting.Indented))}");
                         var entry = (SearchResultEntry) result;
                         DistinguishedName resultDnValue = DistinguishedName.Create(entry.DistinguishedName);
-                        if (string.Equals(callbackContextDnValue.ToString(), resultDnValue.ToString(), StringComparison.OrdinalIgnoreCase))
+                        if (callbackContext.Request.Scope != SearchScope.Base || string.Equals(callbackContextDnValue.ToString(), resultDnValue.ToString(), StringComparison.OrdinalIgnoreCase))
                         {
                             var eventArgs = callbackContext.GatherChangeFunc?.Invoke(callbackContext, (SearchResultEntry) result);
                             if (eventArgs != null)
