@@ -8,9 +8,13 @@
 //   - DirectoryEntry.Guid and DirectoryEntry.NativeGuid answer from objectGUID (or entryUUID where there is none);
 //   - DirectoryEntries.Add(name, schemaClassName) sets the new entry's objectClass (Mono dropped it), and a new entry
 //     is added without the properties that have no value;
-//   - values written through DirectoryEntry.CommitChanges may be numbers or booleans (ADSI takes them), not only text.
+//   - values written through DirectoryEntry.CommitChanges may be numbers or booleans (ADSI takes them), not only text;
+//   - DirectoryEntry.ObjectSecurity is the entry's nTSecurityDescriptor, written back by CommitChanges.
 using System;
 using System.Globalization;
+using System.Runtime.CompilerServices;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Text;
 using System.DirectoryServices;
 using Novell.Directory.Ldap;
@@ -26,6 +30,9 @@ namespace Garsavia
         };
 
         private static readonly UTF8Encoding StrictUtf8 = new UTF8Encoding(false, true);
+
+        private static readonly ConditionalWeakTable<DirectoryEntry, ActiveDirectorySecurity> Security =
+            new ConditionalWeakTable<DirectoryEntry, ActiveDirectorySecurity>();
 
         /// <summary>
         /// Gives a serverless ADsPath the stand-in domain controller as its server; any other path is kept.
@@ -140,6 +147,80 @@ namespace Garsavia
         public static void SetSchemaClass(DirectoryEntry entry, string schemaClassName)
         {
             if (!string.IsNullOrEmpty(schemaClassName)) entry.Properties["objectClass"].Value = schemaClassName;
+        }
+
+        /// <summary>DirectoryEntry.ObjectSecurity: the entry's security descriptor (nTSecurityDescriptor), read once.</summary>
+        public static ActiveDirectorySecurity ObjectSecurity(DirectoryEntry entry)
+        {
+            return Security.GetValue(entry, e =>
+            {
+                var security = new ActiveDirectorySecurity();
+                e.RefreshCache(new[] { "nTSecurityDescriptor" });
+                if (e.Properties["nTSecurityDescriptor"].Value is byte[] descriptor) security.SetSecurityDescriptorBinaryForm(descriptor);
+                return security;
+            });
+        }
+
+        /// <summary>DirectoryEntry.CommitChanges: a security descriptor read through ObjectSecurity is written back.</summary>
+        public static void CommitSecurity(DirectoryEntry entry)
+        {
+            if (Security.TryGetValue(entry, out var security))
+                entry.Properties["nTSecurityDescriptor"].Value = security.GetSecurityDescriptorBinaryForm();
+        }
+
+        /// <summary>
+        /// ActiveDirectorySecurity.RemoveAccessRule / RemoveAccess: takes the explicit entries of one identity and type out
+        /// of the descriptor's DACL, all of them or (with <paramref name="rule" />) those exactly like the rule. Mono's own
+        /// removal of object entries is not implemented.
+        /// </summary>
+        public static bool RemoveAccess(ActiveDirectorySecurity security, IdentityReference identity, AccessControlType type, ActiveDirectoryAccessRule rule)
+        {
+            var descriptor = new RawSecurityDescriptor(security.GetSecurityDescriptorBinaryForm(), 0);
+            var sid = (SecurityIdentifier)identity.Translate(typeof(SecurityIdentifier));
+            var qualifier = type == AccessControlType.Allow ? AceQualifier.AccessAllowed : AceQualifier.AccessDenied;
+            var removed = false;
+            for (var i = (descriptor.DiscretionaryAcl?.Count ?? 0) - 1; i >= 0; i--)
+            {
+                var ace = descriptor.DiscretionaryAcl[i] as QualifiedAce;
+                if (ace == null || ace.IsInherited || ace.AceQualifier != qualifier || ace.SecurityIdentifier != sid) continue;
+                if (rule != null && (ace.AccessMask != (int)rule.ActiveDirectoryRights || ace.InheritanceFlags != rule.InheritanceFlags ||
+                                     ace.PropagationFlags != rule.PropagationFlags ||
+                                     ((ace as ObjectAce)?.ObjectAceType ?? Guid.Empty) != rule.ObjectType)) continue;
+                descriptor.DiscretionaryAcl.RemoveAce(i);
+                removed = true;
+            }
+
+            if (removed)
+            {
+                var bytes = new byte[descriptor.BinaryLength];
+                descriptor.GetBinaryForm(bytes, 0);
+                security.SetSecurityDescriptorBinaryForm(bytes);
+            }
+
+            return removed;
+        }
+
+        /// <summary>The inheritance flags of an ActiveDirectorySecurityInheritance (Mono's rules left them out).</summary>
+        public static InheritanceFlags InheritanceFlagsOf(ActiveDirectorySecurityInheritance inheritance)
+        {
+            return inheritance == ActiveDirectorySecurityInheritance.None ? InheritanceFlags.None : InheritanceFlags.ContainerInherit;
+        }
+
+        /// <summary>The propagation flags of an ActiveDirectorySecurityInheritance.</summary>
+        public static PropagationFlags PropagationFlagsOf(ActiveDirectorySecurityInheritance inheritance)
+        {
+            switch (inheritance)
+            {
+                case ActiveDirectorySecurityInheritance.Descendents: return PropagationFlags.InheritOnly;
+                case ActiveDirectorySecurityInheritance.SelfAndChildren: return PropagationFlags.NoPropagateInherit;
+                case ActiveDirectorySecurityInheritance.Children: return PropagationFlags.InheritOnly | PropagationFlags.NoPropagateInherit;
+                default: return PropagationFlags.None;
+            }
+        }
+
+        public static bool RemoveAccessRule(ActiveDirectorySecurity security, ActiveDirectoryAccessRule rule)
+        {
+            return RemoveAccess(security, rule.IdentityReference, rule.AccessControlType, rule);
         }
 
         private static string Setting(string name, string fallback)

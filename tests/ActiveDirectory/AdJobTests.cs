@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.DirectoryServices;
+using System.Security.AccessControl;
 using System.Security.Principal;
 using Autofac;
 using ValdaTec.Abstract;
 using ValdaTec.Abstract.ActiveDirectory.Services;
+using ValdaTec.Abstract.DataStorage.ActiveDirectory.Management;
 using ValdaTec.Abstract.DotNetFramework;
 using ValdaTec.Concrete.DataStorage.ActiveDirectory;
 using ValdaTec.Concrete.Wrappers.DotNetFramework;
@@ -103,6 +106,30 @@ namespace Garsavia.Tests.ActiveDirectory
                 ad.Ad.WriteUrlPayload(dn, new GarsaviaAdServer { MachineId = machineId, ServerName = "DC03" });
                 Assert.False(changes.TryTake(out _, TimeSpan.FromSeconds(2)));
             }
+        }
+
+        [Fact]
+        public void ContainersTheProductAddsKeepOnlyLocalSystemsExplicitAccess()
+        {
+            using (var ad = new AdContext())
+            {
+                var dn = ad.Created("CN=acl-test-" + Guid.NewGuid().ToString("N") + ",CN=System," + AdContext.Domain);
+                ad.Ad.WriteUrlPayload(dn, new GarsaviaAdServer { ServerName = "DC01" });
+                var security = ad.Container.Resolve<IAdObjectSecurity>();
+                foreach (var sid in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
+                    security.AddAccessRule(dn, new SecurityIdentifier(sid, null), ActiveDirectoryRights.GenericAll, AccessControlType.Allow, ActiveDirectorySecurityInheritance.All);
+                Assert.Equal(new[] { "S-1-5-18", "S-1-5-32-544" }, ExplicitAccess(ad, dn));
+
+                ad.Container.Resolve<IGarsaviaApplicationDataSecurer>().SecureApplicationDataSubContainers(dn);
+                Assert.Equal(new[] { "S-1-5-18" }, ExplicitAccess(ad, dn));
+            }
+        }
+
+        private static string[] ExplicitAccess(AdContext ad, string dn)
+        {
+            var descriptor = ad.Ad.GetObjectByDn(dn, new[] { "nTSecurityDescriptor" }).Attributes["nTSecurityDescriptor"].Value.AsBytes();
+            return new RawSecurityDescriptor(descriptor, 0).DiscretionaryAcl.Cast<QualifiedAce>().Where(a => !a.IsInherited)
+                .Select(a => a.SecurityIdentifier.Value).OrderBy(x => x).ToArray();
         }
 
         [Fact]

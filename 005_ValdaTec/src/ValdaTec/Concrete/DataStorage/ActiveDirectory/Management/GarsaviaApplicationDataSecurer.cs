@@ -37,20 +37,17 @@ namespace ValdaTec.Concrete.DataStorage.ActiveDirectory.Management
                 logger.Debug(LogEventCategory.Security, LogEventFunctionalArea.AccessControl,
                     $"Securing application data container {dn} (domain {domainObjectDn}).");
 
-                Apply(dn, () =>
-                {
-                    adObjectSecurity.RemoveAllNonInheritedAccess(dn);
-                    adObjectSecurity.AddAccessRule(dn, new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
-                        ActiveDirectoryRights.GenericAll, AccessControlType.Allow, ActiveDirectorySecurityInheritance.All);
-                    adObjectSecurity.AddAccessRule(dn, new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
-                        ActiveDirectoryRights.GenericAll, AccessControlType.Allow, ActiveDirectorySecurityInheritance.All);
-                    adObjectSecurity.AddAccessRule(dn, new SecurityIdentifier(WellKnownSidType.EnterpriseControllersSid, null),
-                        ActiveDirectoryRights.GenericAll, AccessControlType.Allow, ActiveDirectorySecurityInheritance.All);
-                    adObjectSecurity.AddAccessRule(dn, WellKnownSidType.AccountDomainAdminsSid, domainSid,
-                        ActiveDirectoryRights.GenericAll, AccessControlType.Allow, ActiveDirectorySecurityInheritance.All);
-                    adObjectSecurity.AddAccessRule(dn, WellKnownSidType.AccountControllersSid, domainSid,
-                        ActiveDirectoryRights.GenericAll, AccessControlType.Allow, ActiveDirectorySecurityInheritance.All);
-                });
+                adObjectSecurity.RemoveAllNonInheritedAccess(dn);
+                adObjectSecurity.AddAccessRule(dn, new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
+                    ActiveDirectoryRights.GenericAll, AccessControlType.Allow, ActiveDirectorySecurityInheritance.All);
+                adObjectSecurity.AddAccessRule(dn, new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
+                    ActiveDirectoryRights.GenericAll, AccessControlType.Allow, ActiveDirectorySecurityInheritance.All);
+                adObjectSecurity.AddAccessRule(dn, new SecurityIdentifier(WellKnownSidType.EnterpriseControllersSid, null),
+                    ActiveDirectoryRights.GenericAll, AccessControlType.Allow, ActiveDirectorySecurityInheritance.All);
+                adObjectSecurity.AddAccessRule(dn, WellKnownSidType.AccountDomainAdminsSid, domainSid,
+                    ActiveDirectoryRights.GenericAll, AccessControlType.Allow, ActiveDirectorySecurityInheritance.All);
+                adObjectSecurity.AddAccessRule(dn, WellKnownSidType.AccountControllersSid, domainSid,
+                    ActiveDirectoryRights.GenericAll, AccessControlType.Allow, ActiveDirectorySecurityInheritance.All);
             }
         }
 
@@ -62,22 +59,7 @@ namespace ValdaTec.Concrete.DataStorage.ActiveDirectory.Management
             {
                 if (string.IsNullOrWhiteSpace(dn)) continue;
 
-                Apply(dn, () => adObjectSecurity.RemoveAllNonInheritedAccess(dn));
-            }
-        }
-
-        private void Apply(string dn, Action action)
-        {
-            try
-            {
-                action();
-            }
-            catch (Exception ex) when (ex is NotImplementedException || ex is PlatformNotSupportedException)
-            {
-                // The directory client of this platform cannot edit security descriptors: the object keeps the access
-                // rules AD gave it.
-                logger.Warn(LogEventCategory.Security, LogEventFunctionalArea.AccessControl,
-                    $"Access rules of {dn} were not changed: editing AD security descriptors is not supported on this platform ({ex.Message}).");
+                adObjectSecurity.RemoveAllNonInheritedAccess(dn);
             }
         }
     }
