@@ -81,29 +81,23 @@ namespace Garsavia.Tests.ActiveDirectory
         {
             using (var ad = new AdContext())
             {
-                var machineId = "test-" + Guid.NewGuid().ToString("N");
-                var dn = AdContainerId.GarsaviaServer(machineId).DistinguishedName.ToString();
-                foreach (var parent in new[] { AdContainerId.GarsaviaServers(), AdContainerId.Garsavia() }.Select(x => x.DistinguishedName.ToString()))
-                {
-                    if (!ad.Ad.ObjectExists(parent)) ad.Created(parent);
-                }
-
-                ad.Created(dn);
-                ad.Ad.WriteUrlPayload(dn, new GarsaviaAdServer { MachineId = machineId, ServerName = "DC01" });
+                var dn = ad.Created("CN=notify-test-" + Guid.NewGuid().ToString("N") + ",CN=System," + AdContext.Domain);
+                ad.Ad.WriteUrlPayload(dn, new GarsaviaAdServer { ServerName = "DC01" });
                 var changes = new BlockingCollection<AdObjectChangedEventArgs>();
                 var notifier = ad.Container.Resolve<IAdObjectChangeNotifier>();
                 notifier.ListenForContainerDataChangesBaseScope(dn, "test", changes.Add);
 
-                ad.Ad.WriteUrlPayload(dn, new GarsaviaAdServer { MachineId = machineId, ServerName = "DC01" });
-                ad.Ad.WriteUrlPayload(dn, new GarsaviaAdServer { MachineId = machineId, ServerName = "DC02" });
+                ad.Ad.WriteUrlPayload(dn, new GarsaviaAdServer { ServerName = "DC01" });
+                ad.Ad.WriteUrlPayload(dn, new GarsaviaAdServer { ServerName = "DC02" });
                 Assert.True(changes.TryTake(out var change, TimeSpan.FromSeconds(20)));
                 Assert.Equal(("DC01", "DC02"), (change.TryParsePreviousJsonData<GarsaviaAdServer>().ServerName, change.TryParseCurrentJsonData<GarsaviaAdServer>().ServerName));
                 Assert.Equal(dn, change.DistinguishedName, StringComparer.OrdinalIgnoreCase);
 
-                // the same payload written again is no change
-                ad.Ad.WriteUrlPayload(dn, new GarsaviaAdServer { MachineId = machineId, ServerName = "DC02" });
+                // the same payload written again is no change, and nothing reaches a handler that is gone
+                ad.Ad.WriteUrlPayload(dn, new GarsaviaAdServer { ServerName = "DC02" });
+                Assert.False(changes.TryTake(out _, TimeSpan.FromSeconds(2)));
                 notifier.UnregisterChangeEventHandler(dn, "test");
-                ad.Ad.WriteUrlPayload(dn, new GarsaviaAdServer { MachineId = machineId, ServerName = "DC03" });
+                ad.Ad.WriteUrlPayload(dn, new GarsaviaAdServer { ServerName = "DC03" });
                 Assert.False(changes.TryTake(out _, TimeSpan.FromSeconds(2)));
             }
         }
