@@ -19,23 +19,12 @@ namespace System.DirectoryServices.Protocols
 
     public class DirectoryControl
     {
-        private readonly byte[] value;
-
         public DirectoryControl(string type, byte[] value, bool isCritical, bool serverSide)
         {
             Type = type;
-            this.value = value;
-            IsCritical = isCritical;
-            ServerSide = serverSide;
         }
 
         public string Type { get; }
-
-        public bool IsCritical { get; set; }
-
-        public bool ServerSide { get; set; }
-
-        public virtual byte[] GetValue() => value;
     }
 
     /// <summary>AD's change notification control (LDAP_SERVER_NOTIFICATION_OID).</summary>
@@ -50,8 +39,6 @@ namespace System.DirectoryServices.Protocols
 
     public class DirectoryControlCollection : CollectionBase
     {
-        public DirectoryControl this[int index] => (DirectoryControl)InnerList[index];
-
         public int Add(DirectoryControl control) => InnerList.Add(control ?? throw new ArgumentNullException(nameof(control)));
     }
 

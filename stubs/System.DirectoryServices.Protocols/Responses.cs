@@ -52,8 +52,6 @@ namespace System.DirectoryServices.Protocols
 
         public string Name { get; }
 
-        public object this[int index] => InnerList[index];
-
         public object[] GetValues(Type valuesType)
         {
             if (valuesType == typeof(byte[]))
@@ -81,8 +79,6 @@ namespace System.DirectoryServices.Protocols
         public DirectoryAttribute this[string attributeName] =>
             (DirectoryAttribute)Dictionary[attributeName.ToLowerInvariant()];
 
-        public ICollection AttributeNames => Dictionary.Keys;
-
         public bool Contains(string attributeName) => Dictionary.Contains(attributeName.ToLowerInvariant());
 
         internal void Add(DirectoryAttribute attribute) => Dictionary.Add(attribute.Name.ToLowerInvariant(), attribute);
@@ -106,7 +102,5 @@ namespace System.DirectoryServices.Protocols
         {
             InnerList.AddRange(results);
         }
-
-        public object this[int index] => InnerList[index];
     }
 }
