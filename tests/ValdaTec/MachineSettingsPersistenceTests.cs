@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using ValdaTec.Concrete;
 using ValdaTec.Concrete.DataStorage.Local.Blob;
 using ValdaTec.Concrete.DataStorage.Local.Settings;
@@ -89,6 +90,19 @@ namespace Garsavia.Tests.ValdaTec
 
             Assert.False(settings.GetDaemonEnabledState("HeartbeatDaemon"));
             Assert.True(settings.GetDaemonEnabledState("OtherDaemon"));
+        }
+
+        [Fact]
+        public void StoredMachineIdHoldsWhileDaemonsReadSettingsOnSeveralThreads()
+        {
+            registry.WriteStringToHKLM(Root, "MachineId", "dc01.garsavia.test");
+            registry.WriteDWordToHKLM(Root, "ServicePort", 6171);
+            var settings = new MachinePersistentSettings(registry, blobStorage);
+
+            var ids = Enumerable.Range(0, 4).AsParallel().WithDegreeOfParallelism(4).SelectMany(thread => Enumerable.Range(0, 300)
+                .Select(i => settings.ServicePort + settings.MachineId)).ToList();
+
+            Assert.All(ids, id => Assert.Equal("6171dc01.garsavia.test", id));
         }
     }
 }

@@ -11,6 +11,8 @@ namespace ValdaTec.Concrete.Wrappers.DotNetFramework
     public class RegistryOperations : IRegistryOperations
     {
         private readonly ISecurityProblemNotifier securityProblemNotifier;
+        // Mono's registry loses the values of a key opened and closed on two threads at once
+        private static readonly object RegistryLock = new object();
 
         public RegistryOperations(ISecurityProblemNotifier securityProblemNotifier)
         {
@@ -40,6 +42,7 @@ namespace ValdaTec.Concrete.Wrappers.DotNetFramework
 
         public void EnsureKeyCreated(string keyName)
         {
+            lock (RegistryLock)
             try
             {
                 var regKey = Registry.LocalMachine.CreateSubKey(keyName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryOptions.None);
@@ -58,6 +61,7 @@ namespace ValdaTec.Concrete.Wrappers.DotNetFramework
 
         public void DeleteValueFromHKLM(string keyName, string valueName)
         {
+            lock (RegistryLock)
             try
             {
                 var regKey = Registry.LocalMachine.OpenSubKey(keyName, true);
@@ -87,6 +91,7 @@ namespace ValdaTec.Concrete.Wrappers.DotNetFramework
 
         public uint ReadDWordFromHKLM(string keyName, string valueName, uint defaultValue)
         {
+            lock (RegistryLock)
             try
             {
                 var regKey = Registry.LocalMachine.OpenSubKey(keyName);
@@ -121,6 +126,7 @@ namespace ValdaTec.Concrete.Wrappers.DotNetFramework
 
         public void WriteDWordToHKLM(string keyName, string valueName, uint value)
         {
+            lock (RegistryLock)
             try
             {
                 var regKey = Registry.LocalMachine.OpenSubKey(keyName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
@@ -149,6 +155,7 @@ namespace ValdaTec.Concrete.Wrappers.DotNetFramework
 
         public string[] GetUserHiveNames()
         {
+            lock (RegistryLock)
             try
             {
                 return Registry.Users.GetSubKeyNames();
@@ -162,6 +169,7 @@ namespace ValdaTec.Concrete.Wrappers.DotNetFramework
 
         public byte[] ReadBinaryFromHKU(string keyName, string valueName, byte[] defaultValue)
         {
+            lock (RegistryLock)
             try
             {
                 var regKey = Registry.Users.OpenSubKey(keyName);
@@ -196,6 +204,7 @@ namespace ValdaTec.Concrete.Wrappers.DotNetFramework
 
         public string[] GetHKLMSubKeyNames(string keyName)
         {
+            lock (RegistryLock)
             try
             {
                 var regKey = Registry.LocalMachine.OpenSubKey(keyName);
@@ -226,6 +235,7 @@ namespace ValdaTec.Concrete.Wrappers.DotNetFramework
 
         public string ReadStringFromHKLM(string keyName, string valueName, string defaultValue)
         {
+            lock (RegistryLock)
             try
             {
                 var regKey = Registry.LocalMachine.OpenSubKey(keyName);
@@ -260,6 +270,7 @@ namespace ValdaTec.Concrete.Wrappers.DotNetFramework
 
         public string[] ReadMultiStringFromHKLM(string keyName, string valueName)
         {
+            lock (RegistryLock)
             try
             {
                 var regKey = Registry.LocalMachine.OpenSubKey(keyName);
@@ -295,6 +306,7 @@ namespace ValdaTec.Concrete.Wrappers.DotNetFramework
 
         public void WriteStringToHKLM(string keyName, string valueName, string value)
         {
+            lock (RegistryLock)
             try
             {
                 var regKey = Registry.LocalMachine.OpenSubKey(keyName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
@@ -323,6 +335,7 @@ namespace ValdaTec.Concrete.Wrappers.DotNetFramework
 
         public void WriteMultiStringToHKLM(string keyName, string valueName, string[] value)
         {
+            lock (RegistryLock)
             try
             {
                 var regKey = Registry.LocalMachine.OpenSubKey(keyName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
@@ -351,6 +364,7 @@ namespace ValdaTec.Concrete.Wrappers.DotNetFramework
 
         public DateTime ReadDateTimeFromHKLM(string keyName, string valueName, DateTime defaultValue)
         {
+            lock (RegistryLock)
             try
             {
                 var regKey = Registry.LocalMachine.OpenSubKey(keyName);
@@ -385,6 +399,7 @@ namespace ValdaTec.Concrete.Wrappers.DotNetFramework
 
         public void WriteDateTimeToHKLM(string keyName, string valueName, DateTime value)
         {
+            lock (RegistryLock)
             try
             {
                 var regKey = Registry.LocalMachine.OpenSubKey(keyName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
@@ -413,6 +428,7 @@ namespace ValdaTec.Concrete.Wrappers.DotNetFramework
 
         public string ReadStringFromHKCR(string keyName, string valueName, string defaultValue)
         {
+            lock (RegistryLock)
             try
             {
                 var regKey = Registry.ClassesRoot.OpenSubKey(keyName);
