@@ -27,6 +27,9 @@ if ! cmp -s "$tls/ca.pem" /usr/local/share/ca-certificates/garsavia-api-standin.
   update-ca-certificates >/dev/null 2>&1
   if command -v cert-sync >/dev/null; then cert-sync --quiet /etc/ssl/certs/ca-certificates.crt >/dev/null 2>&1 || true; fi
 fi
+# Mono sets its store path in two steps without a lock: threads making a process's first TLS connections at once can
+# keep /usr/share/.mono or .../new-certs/new-certs for good instead of .../new-certs; both lead to the same store here
+if [ -d /usr/share/.mono/new-certs ]; then ln -sfn new-certs/Trust /usr/share/.mono/Trust; ln -sfn . /usr/share/.mono/new-certs/new-certs; fi
 grep -q "app-api.vendor.example" /etc/hosts || echo "127.0.0.1 $names" >> /etc/hosts
 [ -f "$data/server.pid" ] && kill "$(cat "$data/server.pid")" 2>/dev/null || true
 nohup python3 "$here/server.py" --port "$port" --cert "$tls/server.pem" --key "$tls/server.key" --data "$data" \
