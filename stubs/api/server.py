@@ -8,7 +8,7 @@ post (telemetry, usage, alerts, audit log, password events, settings, command qu
 read back. The account-status / API-key check always refuses: the licence check stays in force.
 Kept in DIR across restarts: each posted body as a line of <path>.jsonl (its arrival time in <path>.received), the
 settings and the command queue in state.json, uploaded log archives as logs-<commandQueueID>.zip.
-Usage: server.py --port 8443 --cert cert.pem --key key.pem --data DIR
+Usage: server.py --port 443 --cert cert.pem --key key.pem --data DIR
 """
 import argparse, hashlib, json, os, socket, ssl, struct, threading, uuid, datetime, email.parser, email.policy
 from http.server import ThreadingHTTPServer, BaseHTTPRequestHandler
@@ -303,7 +303,7 @@ class Handler(BaseHTTPRequestHandler):
 
 def main():
     ap = argparse.ArgumentParser()
-    ap.add_argument("--port", type=int, default=int(os.environ.get("GARSAVIA_API_PORT", "8443")))
+    ap.add_argument("--port", type=int, default=int(os.environ.get("GARSAVIA_API_PORT", "443")))
     ap.add_argument("--cert")
     ap.add_argument("--key")
     ap.add_argument("--data", default=os.path.join(HERE, "data"))

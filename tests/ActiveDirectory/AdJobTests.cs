@@ -181,10 +181,15 @@ namespace Garsavia.Tests.ActiveDirectory
                     Assert.EndsWith("-512", domainAdmins.Sid.Value);
                 }
 
+                // a domain without the group yet (the service's set-up makes it): it is made
+                using (var existing = factory.GetGarsaviaAdminsGroup())
+                {
+                    if (existing.DistinguishedName != null) ad.Ad.DeleteObject(existing.DistinguishedName, false);
+                }
+
                 using (var admins = factory.GetGarsaviaAdminsGroup())
                 {
-                    // The domain has the group already (made by the service's set-up): it is found, not made again.
-                    if (admins.DistinguishedName != null) return;
+                    Assert.Null(admins.DistinguishedName);
                     admins.Description = "Administers Garsavia";
                     admins.Save();
                     ad.Created(admins.DistinguishedName);

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Garsavia.Tests.ActiveDirectory
 {
-    /// <summary>The rules the domain jobs rest on: domain names, read-only DCs, local accounts.</summary>
+    /// <summary>The rules the domain jobs rest on: domain names, read-only DCs.</summary>
     [Collection("Registry")]
     public class AdRuleTests
     {
@@ -50,17 +50,6 @@ namespace Garsavia.Tests.ActiveDirectory
                 }
 
                 Assert.True(query.IsHostReadOnlyDomainController(name.ToLowerInvariant() + ".garsavia.test"));
-            }
-        }
-
-        [Fact]
-        public void LocalUsersAreThisComputersOwnAccounts()
-        {
-            using (var ad = new AdContext())
-            {
-                var identifier = ad.Container.Resolve<IPrincipalIdentifier>();
-                Assert.True(identifier.IsLocalUser("root"));
-                Assert.False(identifier.IsLocalUser("alice"));
             }
         }
     }

@@ -143,16 +143,19 @@ namespace Garsavia.Tests.Client
         [Fact]
         public void CacheUserContextDataWritesTheUsersContextEncrypted()
         {
-            var result = utility.Run("CheckAndHandleCacheUserContextData", "cache-user-context-data", "GARSAVIA", "bob");
+            var result = utility.Run("CheckAndHandleCacheUserContextData", "cache-user-context-data", "GARSAVIA", "alice");
 
             var factory = utility.Container.Resolve<IUserContextFactory>();
-            string stored = File.ReadAllText(factory.GetCacheFilenameForUser("GARSAVIA", "bob"));
-            var context = factory.Get("GARSAVIA", "bob");
+            string stored = File.ReadAllText(factory.GetCacheFilenameForUser("GARSAVIA", "alice"));
+            var context = factory.Get("GARSAVIA", "alice");
             Assert.True(result.Handled);
-            Assert.DoesNotContain("bob", stored);
-            Assert.Equal("bob", context.Username);
+            Assert.DoesNotContain("alice", stored);
+            Assert.Equal("alice", context.Username);
             Assert.False(string.IsNullOrEmpty(context.UserCredentials?.NativeGuid));
             Assert.NotNull(context.WindowsPolicy);
+            // the NetBIOS name reaches the domain's settings and the Garsavia policy that covers alice
+            Assert.NotNull(context.Settings);
+            Assert.NotNull(context.GarsaviaPolicy);
         }
 
         private static JArray ReceivedTelemetry()

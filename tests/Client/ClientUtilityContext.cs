@@ -6,6 +6,7 @@ using Garsavia.Tests.ValdaTec;
 using Newtonsoft.Json;
 using ValdaTec;
 using ValdaTec.Abstract.ActiveDirectory;
+using ValdaTec.Abstract.DataStorage.ActiveDirectory;
 using ValdaTec.Abstract.DotNetFramework;
 using ValdaTec.Models.ActiveDirectory;
 
@@ -76,6 +77,8 @@ namespace Garsavia.Tests.Client
         {
             RegistryCollection.ResetTestRoot();
             solraLio = SolraLio.ContainerRegistration.RegisterServices();
+            // the product's containers, as the service makes them at its start
+            solraLio.Resolve<ICustomAdContainerInitializer>().EnsureInitialized();
             IAdDataAccessProvider ad = solraLio.Resolve<IAdDataAccessProvider>();
             if (ad.ObjectExists(AdContainerId.GarsaviaGlobalSettingsVersion().DistinguishedName.ToString())) return;
 
@@ -88,7 +91,10 @@ namespace Garsavia.Tests.Client
             {
                 InitialSetupComplete = true,
                 ApiKey = Convert.ToBase64String(Guid.NewGuid().ToByteArray()),
-                GarsaviaApiAccess = new { BypassProxy = true, GarsaviaApiEndpoint = "https://api.vendor.example" }
+                GarsaviaApiAccess = new { BypassProxy = true, GarsaviaApiEndpoint = "https://api.vendor.example" },
+                // the default policy monitors OU=Staff (alice, bob and carol of the seed domain)
+                monitoringPolicies = new { Policies = new[] { new { Id = Guid.Empty.ToString("N"), Name = "Primary", MonitoredUsers = new { ContainersOUs = new[] { new {
+                    NativeGuid = ad.GetObjectByDn("OU=Staff,DC=garsavia,DC=test", new[] { "objectGUID" }).Attributes["objectGUID"].Value.AsNativeGuid(), DisplayName = "Staff" } } } } } }
             }));
             try
             {

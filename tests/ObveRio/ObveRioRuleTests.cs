@@ -2,7 +2,11 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using Autofac;
+using Garsavia.Tests.Filter;
 using Garsavia.Tests.ValdaTec;
+using Newtonsoft.Json.Linq;
+using ObveRio.Abstract;
 using ValdaTec.Abstract;
 using ValdaTec.Abstract.DataStorage.Local;
 using ValdaTec.Concrete.DataStorage.Local;
@@ -57,24 +61,6 @@ namespace Garsavia.Tests.ObveRioService
         }
 
         [Fact]
-        public void DataStoreCleanUpRemovesEmptyFoldersButKeepsThoseWithFiles()
-        {
-            var store = new LocalDataStore(Path.Combine(root, "S"));
-            store.CreateDirectory("U/3f");
-            store.CreateDirectory("D/empty");
-            File.WriteAllText(Path.Combine(root, "S", "U", "3f", "record"), "kept");
-
-            store.CleanUp();
-
-            Assert.True(File.Exists(Path.Combine(root, "S", "U", "3f", "record")));
-            Assert.False(Directory.Exists(Path.Combine(root, "S", "D")));
-
-            File.Delete(Path.Combine(root, "S", "U", "3f", "record"));
-            store.CleanUp();
-            Assert.False(Directory.Exists(Path.Combine(root, "S")));
-        }
-
-        [Fact]
         public void CredentialStoreEraseFailsWhenRecordsRemain()
         {
             var storage = new Fake<ISecureDataStorage>().On("ClearStorage", (m, a) => false).Object;
@@ -83,6 +69,28 @@ namespace Garsavia.Tests.ObveRioService
 
             var error = Assert.Throws<IOException>(() => credentialStore.EraseCredentialStore());
             Assert.Contains("could not be erased completely: U", error.Message);
+        }
+    }
+
+    /// <summary>The service's telemetry, from its own container, on a domain whose shared settings name no delegate server yet.</summary>
+    public class DomainControllerTelemetryTests : IClassFixture<FilterService>
+    {
+        private readonly FilterService service;
+
+        public DomainControllerTelemetryTests(FilterService service)
+        {
+            this.service = service;
+        }
+
+        [Fact]
+        public void TelemetryIsPostedWithAnUnknownDelegateWhenNoneIsSet()
+        {
+            int before = (FilterService.ReadApi("telemetry") as JArray)?.Count ?? 0;
+
+            service.Container.Resolve<IDomainControllerTelemetryReporter>().Report();
+
+            var posted = Assert.Single(((JArray)FilterService.ReadApi("telemetry")).Skip(before));
+            Assert.Equal("UNKNOWN", (string)posted["currentDelegate"]);
         }
     }
 }

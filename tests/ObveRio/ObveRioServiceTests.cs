@@ -35,6 +35,8 @@ namespace Garsavia.Tests.ObveRioService
         public readonly string Registry;
         public readonly string Share;
         public readonly DateTime StartedAt = DateTime.UtcNow;
+        public static readonly string PostedTelemetry = Path.Combine(Repo, "stubs", "api", "data", "telemetry.jsonl");
+        public readonly int TelemetryPostedBefore = File.Exists(PostedTelemetry) ? File.ReadAllLines(PostedTelemetry).Length : 0;
         public readonly bool RelayAnsweredConnect;
         public readonly bool ExitedAfterSigterm;
         public readonly BroadcastActionResult<object> PingResult;
@@ -290,8 +292,16 @@ namespace Garsavia.Tests.ObveRioService
         public void StartupReportsTelemetryToTheApi()
         {
             Assert.Contains("Making API CALL: POST - https://app-api.vendor.example/ad/telemetry", run.Log);
-            var posted = File.ReadAllLines(Path.Combine(ObveRioServiceRun.Repo, "stubs", "api", "data", "telemetry.jsonl"));
+            var posted = File.ReadAllLines(ObveRioServiceRun.PostedTelemetry).Skip(run.TelemetryPostedBefore);
             Assert.Contains(posted, line => line.Contains("\"serverID\": \"" + ObveRioServiceRun.MachineId + "\""));
+        }
+
+        [Fact]
+        public void StartupChecksTheVersionOfItsOwnServerRecord()
+        {
+            // the version check reads the server record the service registered under CN=Servers,CN=Garsavia
+            Assert.Contains("[VersionDetection] Detected Server ", run.Log);
+            Assert.DoesNotContain("Failed to check for versions", run.Log);
         }
 
         [Fact]

@@ -110,15 +110,18 @@ namespace Garsavia.Tests.SolraLioTool
                 ["Policies"] = new JArray(new JObject { ["MonitoredOrgUnits"] = new JArray($"{ou},DC=domain,DC=test"), ["MonitoredUsers"] = new JArray(), ["MonitoredGroups"] = new JArray(), ["Id"] = policy["Id"], ["Name"] = "Primary", ["ConfiguredPolicy"] = policy }),
                 ["ContainersAndOrgUnits"] = new JArray(new JObject { ["DistinguishedName"] = $"{ou},DC=domain,DC=test", ["Name"] = "OrgUnit00000001" }),
                 ["Groups"] = new JArray(new JObject { ["Rid"] = 1200, ["MemberOf"] = new JArray(), ["Members"] = new JArray($"CN={user},{ou},DC=domain,DC=test"), ["DistinguishedName"] = $"CN={group},{ou},DC=domain,DC=test", ["ParentDistinguishedName"] = $"{ou},DC=domain,DC=test", ["Name"] = group }),
-                ["Users"] = new JArray(new JObject { ["PrimaryGroupId"] = 513, ["MemberOf"] = new JArray($"CN={group},{ou},DC=domain,DC=test"), ["DistinguishedName"] = $"CN={user},{ou},DC=domain,DC=test", ["ParentDistinguishedName"] = $"{ou},DC=domain,DC=test", ["Name"] = user })
+                ["Users"] = new JArray(new JObject { ["PrimaryGroupId"] = 1200, ["MemberOf"] = new JArray($"CN={group},{ou},DC=domain,DC=test"), ["DistinguishedName"] = $"CN={user},{ou},DC=domain,DC=test", ["ParentDistinguishedName"] = $"{ou},DC=domain,DC=test", ["Name"] = user })
             };
             var ouDn = $"{ou},{domain.NamingContext}";
             try
             {
                 SolraLioProgram.Run("--build", Write("map.json", map.ToString()));
 
-                var groupObject = domain.Ad.GetObjectByDn($"CN={group},{ouDn}", new[] { "member" });
+                var groupObject = domain.Ad.GetObjectByDn($"CN={group},{ouDn}", new[] { "member", "objectSid" });
                 Assert.Equal($"CN={user},{ouDn}", groupObject.Attributes["member"].Value.AsString(), StringComparer.OrdinalIgnoreCase);
+                // the user's primary group is the group built for the map's group of that RID
+                var groupSid = groupObject.Attributes["objectSid"].Value.AsSid().Value;
+                Assert.Equal(groupSid.Substring(groupSid.LastIndexOf('-') + 1), domain.Ad.GetObjectByDn($"CN={user},{ouDn}", new[] { "primaryGroupID" }).Attributes["primaryGroupID"].Value.AsString());
                 Assert.Equal(domain.NativeGuidOf(ouDn), domain.LoadSettings().DefaultMonitoringPolicy.MonitoredUsers.ContainersOUs.Single().NativeGuid);
             }
             finally

@@ -38,7 +38,6 @@ namespace Garsavia.Tests.ValdaTec
             Assert.Equal("CN=V5,CN=GlobalSettings,CN=Garsavia,CN=System,DC=garsavia,DC=test", AdContainerId.GarsaviaGlobalSettingsVersion("garsavia.test", 5).Path);
             Assert.Equal("LDAP://CN=Servers,CN=Garsavia,CN=System,DC=garsavia,DC=test", AdContainerId.GarsaviaServers("garsavia.test.").LdapQuery);
             Assert.Equal("CN=MonitoredUsers,CN=Garsavia,CN=System,DC=corp,DC=garsavia,DC=test", AdContainerId.GarsaviaMonitoredUsers("corp.garsavia.test").Path);
-            Assert.Equal("CN=V4,CN=GlobalSettings,CN=Enzoic,CN=System,DC=garsavia,DC=test", AdContainerId.EnzoicGlobalSettingsVersion("garsavia.test", 4).Path);
             Assert.Equal("CN=Password Settings Container,CN=System,DC=garsavia,DC=test", AdContainerId.WindowsPasswordSettings("garsavia.test").Path);
             Assert.Equal("CN=pol\\,1,CN=ClientPasswordPolicies,CN=Garsavia,CN=System,DC=garsavia,DC=test", AdContainerId.GarsaviaClientPasswordPolicy("garsavia.test", "pol,1").Path);
         }

@@ -2,7 +2,10 @@ using System;
 using System.IO;
 using System.Net;
 using System.Runtime.InteropServices;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using System.Text;
+using System.Threading;
 using Autofac;
 using Garsavia.Tests.ValdaTec;
 using Newtonsoft.Json.Linq;
@@ -13,7 +16,6 @@ using ValdaTec.Models.DataStorage.ActiveDirectory.Settings;
 using Xunit;
 using ZenveLin;
 using ZenveLin.Abstract;
-using ZenveLin.Models;
 
 namespace Garsavia.Tests.ZenveLin
 {
@@ -31,6 +33,10 @@ namespace Garsavia.Tests.ZenveLin
 
         public TestDomainSettingsFixture()
         {
+            // as the example does: the provider wraps the stand-in of Windows' password provider, its tile alice's
+            var windowsProvider = (ISystemPasswordCredentialProviderFactory)Activator.CreateInstance(
+                Type.GetType("SystemPasswordCredentialProvider.PasswordProviderFactory, SystemPasswordCredentialProvider", true), @"GARSAVIA\alice");
+            ZenveLinContainer.HostRegistrations = builder => builder.RegisterInstance(windowsProvider);
             directory = ZenveLinContainer.Instance.Resolve<IAdDataAccessProvider>();
             RegistryCollection.ResetTestRoot();
             Directory.CreateDirectory(dataFolder);
@@ -68,13 +74,17 @@ namespace Garsavia.Tests.ZenveLin
     }
 
     /// <summary>
-    /// The provider's jobs as LogonUI runs them for a password change: the filter through its COM entry class, and the
-    /// two texts the provider's credential builds (policy text, rejection reason) through the process's container.
+    /// The provider's jobs as LogonUI runs them for a password change, through their COM entry classes: the filter, and
+    /// the provider over the stand-in of Windows' password provider with its policy field and rejection text.
     /// </summary>
     [Collection("Registry")]
     public class ZenveLinJobTests : IClassFixture<TestDomainSettingsFixture>
     {
         internal const int STATUS_PASSWORD_RESTRICTION = unchecked((int)0xC000006C);
+
+        private const string Provider = "ZenveLin.Interop.ICredentialProvider";
+
+        private const string Credential = "ZenveLin.Interop.ICredentialProviderCredential";
 
         private static readonly Guid SmartcardCredentialProviderClsid = new Guid("8FD7E19C-3BF7-489B-A72C-846AB3678C96");
 
@@ -113,11 +123,35 @@ namespace Garsavia.Tests.ZenveLin
         }
 
         [Fact]
-        public void Credential_PolicyText_DescribesDomainSettingsAndWindowsPolicy()
+        public void Provider_ChangePassword_ShowsThePolicyTextAndTheReasonsTheDomainControllerPosted()
         {
-            // alice is in Finance, so the Finance PSO (14 characters) is her Windows policy rather than the domain's (8)
-            string text = ZenveLinContainer.Instance.Resolve<IStatusReporter>().GetPasswordPolicyDescriptiveText(null, @"GARSAVIA\alice");
+            // what the service on the domain controller posts after its password filter refused alice's new password
+            using (var client = new WebClient())
+            {
+                client.Headers[HttpRequestHeader.Authorization] = "basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("Garsavia API key"));
+                client.Headers[HttpRequestHeader.ContentType] = "application/json";
+                client.UploadString("https://app-api.vendor.example/ad/password-rejection-reason",
+                    "{\"Domain\":\"GARSAVIA.TEST\",\"Username\":\"ALICE\",\"Upn\":\"ALICE@GARSAVIA.TEST\",\"RejectionReasons\":[\"Compromised\",\"UsernameMatch\"]," +
+                    "\"RejectionReasonItems\":[{\"RejectionReason\":0},{\"RejectionReason\":6}],\"IsAdministrativeReset\":false}");
+            }
 
+            // LogonUI's calls, on the entry class it creates by CLSID
+            object provider = Activator.CreateInstance(typeof(ComConstants).Assembly.GetType("ZenveLin.GarsaviaCredentialProviderComEntry", true));
+            Assert.Equal(0, Call(provider, Provider, "SetUsageScenario", ZenveLinRuleTests.Scenario("CPUS_CHANGE_PASSWORD"), 0u));
+            object[] count = { 0u };
+            Call(provider, Provider, "GetFieldDescriptorCount", count);
+            IntPtr slot = Marshal.AllocHGlobal(IntPtr.Size);
+            Call(provider, Provider, "GetFieldDescriptorAt", (uint)count[0] - 1, slot);
+            object last = Marshal.PtrToStructure(Marshal.ReadIntPtr(slot), typeof(ComConstants).Assembly.GetType("ZenveLin.Interop._CREDENTIAL_PROVIDER_FIELD_DESCRIPTOR", true));
+            Marshal.FreeHGlobal(slot);
+            Assert.Equal(new object[] { 6u, 100u, "Password Policy" }, new[] { count[0], Value(last, "dwFieldID"), Value(last, "pszLabel") });
+
+            object[] at = { 0u, null };
+            Assert.Equal(0, Call(provider, Provider, "GetCredentialAt", at));
+            var events = new CredentialEvents();
+            Assert.Equal(0, Call(at[1], Credential, "Advise", events.GetTransparentProxy()));
+            Assert.True(events.PolicyTextSet.WaitOne(TimeSpan.FromMinutes(1)));
+            // alice is in Finance, so the Finance PSO (14 characters) is her Windows policy rather than the domain's (8)
             Assert.Equal(string.Join(Environment.NewLine,
                 "Your new password must:",
                 "• not be a compromised password",
@@ -131,31 +165,59 @@ namespace Garsavia.Tests.ZenveLin
                 "• not be similar to your login name",
                 "• contain a numeric character",
                 "• contain a special character",
-                "• contain at least 14 characters"), text);
+                "• contain at least 14 characters"), events.PolicyText);
+
+            Call(at[1], Credential, "SetStringValue", 2u, "Winter2025!");
+            Call(at[1], Credential, "SetStringValue", 3u, "Ledger-Spring-2026");
+            Call(at[1], Credential, "SetStringValue", 4u, "Ledger-Spring-2026");
+            object[] serialization = new object[4];
+            Call(at[1], Credential, "GetSerialization", serialization);
+            Assert.Equal("CPGSR_RETURN_CREDENTIAL_FINISHED", serialization[0].ToString());
+
+            object[] refused = { STATUS_PASSWORD_RESTRICTION, 0, null, null };
+            object[] changed = { 0, 0, null, null };
+            Call(at[1], Credential, "ReportResult", refused);
+            Call(at[1], Credential, "ReportResult", changed);
+            Assert.Equal(new[] { "CPSI_ERROR", "CPSI_SUCCESS" }, new[] { refused[3].ToString(), changed[3].ToString() });
+            Assert.Equal(string.Join(Environment.NewLine, "Your new password was rejected because it", "",
+                "• Is known to be compromised",
+                "• Contains your Windows username"), refused[2]);
+            Assert.Equal("Your password has been changed.", changed[2]);
         }
 
-        [Fact]
-        public void Credential_ReportResult_ShowsTheReasonsTheDomainControllerPosted()
+        private static int Call(object target, string interfaceName, string method, params object[] args)
         {
-            // what the service on the domain controller posts after its password filter refused carol's new password
-            const string rejection = "{\"ClientId\":\"3b0c6c1e9f8a4d2b8e5f7a6c1d2e3f40\",\"Domain\":\"GARSAVIA.TEST\",\"EffectivePolicyId\":\"00000000000000000000000000000000\"," +
-                                     "\"EffectivePolicyName\":\"Primary\",\"Username\":\"CAROL\",\"Upn\":\"CAROL@GARSAVIA.TEST\",\"EmailAddress\":\"carol@garsavia.test\"," +
-                                     "\"Timestamp\":\"2026-12-10T19:00:00Z\",\"RejectionReasons\":[\"Fuzzy\",\"CustomDictionary\"]," +
-                                     "\"RejectionReasonItems\":[{\"RejectionReason\":1,\"Data\":null},{\"RejectionReason\":3,\"Data\":null}],\"IsAdministrativeReset\":false}";
-            using (var client = new WebClient())
+            return (int)target.GetType().GetInterface(interfaceName).GetMethod(method).Invoke(target, args);
+        }
+
+        private static object Value(object structure, string field)
+        {
+            return structure.GetType().GetField(field).GetValue(structure);
+        }
+
+        /// <summary>LogonUI's events for the credential (an embedded interop interface, so a proxy): keeps the policy text.</summary>
+        private sealed class CredentialEvents : RealProxy
+        {
+            public readonly ManualResetEvent PolicyTextSet = new ManualResetEvent(false);
+
+            public CredentialEvents()
+                : base(typeof(ComConstants).Assembly.GetType("ZenveLin.Interop.ICredentialProviderCredentialEvents2", true))
             {
-                client.Headers[HttpRequestHeader.Authorization] = "basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("Garsavia API key"));
-                client.Headers[HttpRequestHeader.ContentType] = "application/json";
-                client.UploadString("https://app-api.vendor.example/ad/password-rejection-reason", rejection);
             }
 
-            ReportStatusResult result = ZenveLinContainer.Instance.Resolve<IStatusReporter>()
-                .ReportStatus(STATUS_PASSWORD_RESTRICTION, 0, null, @"GARSAVIA\carol", 0, StatusIconKind.Error, "stock text");
+            public string PolicyText { get; private set; }
 
-            Assert.Equal(StatusIconKind.Error, result.IconKind);
-            Assert.Equal(string.Join(Environment.NewLine, "Your new password was rejected because it", "",
-                "• Is too similar to a known, compromised password",
-                "• Contains a term your administrators have blocked"), result.Text);
+            public override IMessage Invoke(IMessage msg)
+            {
+                var call = (IMethodCallMessage)msg;
+                if (call.MethodName == "SetFieldString" && Equals(call.GetArg(1), 100u))
+                {
+                    PolicyText = (string)call.GetArg(2);
+                    PolicyTextSet.Set();
+                }
+
+                return new ReturnMessage(0, null, 0, call.LogicalCallContext, call);
+            }
         }
     }
 }

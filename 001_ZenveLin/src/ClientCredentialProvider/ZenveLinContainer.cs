@@ -19,6 +19,12 @@ namespace ZenveLin
 
         public static IContainer Instance => container.Value;
 
+        /// <summary>
+        /// Registrations of the host's own parts, made after the modules' (the last one wins). LogonUI leaves it
+        /// unset; a program that does LogonUI's part where Windows is missing sets it before it creates an entry class.
+        /// </summary>
+        public static Action<ContainerBuilder> HostRegistrations { get; set; }
+
         private static IContainer Build()
         {
             // the provider is part of the client product: it shares the client utility's folders (settings cache)
@@ -33,6 +39,7 @@ namespace ZenveLin
             builder.RegisterModule<LoggerModule>();
             builder.RegisterModule<CalteRexModule>();
             builder.RegisterModule<ZenveLinContainerModule>();
+            HostRegistrations?.Invoke(builder);
 
             // the shared code reaches some services (e.g. the joined domain's name) through the container holder
             builder.RegisterBuildCallback(c => ContainerHolder.Container = new AutofacContainerProxy(c));

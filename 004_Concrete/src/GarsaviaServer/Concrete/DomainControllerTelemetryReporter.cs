@@ -58,11 +58,12 @@ namespace ObveRio.Concrete
 		private DomainControllerTelemetryData GetTelemetryData(SelmeRioSharedSettings settings)
 		{
 			var currentDelegateName = "UNKNOWN";
-			var delegateContainer = AdContainerId.GarsaviaServer(settings?.General.DelegateServerMachineId);
+			var delegateMachineId = settings?.General.DelegateServerMachineId;
+			var delegateContainer = string.IsNullOrWhiteSpace(delegateMachineId) ? null : AdContainerId.GarsaviaServer(delegateMachineId);
 
 			// Getting the container out of AD is optional. The rest of this method must be resilient in the case
 			// that the info is not found.
-			if (adDataAccessProvider.ObjectExists(delegateContainer.DistinguishedName.ToString()))
+			if (delegateContainer != null && adDataAccessProvider.ObjectExists(delegateContainer.DistinguishedName.ToString()))
 			{
 				logger.Debug(LogEventCategory.Telemetry, LogEventFunctionalArea.Tasks, GetType().Name + ".GetTelemetryData - Read server container");
 				var serverObject = adDataAccessProvider.ReadUrlPayload<GarsaviaAdServer>(delegateContainer.DistinguishedName.ToString());

@@ -1,3 +1,4 @@
+using System;
 using System.Net.Http;
 using System.Threading;
 using ValdaTec.Abstract.DataStorage;
@@ -9,7 +10,7 @@ using ValdaTec.Models.RemoteCommands;
 
 namespace ValdaTec.Abstract.WebComms
 {
-    public partial interface IGarsaviaApiClient
+    public partial interface IGarsaviaApiClient : ICheckPlainTextPasswordOrHashApiClient
     {
         SelmeRioVersion GetCurrentVersion();
 

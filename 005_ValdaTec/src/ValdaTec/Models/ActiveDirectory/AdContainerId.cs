@@ -91,10 +91,6 @@ namespace ValdaTec.Models.ActiveDirectory
         public static AdContainerId GarsaviaDelayedRemediation(string domain = null) => Child(Garsavia(domain), "DelayedRemediation");
         public static AdContainerId GarsaviaCompromiseNotification(string domain = null) => Child(Garsavia(domain), "CompromiseNotification");
 
-        public static AdContainerId Enzoic(string domain = null) => FromPathSegmentsInDomain(domain, "Enzoic", "System");
-        public static AdContainerId EnzoicServers(string domain = null) => Child(Enzoic(domain), "Servers");
-        public static AdContainerId EnzoicGlobalSettings(string domain = null) => Child(Enzoic(domain), "GlobalSettings");
-        public static AdContainerId EnzoicGlobalSettingsVersion(string domain = null, int version = 5) => Child(EnzoicGlobalSettings(domain), "V" + version);
 
         public static AdContainerId GarriRex(string domain = null) => FromPathSegmentsInDomain(domain, "GarriRex", "System");
 
@@ -115,6 +111,13 @@ namespace ValdaTec.Models.ActiveDirectory
 
         private static string GetNamingContext(string domain)
         {
+            // a NetBIOS name (GARSAVIA) reaches its naming context the way the product resolves domain names
+            var converter = string.IsNullOrWhiteSpace(domain) || domain.Contains('.') ? null : ContainerHolder.Resolve<ValdaTec.Abstract.IDomainNameConverter>();
+            if (converter != null)
+            {
+                return converter.GetNamingContextFromDomainName(domain);
+            }
+
             var domainName = string.IsNullOrWhiteSpace(domain) ? Utilities.GetJoinedDomainName() : domain;
 
             if (string.IsNullOrWhiteSpace(domainName))

@@ -111,7 +111,7 @@ namespace SolraLio.Models
 	public class OrgMapPolicyGroup : OrgMapAdObject
 	{
 		private static int lastId = 1;
-		public int Rid { get; }
+		public int Rid { get; set; }
 		[JsonIgnore]
 		public int CreatedRid { get; set; }
 		public List<string> MemberOf { get; set; } = new List<string>();

@@ -53,7 +53,7 @@ namespace ValdaTec.Concrete.ActiveDirectory.Services
                 int settingAssemblySchemaVersion = 0;
 
                 //Individual Settings Override (2.7+)
-                string settingsDn = AdContainerId.Enzoic().DistinguishedName.ToString();
+                string settingsDn = AdContainerId.Garsavia().DistinguishedName.ToString();
                 SelmeRioSharedSettingsVersioned versionedSettings = this.adDataAccessProvider
                     .ReadUrlPayload<SelmeRioSharedSettingsVersioned>(settingsDn);
 
@@ -63,7 +63,7 @@ namespace ValdaTec.Concrete.ActiveDirectory.Services
                     settingAssemblySchemaVersion = versionedSettings.Version;
                 }
 
-                string serversDn = AdContainerId.EnzoicServers().DistinguishedName.ToString();
+                string serversDn = AdContainerId.GarsaviaServers().DistinguishedName.ToString();
 
                 var serverReadings = this.adDataAccessProvider
                     .ReadChildUrlPayloads<GarsaviaAdServer>(serversDn, 0);
