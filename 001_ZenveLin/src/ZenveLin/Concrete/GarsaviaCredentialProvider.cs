@@ -137,7 +137,7 @@ namespace ZenveLin.Concrete
             if (dwIndex == this.policyTextFieldDescriptorIndex)
             {
                 this.loggerService.Trace("Returning policy text field descriptor");
-                IntPtr addr = Marshal.AllocHGlobal(Marshal.SizeOf(this.policyTextFieldDescriptor));
+                IntPtr addr = Marshal.AllocCoTaskMem(Marshal.SizeOf(this.policyTextFieldDescriptor));
                 Marshal.StructureToPtr(this.policyTextFieldDescriptor, addr, false);
                 Marshal.StructureToPtr(addr, ppcpfd, false);
                 this.LogFieldDescriptor(ppcpfd, dwIndex);
