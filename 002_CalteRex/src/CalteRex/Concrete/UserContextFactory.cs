@@ -78,6 +78,7 @@ namespace CalteRex.Concrete
             catch (Exception ex)
             {
                 this.loggerService.Error(LogEventCategory.Debug, LogEventFunctionalArea.General, ex, "Failed to query user data from AD: " + ex.GetType().Name + " - " + ex.Message);
+                return;
             }
 
             // Get policy data if we have the user's GUID
