@@ -138,9 +138,9 @@ namespace ObveRio.Concrete
                 return false;
             }
             var result = (lastRun.Year < now.Year || lastRun.Month < now.Month)
-                         && now.Day >= settings.Day
-                         && now.Hour >= settings.Hour
-                         && now.Minute >= settings.Minute;
+                         && (now.Day > settings.Day
+                             || now.Day == settings.Day && (now.Hour > settings.Hour
+                                 || now.Hour == settings.Hour && now.Minute >= settings.Minute));
             return result;
         }
     }
