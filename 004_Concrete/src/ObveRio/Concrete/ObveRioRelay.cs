@@ -45,6 +45,7 @@ namespace ObveRio.Concrete
         public void Start()
         {
             cancelTokenSource = new CancellationTokenSource();
+            running = true;
             StartListener();
         }
 
@@ -81,7 +82,8 @@ namespace ObveRio.Concrete
 
                         using (var listener = this.listener = socketFactory.Create(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
                         {
-                            running = true;
+                            if (!running)
+                                return;
 
                             BindListenerToEndpoint(endpoint);
 
