@@ -161,6 +161,7 @@ namespace ObveRio.Concrete
                                     catch (System.Security.Cryptography.CryptographicException)
                                     {
                                         // Public key failure, probably because we missed some expiration notices and need to download a new key. Download a new one and try again.
+                                        deleteContainer = false;
                                         keySynchronizer.Synchronize();
                                         statusUpdater.UpdateLastSeen();
                                     }

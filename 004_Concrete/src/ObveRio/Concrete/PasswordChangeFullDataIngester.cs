@@ -187,6 +187,7 @@ namespace ObveRio.Concrete
                                         catch (System.Security.Cryptography.CryptographicException)
                                         {
                                             // Public key failure, probably because we missed some expiration notices and need to download a new key. Download a new one and try again.
+                                            deleteContainer = false;
                                             keySynchronizer.Synchronize();
                                             statusUpdater.UpdateLastSeen();
                                         }
@@ -217,6 +218,9 @@ namespace ObveRio.Concrete
                         {
                             ldapObjectSkipper.End();
                         }
+
+                        if (cancelToken.IsCancellationRequested)
+                            return;
 
                         if (totalCount > 0)
                         {
