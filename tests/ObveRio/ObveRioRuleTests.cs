@@ -7,16 +7,19 @@ using Garsavia.Tests.Filter;
 using Garsavia.Tests.ValdaTec;
 using Newtonsoft.Json.Linq;
 using ObveRio.Abstract;
+using ObveRio.Concrete;
 using ValdaTec.Abstract;
 using ValdaTec.Abstract.DataStorage.Local;
 using ValdaTec.Concrete.DataStorage.Local;
 using ValdaTec.Concrete.Logging.Serilog;
 using ValdaTec.Concrete.Wrappers.DotNetFramework;
+using ValdaTec.Models;
+using ValdaTec.Models.GarsaviaApi;
 using Xunit;
 
 namespace Garsavia.Tests.ObveRioService
 {
-    /// <summary>The rules under remove-user-store (erasing the local stores) and the log clean-up daemon.</summary>
+    /// <summary>The rules under remove-user-store (erasing the local stores), the log clean-up daemon and the admin alert queue.</summary>
     public class ObveRioRuleTests : IDisposable
     {
         private readonly string root = Path.Combine(Path.GetTempPath(), "garsavia-obverio-rules-" + Guid.NewGuid().ToString("N"));
@@ -69,6 +72,19 @@ namespace Garsavia.Tests.ObveRioService
 
             var error = Assert.Throws<IOException>(() => credentialStore.EraseCredentialStore());
             Assert.Contains("could not be erased completely: U", error.Message);
+        }
+
+        [Fact]
+        public void AlertQueueKeepsUsersAlreadyQueuedAndThoseOfAVersionOneQueue()
+        {
+            File.WriteAllText(Path.Combine(root, "GarsaviaAlertQueue.json"), "{ \"PasswordMonitoring\": [ { \"Username\": \"bob\" } ] }");
+            var queue = new GarsaviaAlertQueueDataAccess(new FileOperations()) { BaseFolder = root };
+
+            Assert.True(queue.Add(AlertType.PasswordMonitoring, new AlertSubjectCompromisedUserData { Username = "alice" }));
+            Assert.False(queue.Add(AlertType.PasswordMonitoring, new AlertSubjectCompromisedUserData { Username = "BOB" }));
+
+            Assert.NotNull(queue.GetOneItem(AlertType.PasswordMonitoring, "bob"));
+            Assert.NotNull(queue.GetOneItem(AlertType.PasswordMonitoring, "alice"));
         }
     }
 

@@ -116,11 +116,9 @@ namespace ObveRio.Concrete
                             {
                                 exists = true;
                             }
-                            else
-                            {
-                                WriteQueueItem(writer, item);
-                                count++;
-                            }
+
+                            WriteQueueItem(writer, item);
+                            count++;
 
                             return true; // Continue enumeration
                         }, CancellationToken.None);
@@ -399,7 +397,6 @@ namespace ObveRio.Concrete
                 if (fileOperations.FileExists(FilenameV1))
                 {
                     ConvertV1ToCurrent();
-                    return;
                 }
 
                 // Check if the existing file is the right version -- if not, delete it
