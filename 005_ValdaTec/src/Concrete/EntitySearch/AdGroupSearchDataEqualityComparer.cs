@@ -13,7 +13,7 @@ namespace ValdaTec.Concrete.EntitySearch
 
 		public int GetHashCode(AdGroupSearchData obj)
 		{
-			return obj.DistinguishedName.GetHashCode();
+			return StringComparer.CurrentCultureIgnoreCase.GetHashCode(obj.DistinguishedName);
 		}
 	}
 }
