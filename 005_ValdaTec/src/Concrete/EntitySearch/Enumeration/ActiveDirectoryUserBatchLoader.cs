@@ -114,7 +114,7 @@ namespace ValdaTec.Concrete.EntitySearch.Enumeration
 		private bool IsUserMonitored(Dictionary<string, string> taskUserDns, ActiveDirectoryUser item, Dictionary<int, AdGroupSearchData> taskGroupDataByRid, Dictionary<string, AdGroupSearchData> taskGroupDataByDn, bool recursive)
 		{
 			var searchKey = item.DistinguishedName.ToLower();
-			var monitored = taskUserDns?.ContainsKey(searchKey) ?? false;
+			var monitored = taskUserDns?.ContainsKey("ldap://" + searchKey) ?? false;
 			if (!monitored)
 			{
 				monitored = taskGroupDataByRid?.ContainsKey(item.PrimaryGroupId) ?? false;
