@@ -22,6 +22,7 @@ namespace ValdaTec.Concrete.ActiveDirectory.Services
         private readonly List<ChangeListenerConnectionContext> contexts;
         private readonly Dictionary<string, Dictionary<string, Action<AdObjectChangedEventArgs>>> eventHandlers;
         private readonly object syncObject = new object();
+        private readonly HashSet<string> listeningDns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         public AdObjectChangeNotifier(IDomainControllerFinder domainControllerFinder, ILoggerService logger,
             IAdDataAccessProvider adDataAccessProvider)
@@ -82,10 +83,6 @@ namespace ValdaTec.Concrete.ActiveDirectory.Services
             {
                 string dn = LdapStringUtils.EnsureDnDoesNotHaveProtocol(ldapPath);
 
-                // The listener is only started for a DN without handlers, so set the registered handlers aside meanwhile.
-                this.eventHandlers.TryGetValue(dn, out var registeredHandlers);
-                this.eventHandlers.Remove(dn);
-
                 const string startCallSite = nameof(ListenForContainerDataChangesBaseScope);
                 this.ListenForContainerDataChangesBaseScope(ldapPath, startCallSite, args => { });
 
@@ -93,8 +90,6 @@ namespace ValdaTec.Concrete.ActiveDirectory.Services
                 {
                     startHandlers.Remove(startCallSite);
                 }
-
-                this.eventHandlers[dn] = registeredHandlers ?? startHandlers ?? new Dictionary<string, Action<AdObjectChangedEventArgs>>(StringComparer.OrdinalIgnoreCase);
             }
         }
 
@@ -124,6 +119,7 @@ namespace ValdaTec.Concrete.ActiveDirectory.Services
                         if (!dnHandlers.Any())
                         {
                             this.eventHandlers.Remove(dn);
+                            this.listeningDns.Remove(dn);
                             this.logger.Debug(LogEventCategory.LDAP, LogEventFunctionalArea.ChangeDetection,
                                 $"Cancel change monitoring for {dn}");
                             foreach (var connectionContext in this.contexts.ToArray())
@@ -156,6 +152,7 @@ namespace ValdaTec.Concrete.ActiveDirectory.Services
                     }
                 }
                 this.contexts.Clear();
+                this.listeningDns.Clear();
             }
         }
 
@@ -211,7 +208,7 @@ namespace ValdaTec.Concrete.ActiveDirectory.Services
                 {
                     string dn = LdapStringUtils.EnsureDnDoesNotHaveProtocol(ldapPath);
 
-                    if (!this.eventHandlers.ContainsKey(dn))
+                    if (!this.listeningDns.Contains(dn))
                     {
                         var stateData = new ContainerDataChangeStateData();
 
@@ -222,7 +219,9 @@ namespace ValdaTec.Concrete.ActiveDirectory.Services
                             new[] { "url" });
                         stateData.LastKnownUrlValue = dirObject?.Attributes["url"]?.Value?.AsString();
 
-                        this.Listen(ldapPath, "(objectClass=*)", new[] { "objectGUID", "url" }, SearchScope.Base, stateData,
+                        this.NextAvailableChangeListenerConnectionContext().AddNotificationHandler(
+                            ldapPath, "(objectClass=*)", new[] { "objectGUID", "url" }, SearchScope.Base,
+                            this.NotifyPartialResults,
                             (c, r) =>
                             {
                                 ContainerDataChangeStateData stateDataCast = (ContainerDataChangeStateData)c.StateData;
@@ -240,8 +239,10 @@ namespace ValdaTec.Concrete.ActiveDirectory.Services
                                     stateDataCast.LastKnownUrlValue = args.CurrentJsonData;
                                     return args;
                                 }
-                            }
+                            },
+                            stateData
                         );
+                        this.listeningDns.Add(dn);
                     }
 
                     this.RegisterChangeEventHandler(ldapPath, handlerCallSite, handler);
