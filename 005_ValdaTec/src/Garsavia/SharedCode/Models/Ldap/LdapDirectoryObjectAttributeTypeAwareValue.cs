@@ -254,6 +254,8 @@ namespace ValdaTec.Models.Ldap
 					return System.Text.Encoding.UTF8.GetBytes(((DateTime)value).ToString("yyyyMMddHHmmss.0Z"));
 
 				case LdapAttributeValueKind.Boolean:
+					return System.Text.Encoding.UTF8.GetBytes(value.ToString().ToUpperInvariant());
+
 				case LdapAttributeValueKind.Int32:
 				case LdapAttributeValueKind.Int64:
 					return System.Text.Encoding.UTF8.GetBytes(value.ToString());
