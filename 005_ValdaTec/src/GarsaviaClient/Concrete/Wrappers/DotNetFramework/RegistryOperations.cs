@@ -21,7 +21,8 @@ namespace ValdaTec.Concrete.Wrappers.DotNetFramework
 
         public void GrantFullAccessToHKLMKey(string keyName, SecurityIdentifier subjectSid)
         {
-            var regKey = Registry.LocalMachine.OpenSubKey(keyName, true);
+            var regKey = Registry.LocalMachine.OpenSubKey(keyName, RegistryKeyPermissionCheck.ReadWriteSubTree,
+                RegistryRights.ReadKey | RegistryRights.WriteKey | RegistryRights.ChangePermissions);
 
             if (regKey != null)
             {
@@ -102,7 +103,7 @@ namespace ValdaTec.Concrete.Wrappers.DotNetFramework
                         var value = regKey.GetValue(valueName);
                         if (value != null)
                         {
-                            return Convert.ToUInt32(value);
+                            return value is int intValue ? unchecked((uint)intValue) : Convert.ToUInt32(value);
                         }
                     }
                     finally
@@ -134,7 +135,7 @@ namespace ValdaTec.Concrete.Wrappers.DotNetFramework
                 {
                     try
                     {
-                        regKey.SetValue(valueName, value, RegistryValueKind.DWord);
+                        regKey.SetValue(valueName, unchecked((int)value), RegistryValueKind.DWord);
                     }
                     finally
                     {
