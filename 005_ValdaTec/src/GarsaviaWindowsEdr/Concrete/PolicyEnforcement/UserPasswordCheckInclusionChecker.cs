@@ -60,7 +60,7 @@ namespace ValdaTec.Concrete.PolicyEnforcement
                 loggerService.Debug(LogEventCategory.LDAP, LogEventFunctionalArea.PolicyEnforcement,
                     "ShouldCheckOperation took " + stopwatch.GetElapsedText() + ".");
 
-                return testResult && (!setOperation || policy is { PasswordPolicy: { EnforceOnPasswordChange: true } });
+                return testResult && (!setOperation || policy is { PasswordPolicy: { EnforceOnPasswordReset: true } });
             }
             finally
             {
