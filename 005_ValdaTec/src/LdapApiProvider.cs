@@ -60,7 +60,8 @@ namespace ValdaTec.Concrete.Ldap
         {
             if (attribName?.Contains(";range=") ?? false)
             {
-                string[] segs = attribName.Split(new[] { ";range=", "-" }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).ToArray();
+                int rangeIdx = attribName.IndexOf(";range=", StringComparison.Ordinal);
+                string[] segs = new[] { attribName.Substring(0, rangeIdx) }.Concat(attribName.Substring(rangeIdx + ";range=".Length).Split(new[] { '-' }, StringSplitOptions.RemoveEmptyEntries)).Select(x => x.Trim()).ToArray();
                 if (segs.Length == 3)
                 {
                     string baseName = segs[0];
