@@ -198,7 +198,7 @@ namespace ValdaTec.Concrete.Wrappers.DotNetFramework
                         //Large integer attributes can come back as ActiveDs.IADsLargeInteger; convert them to a 64-bit value.
                         if (value is ActiveDs.IADsLargeInteger largeInteger)
                         {
-                            long real64BitValue =  ((long)largeInteger.HighPart << 32) + largeInteger.LowPart;
+                            long real64BitValue =  ((long)largeInteger.HighPart << 32) + (uint)largeInteger.LowPart;
                             value = real64BitValue;
                         }
 
