@@ -74,7 +74,7 @@ namespace ValdaTec.Concrete.Wrappers.DotNetFramework
 
         private void LogSearch()
         {
-            logger.Trace(TraceLoggingCategory.AdAccessTracing, "LDAP SEARCH: Root=" + innerSearcher.SearchRoot.Path + " Filter=" + innerSearcher.Filter);
+            logger?.Trace(TraceLoggingCategory.AdAccessTracing, "LDAP SEARCH: Root=" + innerSearcher.SearchRoot?.Path + " Filter=" + innerSearcher.Filter);
         }
 
     }
