@@ -54,7 +54,11 @@ namespace ValdaTec.Concrete.Logging
 
     public void WatchForConfigChanges()
     {
-      if (configWatcher == null) configWatcher = CreateConfigurationChangeWatcher();
+      if (configWatcher == null)
+      {
+        configWatcher = CreateConfigurationChangeWatcher();
+        Verbosity = LoadGarsaviaLoggingConfig().Verbosity;
+      }
     }
 
     private IFileSystemWatcher CreateConfigurationChangeWatcher()
@@ -96,7 +100,8 @@ namespace ValdaTec.Concrete.Logging
         if (fileOperations.FileExists(Constants.LocalStorage.LoggingConfigFile))
         {
           var configJson = fileOperations.ReadAllText(Constants.LocalStorage.LoggingConfigFile);
-          return JsonConvert.DeserializeObject<GarsaviaLoggingConfig>(configJson, JsonHelpers.GetSerializerSettings());
+          var loadedConfig = JsonConvert.DeserializeObject<GarsaviaLoggingConfig>(configJson, JsonHelpers.GetSerializerSettings());
+          if (loadedConfig != null) return loadedConfig;
         }
       }
       catch (Exception)
