@@ -104,6 +104,7 @@ namespace ValdaTec.Concrete.Logging.Serilog
             "*" + Path.GetFileNameWithoutExtension(files[i]) + "_???" + Path.GetExtension(files[i]),
             SearchOption.TopDirectoryOnly); // get rotated files as well
           filesToInclude.AddRange(filesRoll);
+          var archived = false;
           try
           {
             using (var memoryStream = fileOperations.OpenFile(archiveFilenameTmp, FileMode.Create, FileAccess.Write))
@@ -125,6 +126,7 @@ namespace ValdaTec.Concrete.Logging.Serilog
             }
 
             fileOperations.Move(archiveFilenameTmp, archiveFilename);
+            archived = true;
             foreach (var logFile in filesToInclude)
               fileOperations.DeleteFile(logFile);
           }
@@ -132,7 +134,7 @@ namespace ValdaTec.Concrete.Logging.Serilog
           {
             if (fileOperations.FileExists(archiveFilenameTmp))
               fileOperations.DeleteFile(archiveFilenameTmp);
-            if (fileOperations.FileExists(archiveFilename))
+            if (!archived && fileOperations.FileExists(archiveFilename))
               fileOperations.DeleteFile(archiveFilename);
           }
         }
