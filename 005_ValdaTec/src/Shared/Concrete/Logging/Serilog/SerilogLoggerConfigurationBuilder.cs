@@ -156,7 +156,8 @@ namespace ValdaTec.Concrete.Logging.Serilog
         if (fileOperations.FileExists(Constants.LocalStorage.LoggingConfigFile))
         {
           var configJson = fileOperations.ReadAllText(Constants.LocalStorage.LoggingConfigFile);
-          return JsonConvert.DeserializeObject<GarsaviaLoggingConfig>(configJson, JsonHelpers.GetSerializerSettings());
+          var loadedConfig = JsonConvert.DeserializeObject<GarsaviaLoggingConfig>(configJson, JsonHelpers.GetSerializerSettings());
+          if (loadedConfig != null) return loadedConfig;
         }
       }
       catch (Exception)
