@@ -353,7 +353,15 @@ namespace ValdaTec.Concrete.DataStorage.Local.Database.Connection
                 this.openCount++;
                 if (this.openCount == 1)
                 {
-                    this.Connection.Open();
+                    try
+                    {
+                        this.Connection.Open();
+                    }
+                    catch
+                    {
+                        this.openCount--;
+                        throw;
+                    }
                 }
             }
         }
