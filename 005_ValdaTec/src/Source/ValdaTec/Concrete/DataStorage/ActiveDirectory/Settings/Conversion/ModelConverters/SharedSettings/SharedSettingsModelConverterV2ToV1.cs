@@ -28,12 +28,14 @@ namespace ValdaTec.Concrete.DataStorage.ActiveDirectory.Settings.Conversion.Mode
             toSettings.users = fromSettings.MonitoredUsers.Users;
             toSettings.groups = fromSettings.MonitoredUsers.Groups;
             toSettings.containersOUs = fromSettings.MonitoredUsers.ContainersOUs;
-            toSettings.monitoringEnabled = fromSettings.PasswordMonitoring.MonitoringEnabled;
-            toSettings.primeServerMachineId = fromSettings.PasswordMonitoring.PrimeServerMachineId;
-            toSettings.remediationAction = fromSettings.PasswordMonitoring.RemediationAction;
-            toSettings.remediationNotifyEmailAddresses = fromSettings.PasswordMonitoring.RemediationNotifyEmailAddresses;
             if (fromSettings.PasswordMonitoring != null)
+            {
+                toSettings.monitoringEnabled = fromSettings.PasswordMonitoring.MonitoringEnabled;
+                toSettings.primeServerMachineId = fromSettings.PasswordMonitoring.PrimeServerMachineId;
+                toSettings.remediationAction = fromSettings.PasswordMonitoring.RemediationAction;
+                toSettings.remediationNotifyEmailAddresses = fromSettings.PasswordMonitoring.RemediationNotifyEmailAddresses;
                 toSettings.passwordMonitoringControl.intervalInMinutes = fromSettings.PasswordMonitoring.IntervalInMinutes;
+            }
 
             SelmeRioLocalSettings localSettings = localSettingsPersist.LocalSettings;
             toSettings.proxyServerHost = localSettings.ProxySettings.ServerHost;
