@@ -332,7 +332,7 @@ namespace ValdaTec.Models.DataStorage.Local.Database
 
 				for (var i = 0; i < valueList.Count; i++)
 				{
-					var itemParamName = paramName + "_" + i;
+					var itemParamName = paramName + "_" + paramList.Count;
 					paramList.Add(itemParamName, valueList[i]);
 					paramRefs.Add(":" + itemParamName);
 				}
@@ -357,7 +357,7 @@ namespace ValdaTec.Models.DataStorage.Local.Database
 
 			private void ParameterizeValue(object value)
 			{
-				var paramName = FieldName.Replace(".", "_");
+				var paramName = FieldName.Replace(".", "_") + "_p" + paramList.Count;
 
 				paramList.Add(paramName, value);
 
