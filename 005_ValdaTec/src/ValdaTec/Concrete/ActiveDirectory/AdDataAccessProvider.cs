@@ -694,7 +694,8 @@ namespace ValdaTec.Concrete.ActiveDirectory
             {
                 // Write error indicates that the object doesn't exist. Add object code begins here
             }
-            usableAttribs.Insert(0, new LdapDirectoryObjectAttribute("objectClass", new[] { LdapDirectoryObjectAttributeTypeAwareValue.FromKindAndValue(LdapAttributeValueKind.String, "container") }));
+            var suppliedObjectClass = attributes.FirstOrDefault(x => string.Equals(x.Name, "objectClass", StringComparison.OrdinalIgnoreCase));
+            usableAttribs.Insert(0, suppliedObjectClass ?? new LdapDirectoryObjectAttribute("objectClass", new[] { LdapDirectoryObjectAttributeTypeAwareValue.FromKindAndValue(LdapAttributeValueKind.String, "container") }));
             InvokeLdapAddObjectRecursive(sessionHandle, dnObj, usableAttribs.ToArray());
 
         }
