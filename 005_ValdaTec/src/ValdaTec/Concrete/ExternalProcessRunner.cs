@@ -53,6 +53,8 @@ namespace ValdaTec.Concrete
                                     done = true;
                                 }
                             }
+
+                            proc.WaitForExit();
                         }
                         finally
                         {
