@@ -239,7 +239,11 @@ namespace ValdaTec.Concrete.PolicyEnforcement
 		{
 			foreach (var groupDn in memberGroupDns)
 			{
-				if (!memberGroupRecs.ContainsKey(groupDn))
+				if (memberGroupRecs.TryGetValue(groupDn, out var knownGroupRec))
+				{
+					directMemberGroupRecs[knownGroupRec.Attributes[DirectoryObjectAttributes.ObjectGuid].Value.AsNativeGuid()] = knownGroupRec;
+				}
+				else
 				{
 					var groupRec = FindSingleGroup(groupDn: groupDn, ldapObjectSkipper: ldapObjectSkipper, groupsByDn: groupsByDn);
 
@@ -265,7 +269,10 @@ namespace ValdaTec.Concrete.PolicyEnforcement
 				return;
 
 			if (memberGroupRecs.ContainsKey(primaryGroupRec.DistinguishedName))
+			{
+				directMemberGroupRecs[primaryGroupRec.Attributes[DirectoryObjectAttributes.ObjectGuid].Value.AsNativeGuid()] = primaryGroupRec;
 				return;
+			}
 
 			var primaryGroupNativeGuid = primaryGroupRec.Attributes[DirectoryObjectAttributes.ObjectGuid].Value.AsNativeGuid();
 
@@ -410,7 +417,7 @@ namespace ValdaTec.Concrete.PolicyEnforcement
 								return new GetEffectiveUserPolicyResult(distinguishedName: userRec.DistinguishedName, nativeGuid: userNativeGuid, matchedPolicy: policy);
 							}
 
-							if (groupParentOUs.ContainsKey(monitoredOuPath.NativeGuid))
+							if (groupParentOUs.ContainsKey(monitoredOuPath.NativeGuid) && directMemberGroupRecs.Values.Any(g => ousByDn.TryGetValue(DistinguishedName.CreateEscaped(g.DistinguishedName).GetParentDnString(), out var directGroupOu) && String.Equals(directGroupOu.Attributes[DirectoryObjectAttributes.ObjectGuid]?.Value?.AsNativeGuid(), monitoredOuPath.NativeGuid, StringComparison.OrdinalIgnoreCase)))
 							{
 								this.loggerService.Info(LogEventCategory.LDAP, LogEventFunctionalArea.PolicyEnforcement, $@"User {userRec.DistinguishedName} matched to policy {policy.Name} ({policy.Id}) - Monitored under the Container/OU {monitoredOuPath.DisplayName}");
 
