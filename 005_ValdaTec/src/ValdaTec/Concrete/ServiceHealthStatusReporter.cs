@@ -814,6 +814,11 @@ namespace ValdaTec.Concrete
                             value.AlertTracking.OriginalError = originalError;
                         }
                     }
+                    else
+                    {
+                        value.FirstErrorTimestamp = now;
+                        value.Count = 1;
+                    }
                 }
                 else // Just one so far
                 {
