@@ -29,7 +29,7 @@ namespace ValdaTec.Concrete
         private string BuildQuery(int daysToExport)
         {
             var startTime = DateTime.UtcNow.AddDays(daysToExport * -1);
-            var startTimeAsString = startTime.ToString("O") + "Z";
+            var startTimeAsString = startTime.ToString("O");
 
             return $"*[System[TimeCreated[@SystemTime >= '{startTimeAsString}']]]";
         }
