@@ -11,6 +11,7 @@ namespace ValdaTec.Models.Ldap
 		private readonly byte[] rawData;
 
 		private bool valueConverted;
+		private bool stringConverted;
 
 		private DateTime valueAsDateTime;
 		private bool valueAsBoolean;
@@ -140,10 +141,10 @@ namespace ValdaTec.Models.Ldap
 
 		public string AsString()
 		{
-			if (!valueConverted)
+			if (!stringConverted)
 			{
-				valueAsString  = AsStringInternal();
-				valueConverted = true;
+				valueAsString   = AsStringInternal();
+				stringConverted = true;
 			}
 			return valueAsString;
 		}
