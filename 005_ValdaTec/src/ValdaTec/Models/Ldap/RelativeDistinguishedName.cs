@@ -155,14 +155,29 @@ namespace ValdaTec.Models.Ldap
 			if (name != null)
 			{
 				string rdn = name.Replace(" ", string.Empty);
-				if ((rdn.Length > 3)
-					&& (rdn[2] == '='))
+				int equalsIndex = rdn.IndexOf('=');
+				if ((equalsIndex > 0)
+					&& (equalsIndex < (rdn.Length - 1))
+					&& IsNameTypeText(rdn.Substring(0, equalsIndex)))
 				{
-					return rdn.Substring(0, 2);
+					return rdn.Substring(0, equalsIndex);
 				}
 			}
 
 			return string.Empty;
+		}
+
+		private static bool IsNameTypeText(string text)
+		{
+			foreach (char c in text)
+			{
+				if (!char.IsLetterOrDigit(c) && c != '-' && c != '.')
+				{
+					return false;
+				}
+			}
+
+			return true;
 		}
 
 		private static string EnsureRdnHasNameType(string name, string type)
