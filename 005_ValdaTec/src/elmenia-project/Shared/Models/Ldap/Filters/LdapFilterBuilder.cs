@@ -567,7 +567,7 @@ namespace ValdaTec.Models.Ldap.Filters
 
 			internal void SetValue(DistinguishedName value)
 			{
-				SerializedValue = value.ToString();
+				SerializedValue = EscapeOperandValue(value.ToString());
 			}
 
 			internal void SetValue(int value)
