@@ -157,9 +157,9 @@ namespace SolraLio.Concrete.Testers
 							}
 
 							process.Refresh();
-							if (process.PeakWorkingSet64 > metrics.PeakPhysicalMemory)
+							if (process.WorkingSet64 > metrics.PeakPhysicalMemory)
 							{
-								metrics.PeakPhysicalMemory = process.PeakWorkingSet64;
+								metrics.PeakPhysicalMemory = process.WorkingSet64;
 							}
 						}
 
