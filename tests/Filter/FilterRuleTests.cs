@@ -27,7 +27,7 @@ using Xunit;
 
 namespace Garsavia.Tests.Filter
 {
-    /// <summary>The rules and error paths the filter's requests rest on: request lines, reset enforcement, the custom dictionary.</summary>
+    /// <summary>The rules and error paths the filter's requests rest on: request lines, reset and change enforcement, the custom dictionary.</summary>
     [Collection("Registry")]
     public class FilterRuleTests
     {
@@ -78,12 +78,14 @@ namespace Garsavia.Tests.Filter
         }
 
         [Theory]
-        [InlineData(false, "1", false)]
-        [InlineData(true, "1", true)]
-        public void PasswordSetIsCheckedOnlyWhenThePolicyEnforcesOnReset(bool enforceOnReset, string answer, bool checkedExpected)
+        [InlineData("1", false, false)]
+        [InlineData("1", true, true)]
+        [InlineData("0", false, false)]
+        public void PasswordIsCheckedOnlyWhenThePolicyEnforcesOnItsOperation(string setOperation, bool enforced, bool checkedExpected)
         {
             var shared = new SelmeRioSharedSettings();
-            shared.DefaultMonitoringPolicy.PasswordPolicy.EnforceOnPasswordReset = enforceOnReset;
+            shared.DefaultMonitoringPolicy.PasswordPolicy.EnforceOnPasswordReset = enforced || setOperation == "0";
+            shared.DefaultMonitoringPolicy.PasswordPolicy.EnforceOnPasswordChange = enforced || setOperation == "1";
             var checkerCalled = false;
             var states = new List<AccountPasswordChangeState>();
             var written = new List<string>();
@@ -94,14 +96,14 @@ namespace Garsavia.Tests.Filter
             try
             {
                 FilterProcessor(shared, () => checkerCalled = true, states)
-                    .ProcessRequest(CancellationToken.None, FilterService.PasswordFilter, Lines("bob", "Bob Baker", "N3w-Password!", "1"), writer);
+                    .ProcessRequest(CancellationToken.None, FilterService.PasswordFilter, Lines("bob", "Bob Baker", "N3w-Password!", setOperation), writer);
             }
             finally
             {
                 ContainerHolder.Container = container;
             }
 
-            Assert.Equal(new[] { answer }, written);
+            Assert.Equal(new[] { "1" }, written);
             Assert.Equal(checkedExpected, checkerCalled);
             Assert.Equal("Pending,Resolved", string.Join(",", states));
         }

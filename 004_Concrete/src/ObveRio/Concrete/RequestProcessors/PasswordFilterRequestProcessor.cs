@@ -102,10 +102,11 @@ namespace ObveRio.Concrete.RequestProcessors
                     stateTracker.UpdateState(nativeGuid, AccountPasswordChangeState.Pending, isSetOperation);
 
                 var effectivePolicy = policyResult.EffectivePolicy;
-                if (isSetOperation && effectivePolicy != null && !(effectivePolicy.PasswordPolicy?.EnforceOnPasswordReset ?? true))
+                var enforced = isSetOperation ? effectivePolicy?.PasswordPolicy?.EnforceOnPasswordReset : effectivePolicy?.PasswordPolicy?.EnforceOnPasswordChange;
+                if (effectivePolicy != null && !(enforced ?? true))
                 {
                     loggerService.Info(LogEventCategory.PasswordFiltering, LogEventFunctionalArea.RequestHandler,
-                        $"Password set for {accountName} not checked: policy '{effectivePolicy.Name}' does not enforce on password reset.");
+                        $"Password {(isSetOperation ? "set" : "change")} for {accountName} not checked: policy '{effectivePolicy.Name}' does not enforce on password {(isSetOperation ? "reset" : "change")}.");
                     if (!string.IsNullOrWhiteSpace(nativeGuid))
                         stateTracker.UpdateState(nativeGuid, AccountPasswordChangeState.Resolved, isSetOperation);
                     return true;
