@@ -1,5 +1,5 @@
 // Stands in for the maker's credential-check SDK (the EnzoicClient package, class EnzoicClient.Enzoic), which the
-// product's SDK wrapper (005_ValdaTec/src/SelleVel/Abstract/EnzoicSdkWrapperBase.cs) calls. Only the members the
+// product's SDK wrapper (ValdaTec/Abstract/EnzoicSdkWrapperBase.cs) calls. Only the members the
 // wrapper uses: the constructor taking the API key, BaseURL, Proxy and CheckCredentials.
 // It asks the product's web API (the web API stand-in in stubs/api serves it) in the product's own partial-hash style:
 //   GET {BaseURL}/credentials?partial_hash=<first 10 hex of SHA-256("<username>:<password>")>, "Authorization: basic <key>"

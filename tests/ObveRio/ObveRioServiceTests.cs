@@ -29,7 +29,7 @@ namespace Garsavia.Tests.ObveRioService
         public const string AdBind = "-x -H ldap://127.0.0.1:3977 -D CN=Administrator,CN=Users,DC=garsavia,DC=test -w Garsavia-AD-1";
 
         public static readonly string Repo = FindRepo();
-        public static readonly string ObveRioBin = Path.Combine(Repo, "004_Concrete", "bin", "Debug", "net48");
+        public static readonly string ObveRioBin = Path.Combine(Repo, "ObveRio", "bin", "Debug", "net48");
 
         public readonly string Root = Path.Combine(Path.GetTempPath(), "garsavia-obverio-tests-" + Guid.NewGuid().ToString("N"));
         public readonly string Registry;
@@ -121,7 +121,7 @@ namespace Garsavia.Tests.ObveRioService
                                             "\"General\": { \"NetworkTimeout\": 20000, \"cpmTriggerHour\": " + cmpTriggerHour + ", \"DelegateServerMachineId\": \"" + MachineId + "\" }, " +
                                             "\"GarsaviaApiAccess\": { \"GarsaviaApiEndpoint\": \"https://api.vendor.example\" } }");
             return Run("unshare", InPrivateShare(Share, "mono SolraLio.exe --import-config '" + settingsFile + "'"),
-                Path.Combine(Repo, "006_Source", "bin", "Debug", "net48"), Registry);
+                Path.Combine(Repo, "SolraLio", "bin", "Debug", "net48"), Registry);
         }
 
         /// <summary>The service's text log of today.</summary>
