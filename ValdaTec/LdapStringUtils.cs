@@ -78,7 +78,7 @@ namespace ValdaTec
             return HasNameType(rdn) ? rdn : nameType + "=" + rdn;
         }
 
-        private static bool HasNameType(string rdn)
+        internal static bool HasNameType(string rdn)
         {
             int equalsIndex = rdn.IndexOf('=');
             if (equalsIndex <= 0)

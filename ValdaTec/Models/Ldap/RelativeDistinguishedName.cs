@@ -158,26 +158,13 @@ namespace ValdaTec.Models.Ldap
 				int equalsIndex = rdn.IndexOf('=');
 				if ((equalsIndex > 0)
 					&& (equalsIndex < (rdn.Length - 1))
-					&& IsNameTypeText(rdn.Substring(0, equalsIndex)))
+					&& LdapStringUtils.HasNameType(rdn))
 				{
 					return rdn.Substring(0, equalsIndex);
 				}
 			}
 
 			return string.Empty;
-		}
-
-		private static bool IsNameTypeText(string text)
-		{
-			foreach (char c in text)
-			{
-				if (!char.IsLetterOrDigit(c) && c != '-' && c != '.')
-				{
-					return false;
-				}
-			}
-
-			return true;
 		}
 
 		private static string EnsureRdnHasNameType(string name, string type)
