@@ -70,10 +70,10 @@ namespace ValdaTec.Models.PolicyEnforcement
         /// <summary>Notify that all checks are started, making sure no CheckPasswordResult are added in the meantime.</summary>
         public void NotifyAllChecksStarted()
         {
-            AllCheckStarted = true;
-
             lock (RunningCheckCountByDetectionMethod)
             {
+                AllCheckStarted = true;
+
                 foreach (var kvData in RunningCheckCountByDetectionMethod)
                 {
                     if (kvData.Value.CheckCount == kvData.Value.CheckResults.Count)
